@@ -81,7 +81,7 @@ namespace log4net.Ext.ECFileStream
                     string extension = System.IO.Path.GetExtension( source );
                     string id = System.Guid.NewGuid().ToString();
 
-                    source = string.Format( @"{0}\{1}_{2}{3}", dir, basename, id, extension );
+                    source = System.IO.Path.Combine( dir, string.Format( "{0}_{1}{2}", basename, id, extension ) );
                 }
             }
             base.OpenFile( source, append );
