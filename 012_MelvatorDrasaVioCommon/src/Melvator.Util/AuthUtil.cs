@@ -1,0 +1,81 @@
+using System;
+using System.Linq;
+using Melvator.DrasaVio.Settings;
+
+namespace Melvator.Util
+{
+    public static class AuthUtil
+    {
+        private const string MODHEX = "cbdefghijklnrtuv";
+        private const int OTP_BODY_LENGTH = 32;
+
+        public enum OTPType
+        {
+            OTPTYPE_UNKNOWN = 0,
+            OTPTYPE_YUBIKEY = 1,
+            OTPTYPE_OATH = 2,
+        }
+
+        /// <summary>
+        /// An OTP found in a logon: otp_string_short is the bare OTP, otp_string what lookup and
+        /// validation take ("user-otp" when a user is known), password what is left of a password
+        /// that carried the OTP.
+        /// </summary>
+        public struct ParsedOTPData
+        {
+            public OTPType otp_type;
+            public string otp_string;
+            public string otp_string_short;
+            public string username;
+            public string password;
+        }
+
+        public static bool IsModHex(string s)
+        {
+            return s.All(c => MODHEX.IndexOf(c) >= 0);
+        }
+
+        /// <summary>
+        /// Finds an OTP in "otp", "user-otp" (or "user+otp"), or at the end of a password given as
+        /// "password-otp". A YubiKey OTP is modhex, a public ID followed by a 32-character body; an
+        /// OATH OTP is OathOTPLength digits. Returns false, with OTPTYPE_UNKNOWN, when there is none.
+        /// </summary>
+        public static bool TryParseOTPAndCredentials(ISettings settings, string usernameOrOtp, string password, out ParsedOTPData parsed)
+        {
+            parsed = new ParsedOTPData();
+            int oathLength = int.Parse(settings.GetString("OathOTPLength", "6"));
+            string candidate = password ?? usernameOrOtp;
+            if (string.IsNullOrEmpty(candidate))
+            {
+                return false;
+            }
+            int split = candidate.LastIndexOfAny(password == null ? new[] { '-', '+' } : new[] { '-' });
+            string otp = candidate.Substring(split + 1);
+            if (otp.Length > OTP_BODY_LENGTH && IsModHex(otp.ToLowerInvariant()))
+            {
+                parsed.otp_type = OTPType.OTPTYPE_YUBIKEY;
+                otp = otp.ToLowerInvariant();
+            }
+            else if (otp.Length == oathLength && otp.All(char.IsDigit))
+            {
+                parsed.otp_type = OTPType.OTPTYPE_OATH;
+            }
+            else
+            {
+                return false;
+            }
+            parsed.otp_string_short = otp;
+            if (password == null)
+            {
+                parsed.username = split > 0 ? candidate.Substring(0, split) : null;
+            }
+            else
+            {
+                parsed.username = usernameOrOtp;
+                parsed.password = split >= 0 ? candidate.Substring(0, split) : "";
+            }
+            parsed.otp_string = string.IsNullOrEmpty(parsed.username) ? otp : parsed.username + "-" + otp;
+            return true;
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System.Net;
+using System.Net.NetworkInformation;
+
+namespace Melvator.Util
+{
+    public static class NetUtil
+    {
+        /// <summary>
+        /// This machine's fully qualified DNS name.
+        /// </summary>
+        public static string GetFQDN()
+        {
+            string domain = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+            string host = Dns.GetHostName();
+            if (string.IsNullOrEmpty(domain) || host.EndsWith("." + domain))
+            {
+                return host;
+            }
+            return host + "." + domain;
+        }
+    }
+}
