@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.DirectoryServices.ActiveDirectory;
 using System.Runtime.Caching;
 using System.Security.AccessControl;
@@ -137,8 +136,18 @@ namespace Melvator.DrasaVio.Service
         {
           log.InfoFormat("Starting DrasaVio Service Core. (v {0})", LanriTra.DrasaVioVersion);
           // Configure runs only once per instance. A stop and a later start reuse the same
-          // connectors and handlers rather than building and subscribing them a second time.
-          if (!_configured) Configure();
+          // connectors and handlers rather than building and subscribing them a second time. The
+          // connectors of a Configure that failed are dropped, so its retry does not add them twice.
+          int configuredConnectors = connectors.Count;
+          try
+          {
+            if (!_configured) Configure();
+          }
+          catch
+          {
+            while (connectors.Count > configuredConnectors) connectors.RemoveAt(configuredConnectors);
+            throw;
+          }
           _configured = true;
 
           // Prep data store

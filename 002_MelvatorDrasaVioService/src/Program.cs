@@ -132,23 +132,24 @@ namespace Melvator.DrasaVio.Service
             }
             catch (WaitHandleCannotBeOpenedException) { }
 
-            serviceCore = new LanriTraCore();
+            var core = serviceCore = new LanriTraCore();
             var serviceOk = false;
-            // Retries every 10 seconds until StartService succeeds; a partial start is stopped
-            // each time so the next attempt begins clean. This loop has no upper bound.
+            // Retries every 10 seconds until StartService succeeds or the service is stopped; a
+            // partial start is stopped each time so the next attempt begins clean.
             do
             {
                 try
                 {
-                    serviceCore.StartService();
+                    core.StartService();
                     serviceOk = true;
                 }
                 catch (Exception)
                 {
-                    serviceCore.StopService();
+                    core.StopService();
                     Thread.Sleep(10000);
                 }
-            } while (!serviceOk);
+            } while (!serviceOk && serviceCore == core);
+            if (!serviceOk) return;
 
             SafeWriteEntry(EVENT_SOURCE, "DrasaVio Service Started.", EventLogEntryType.Information);
 

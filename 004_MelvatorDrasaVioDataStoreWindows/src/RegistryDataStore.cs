@@ -10,6 +10,9 @@ using Melvator.YubiAuth;
 using Melvator.Util;
 using System.Security.Cryptography;
 using System.Security.AccessControl;
+using System.Globalization;
+using System.Reflection;
+using System.Text;
 
 namespace Melvator.DrasaVio.DataStore.WindowsRegistry
 {
@@ -70,11 +73,18 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
             // CreateSubKey applies the given security only when it actually creates the key, so an
             // existing key keeps its old ACL. Reapplying it here locks down keys left by earlier
             // runs too. The settings and UPN keys get no explicit security and keep whatever they
-            // inherit.
-            this.storeKey.SetAccessControl(RegistryAccessControl.GetSecureRegistrySecurity());
-            this.hashKey.SetAccessControl(RegistryAccessControl.GetSecureRegistrySecurity());
-            this.dpapiKey.SetAccessControl(RegistryAccessControl.GetSecureRegistrySecurity());
-            this.cacheKeyMapping.SetAccessControl(RegistryAccessControl.GetSecureRegistrySecurity());
+            // inherit. A host without registry ACLs (Mono) throws PlatformNotSupportedException,
+            // and its keys stay as created.
+            try
+            {
+                this.storeKey.SetAccessControl(RegistryAccessControl.GetSecureRegistrySecurity());
+                this.hashKey.SetAccessControl(RegistryAccessControl.GetSecureRegistrySecurity());
+                this.dpapiKey.SetAccessControl(RegistryAccessControl.GetSecureRegistrySecurity());
+                this.cacheKeyMapping.SetAccessControl(RegistryAccessControl.GetSecureRegistrySecurity());
+            }
+            catch (PlatformNotSupportedException)
+            {
+            }
         }
 
         #region Lifecycle
@@ -387,10 +397,9 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
                     data.OtpCounter = ConvertToInt32OrNull(value);
                     break;
                 case DrasaVioKey.Fields.PublicId:
-                    // The public ID is taken from the key's own name, not from a value.
-                    // GetFileNameWithoutExtension keeps the last path segment but also drops the
-                    // text from the last dot on, so only IDs without a dot come back unchanged.
-                    data.PublicId = Path.GetFileNameWithoutExtension(key.Name);
+                    // The public ID is taken from the key's own name, not from a value: the text
+                    // after its last backslash.
+                    data.PublicId = key.Name.Substring(key.Name.LastIndexOf('\\') + 1);
                     break;
                 case DrasaVioKey.Fields.PublicIdReadable:
                     data.PublicIdReadable = ConvertToStringOrNull(value);
@@ -458,8 +467,8 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
                     value = data.OathSecret;
                     break;
                 case DrasaVioKey.Fields.OathInterval:
-                    // A null int? boxes to null and is therefore not written. A set value is
-                    // stored as a DWORD.
+                    // A null int? boxes to null and so removes the value. A set value is stored
+                    // as a DWORD.
                     value = data.OathInterval;
                     break;
                 case DrasaVioKey.Fields.OathDrift:
@@ -518,11 +527,13 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
                     break;
             }
 
-            // Null values are skipped, so a field left null keeps its previous registry value, and
-            // this path cannot clear a value. The value name is the enum member name, so renaming
-            // a Fields member orphans data already stored under the old name.
+            // A null value removes the field's registry value (e.g. Username and Domain when a
+            // key is unassigned). The value name is the enum member name, so renaming a Fields
+            // member orphans data already stored under the old name.
             if (value != null)
                 key.SetValue(field.ToString(), value);
+            else if (field != DrasaVioKey.Fields.PublicId)
+                key.DeleteValue(field.ToString(), false);
         }
 
         private string ConvertToStringOrNull(object value)
@@ -851,19 +862,129 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
 
         #endregion
 
+        /// <summary>
+        /// As RetrieveDrasaVioKey, unless the handle was disposed (OperationCanceledException).
+        /// </summary>
         public DrasaVioKey RetrieveDrasaVioKey(string publicId, DrasaVioKey.Fields requestedFields, ref IDisposable handle)
         {
-            throw new NotImplementedException();
+            StartCall(ref handle);
+            return RetrieveDrasaVioKey(publicId, requestedFields);
         }
 
         public uint CountDrasaVioKeys(string search, DrasaVioKey.Fields searchProperty, DrasaVioKey.Fields requestedFields, bool includeRecovery, bool includeNull, ref IDisposable handle)
         {
-            throw new NotImplementedException();
+            return (uint)RetrieveDrasaVioKeys(search, searchProperty, DrasaVioKey.Fields.None, true, requestedFields, includeRecovery, includeNull, ref handle).Count;
         }
 
+        /// <summary>
+        /// Lists this store's keys, reading each one. With searchProperty None every key is kept.
+        /// Otherwise a key is kept when one of the searched fields matches: without search text, a
+        /// null field matches if includeNull is set and a set field if it is not (the management
+        /// program's Unassigned and Assigned lists); with search text, a field whose text contains
+        /// it, ignoring case, matches, and a null field too if includeNull is set. RecoveryOath
+        /// tokens are left out unless includeRecovery is set. Keys are sorted by the sortProperty
+        /// field, nulls first when ascending, and by public ID where that field is equal. Returned
+        /// keys also carry PublicId, TokenType and the searched and sorted fields. Disposing the
+        /// handle makes the call throw OperationCanceledException before the next key is read.
+        /// </summary>
         public IList<DrasaVioKey> RetrieveDrasaVioKeys(string search, DrasaVioKey.Fields searchProperty, DrasaVioKey.Fields sortProperty, bool sortAscending, DrasaVioKey.Fields requestedFields, bool includeRecovery, bool includeNull, ref IDisposable handle)
         {
-            throw new NotImplementedException();
+            CallHandle call = StartCall(ref handle);
+            requestedFields |= DrasaVioKey.Fields.PublicId | DrasaVioKey.Fields.TokenType | searchProperty | sortProperty;
+            List<DrasaVioKey> keys = new List<DrasaVioKey>();
+            foreach (string publicId in ListDrasaVioKeys())
+            {
+                call.ThrowIfCancelled();
+                DrasaVioKey key = RetrieveDrasaVioKey(publicId, requestedFields);
+                if (key == null || (!includeRecovery && key.TokenType == DrasaVioKey.TokenTypes.RecoveryOath))
+                    continue;
+                if (searchProperty == DrasaVioKey.Fields.None || MatchesSearch(key, search, searchProperty, includeNull))
+                    keys.Add(key);
+            }
+
+            keys.Sort((a, b) =>
+            {
+                int order = CompareValues(GetFieldValue(a, sortProperty), GetFieldValue(b, sortProperty));
+                if (order == 0)
+                    order = String.CompareOrdinal(a.PublicId, b.PublicId);
+                return sortAscending ? order : -order;
+            });
+            return keys;
+        }
+
+        private bool MatchesSearch(DrasaVioKey key, string search, DrasaVioKey.Fields searchProperty, bool includeNull)
+        {
+            foreach (DrasaVioKey.Fields field in Enum.GetValues(typeof(DrasaVioKey.Fields)))
+            {
+                // Single fields that are properties of the key only.
+                if (field == DrasaVioKey.Fields.None || (field & (field - 1)) != 0 ||
+                    (searchProperty & field) != field || typeof(DrasaVioKey).GetProperty(field.ToString()) == null)
+                    continue;
+
+                object value = GetFieldValue(key, field);
+                if (value == null ? includeNull :
+                    search == null ? !includeNull :
+                    Convert.ToString(value, CultureInfo.InvariantCulture).IndexOf(search, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The key's property named as the field's registry value, or null where there is none. A
+        /// timestamp never stored (DateTime.MinValue) counts as null.
+        /// </summary>
+        private static object GetFieldValue(DrasaVioKey key, DrasaVioKey.Fields field)
+        {
+            PropertyInfo property = typeof(DrasaVioKey).GetProperty(field.ToString());
+            object value = property == null ? null : property.GetValue(key, null);
+            return value is DateTime && (DateTime)value == DateTime.MinValue ? null : value;
+        }
+
+        /// <summary>
+        /// Null sorts first, text (and values without an order) by text ignoring case, the rest
+        /// by their own order.
+        /// </summary>
+        private static int CompareValues(object a, object b)
+        {
+            if (a == null || b == null)
+                return (a == null ? 0 : 1) - (b == null ? 0 : 1);
+            if (a is string || !(a is IComparable))
+                return String.Compare(Convert.ToString(a, CultureInfo.InvariantCulture),
+                                      Convert.ToString(b, CultureInfo.InvariantCulture),
+                                      StringComparison.CurrentCultureIgnoreCase);
+            return ((IComparable)a).CompareTo(b);
+        }
+
+        /// <summary>
+        /// A null handle is given a new one; a disposed one cancels the call.
+        /// </summary>
+        private static CallHandle StartCall(ref IDisposable handle)
+        {
+            if (handle == null)
+                handle = new CallHandle();
+            CallHandle call = (CallHandle)handle;
+            call.ThrowIfCancelled();
+            return call;
+        }
+
+        /// <summary>
+        /// The handle of the management program's calls: disposing it cancels them.
+        /// </summary>
+        private class CallHandle : IDisposable
+        {
+            private volatile bool cancelled;
+
+            public void Dispose()
+            {
+                cancelled = true;
+            }
+
+            public void ThrowIfCancelled()
+            {
+                if (cancelled)
+                    throw new OperationCanceledException();
+            }
         }
 
         public void CreateDrasaVioKey(string publicId, DrasaVioKey keyToStore, DrasaVioKey.Fields fieldsToStore, ref IDisposable handle)
@@ -876,14 +997,32 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// SHA-256 (hex) of every setting's name and value, in ordinal order of the names, so it
+        /// changes whenever a setting does.
+        /// </summary>
         public string GetSettingsRevisionHash()
         {
-            throw new NotImplementedException();
+            List<string> names = new List<string>(ListSettings());
+            names.Sort(StringComparer.Ordinal);
+            StringBuilder text = new StringBuilder();
+            foreach (string name in names)
+                text.Append(name).Append('\0').Append(Convert.ToString(settingsKey.GetValue(name), CultureInfo.InvariantCulture)).Append('\0');
+
+            using (SHA256 sha = SHA256.Create())
+            {
+                return Hex.Encode(sha.ComputeHash(Encoding.UTF8.GetBytes(text.ToString())));
+            }
         }
 
+        /// <summary>
+        /// The settings' own RevisionNumber, or 0 when it is missing or not a number.
+        /// </summary>
         public long GetSettingsLocalCommitNumber()
         {
-            throw new NotImplementedException();
+            long number;
+            DrasaVioSetting revision = RetrieveSetting("RevisionNumber");
+            return revision != null && Int64.TryParse(revision.Value, out number) ? number : 0;
         }
 
         public long GetSecureSettingsLocalCommitNumber()

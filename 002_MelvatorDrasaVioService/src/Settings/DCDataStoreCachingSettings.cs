@@ -52,6 +52,7 @@ namespace Melvator.DrasaVio.Service.Settings
     /// these two is required.
     /// </summary>
     private static readonly string[] COMPUTER_OR_GROUP = new string[] { GROUP, COMPUTER };
+    private const string SETTING_KEY = LanriTraCore.SETTINGS_REGISTRY_PATH;
     public const string CACHE_SUBKEY = "DSCache";
     /// <summary>
     /// Secure settings are stored under their own subkey. That subkey is written with the security
@@ -371,7 +372,7 @@ namespace Melvator.DrasaVio.Service.Settings
             // Addresses are stored as IPv6 byte arrays, so IPv4 answers become IPv4-mapped 16-byte
             // values. A failed lookup leaves no entry, and the computer is then neither added nor
             // updated.
-            addressesDict[comp] = dnsCli.Query(ret[comp], QueryType.ANY).Answers.AddressRecords().Select (r => r.Address.To6().GetAddressBytes() ).ToHashSet();
+            addressesDict[comp] = dnsCli.Query(ret[comp], QueryType.ANY).Answers.AddressRecords().Select (r => r.Address.MapToIPv6().GetAddressBytes() ).ToHashSet();
           } catch (Exception ex) {
             log.DebugFormat("Looking up {0}({1}): {2}", comp, ret[comp], ex.ToString());
           }
@@ -906,7 +907,7 @@ namespace Melvator.DrasaVio.Service.Settings
                   }
 
                   foreach (TopLevelName tln in fti.TopLevelNames) {
-                    if (tln.Status == ForestTrustTopLevelNameStatus.Enabled) {
+                    if (tln.Status == TopLevelNameStatus.Enabled) {
                       log.DebugFormat("Enabled UPN route: {0}->{1}", tln.Name, fti.TargetName);
                       // Dictionary.Add throws on a duplicate suffix. That abort is caught by the
                       // top-level catch, so domainsRead stays false.

@@ -4,57 +4,55 @@ using System.Threading;
 namespace Melvator.DrasaVio.Util
 {
     /// <summary>
-    /// Scoped locks on a ReaderWriterLockSlim. A thread that already holds the lock in a mode that
-    /// covers the request takes nothing more; a write lock asked for under a read lock gives the
-    /// read lock up for the write and takes it back when the write is released.
+    /// A scoped lock on a ReaderWriterLockSlim, released by Dispose. A thread that already holds
+    /// the lock in a mode that covers the request takes nothing more; a write lock asked for under
+    /// a read lock gives the read lock up for the write and takes it back when the write is
+    /// released.
     /// </summary>
-    public static class Locker
+    public sealed class Locker : IDisposable
     {
-        public static IDisposable ReadLock(ReaderWriterLockSlim rwLock)
+        private Action release;
+
+        private Locker(Action release)
+        {
+            this.release = release;
+        }
+
+        public static Locker ReadLock(ReaderWriterLockSlim rwLock)
         {
             if (rwLock.IsReadLockHeld || rwLock.IsUpgradeableReadLockHeld || rwLock.IsWriteLockHeld)
             {
-                return new Releaser(null);
+                return new Locker(null);
             }
             rwLock.EnterReadLock();
-            return new Releaser(rwLock.ExitReadLock);
+            return new Locker(rwLock.ExitReadLock);
         }
 
-        public static IDisposable WriteLock(ReaderWriterLockSlim rwLock)
+        public static Locker WriteLock(ReaderWriterLockSlim rwLock)
         {
             if (rwLock.IsWriteLockHeld)
             {
-                return new Releaser(null);
+                return new Locker(null);
             }
             if (rwLock.IsReadLockHeld)
             {
                 rwLock.ExitReadLock();
                 rwLock.EnterWriteLock();
-                return new Releaser(() =>
+                return new Locker(() =>
                 {
                     rwLock.ExitWriteLock();
                     rwLock.EnterReadLock();
                 });
             }
             rwLock.EnterWriteLock();
-            return new Releaser(rwLock.ExitWriteLock);
+            return new Locker(rwLock.ExitWriteLock);
         }
 
-        private sealed class Releaser : IDisposable
+        public void Dispose()
         {
-            private Action release;
-
-            public Releaser(Action release)
-            {
-                this.release = release;
-            }
-
-            public void Dispose()
-            {
-                Action r = release;
-                release = null;
-                if (r != null) r();
-            }
+            Action r = release;
+            release = null;
+            if (r != null) r();
         }
     }
 }

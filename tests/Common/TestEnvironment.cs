@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Before any test runs: Mono's registry (HKLM) and event log go to a fresh temporary folder,
+    /// and HKLM starts with the service's shipped default settings.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string EventLogPath = Path.Combine(Root, "eventlog");
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Init()
+        {
+            string registry = Path.Combine(Root, "registry");
+            CopyTree(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"), registry);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogPath);
+        }
+
+        static void CopyTree(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from))
+                CopyTree(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+    }
+}
