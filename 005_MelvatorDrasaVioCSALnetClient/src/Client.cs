@@ -101,8 +101,6 @@ namespace Melvator.DrasaVio.CSALnetClient {
             // The lock makes concurrent first calls connect only once.
             lock (this) {
                 if (!_initialized) {
-                    _initialized = true;
-
                     uint rc = 0;
 
                     if ((rc = LsaConnectUntrusted(out lsa)) != STATUS_SUCCESS) {
@@ -122,6 +120,7 @@ namespace Melvator.DrasaVio.CSALnetClient {
                     // The native token library is started only after the LSA setup succeeds, and
                     // Cleanup finalizes it.
                     CSALcClientInitialize("netclient_csalcclient");
+                    _initialized = true;
                 }
             }
         }

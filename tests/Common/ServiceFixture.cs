@@ -7,13 +7,15 @@ using Melvator.DrasaVio.Service;
 using Melvator.DrasaVio.Service.Connectors;
 using Xunit;
 
+// Tests that start a service core bind its fixed ports, so collections run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Security.Tests
 {
     /// <summary>
-    /// Tests that start the service core share it (and its ports 127.0.0.1/127.0.0.2:7455), one
-    /// test at a time.
+    /// Tests that start the service core share it (and its ports 127.0.0.1/127.0.0.2:7455).
     /// </summary>
-    [CollectionDefinition("Service", DisableParallelization = true)]
+    [CollectionDefinition("Service")]
     public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
 
     /// <summary>
@@ -23,11 +25,18 @@ namespace Security.Tests
     public sealed class ServiceFixture : IDisposable
     {
         public readonly LanriTraCore Core;
+
+        /// <summary>
+        /// A store over the same registry keys as the core's. Mono invalidates every open handle
+        /// of a registry key when any one of them is closed, so tests use this one and never
+        /// dispose a store over the default paths.
+        /// </summary>
+        public readonly RegistryDataStore Store = new RegistryDataStore();
         readonly TestConnector connector = new TestConnector();
 
         public ServiceFixture()
         {
-            Core = new LanriTraCore(connector, new RegistryDataStore());
+            Core = new LanriTraCore(connector, Store);
             Core.StartService();
         }
 

@@ -22,7 +22,7 @@ namespace Security.Tests
         internal static void Init()
         {
             string registry = Path.Combine(Root, "registry");
-            CopyTree(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"), registry);
+            CopyTree(Path.Combine(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location), "registry"), registry);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogPath);
         }

@@ -65,7 +65,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
             if (computers.Count == 0)
             {
                 log.Debug("No matching computers found in data store.");
-                if (Settings.GlobalSettings.GetEffectiveLogThreshold(Context.Settings) <= log4net.Core.Level.Debug.Value)
+                if (Melvator.DrasaVio.Settings.GlobalSettings.GetEffectiveLogThreshold(Context.Settings) <= log4net.Core.Level.Debug.Value)
                 {
                     try
                     {
@@ -87,7 +87,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
             response.Status = status;
             foreach (DrasaVioComputer computer in computers)
             {
-                response.ComputerPairs.Add(new DrasaVioComputerPair(computer.ComputerName, computer.LastModified.ToFileTime()));
+                response.ComputerPairs.Add(new DrasaVioComputerPair(computer.ComputerName, computer.LastModified == DateTime.MinValue ? 0 : computer.LastModified.ToFileTime()));
             }
 
             return response;

@@ -22,6 +22,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 		private const string DISABLE_FORMAT = "{0}-Disabled";
 
 		private static DrasaVioKey.Fields RETRIEVE_FIELDS =
+			DrasaVioKey.Fields.PUBLIC_ID |
 			DrasaVioKey.Fields.COUNTER_UPDATE_TIMESTAMP |
 			DrasaVioKey.Fields.LAST_MODIFIED |
 			DrasaVioKey.Fields.TOKEN_TYPE |

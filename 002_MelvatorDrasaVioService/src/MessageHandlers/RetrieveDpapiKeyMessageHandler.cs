@@ -33,7 +33,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
         }
 
         /// <inheritdoc />
-        public virtual DrasaVioMessage HandleMessage(DrasaVioMessage message, IAuthContext context)
+        public override DrasaVioMessage HandleMessage(DrasaVioMessage message, IAuthContext context)
         {
             this.context = context;
             DrasaVioRetrieveDpapiKeyRequest request = message.RetrieveDpapiKeyRequestMessage;

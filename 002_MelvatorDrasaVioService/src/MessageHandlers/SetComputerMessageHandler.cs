@@ -26,7 +26,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
         private IAuthContext context;
 
         /// <inheritdoc />
-        public virtual DrasaVioMessage HandleMessage(DrasaVioMessage message, IAuthContext context)
+        public override DrasaVioMessage HandleMessage(DrasaVioMessage message, IAuthContext context)
         {
             this.context = context;
             DrasaVioSetComputerLocation request = message.SetComputerLocationMessage;

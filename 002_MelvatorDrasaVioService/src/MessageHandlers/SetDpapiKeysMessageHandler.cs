@@ -26,7 +26,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
         }
 
         /// <inheritdoc />
-        public virtual DrasaVioMessage HandleMessage(DrasaVioMessage message, IAuthContext context)
+        public override DrasaVioMessage HandleMessage(DrasaVioMessage message, IAuthContext context)
         {
             base.HandleMessage(message, context);
             DrasaVioSetDpapiKeysRequest request = message.SetDpapiKeysRequestMessage;

@@ -20,6 +20,29 @@ namespace Melvator.DrasaVio.Protocol
         [ProtoMember(12)] public DrasaVioNLCacheLookupRequest NLCacheLookupRequest { get; set; }
         [ProtoMember(13)] public DrasaVioNLCacheLookupResponse NLCacheLookupResponse { get; set; }
 
+        [ProtoMember(20)] public DrasaVioCacheKeyMappingRequest CacheKeyMappingRequestMessage { get; set; }
+        [ProtoMember(21)] public DrasaVioDisableTokenRequest DisableTokenRequestMessage { get; set; }
+        [ProtoMember(22)] public DrasaVioDisableTokenResponse DisableTokenResponseMessage { get; set; }
+        [ProtoMember(23)] public DrasaVioGetComputersRequest GetComputersRequestMessage { get; set; }
+        [ProtoMember(24)] public DrasaVioGetComputersResponse GetComputersResponseMessage { get; set; }
+        [ProtoMember(25)] public DrasaVioGetOtpRequest GetOtpRequestMessage { get; set; }
+        [ProtoMember(26)] public DrasaVioGetOtpResponse GetOtpResponseMessage { get; set; }
+        [ProtoMember(27)] public DrasaVioGetUPNMapRequest GetUPNMapRequest { get; set; }
+        [ProtoMember(28)] public DrasaVioGetUPNMapResponse GetUPNMapResponse { get; set; }
+        [ProtoMember(29)] public DrasaVioSetUPNMapRequest SetUPNMapRequest { get; set; }
+        [ProtoMember(30)] public DrasaVioGetUserPinRequest GetUserPinRequestMessage { get; set; }
+        [ProtoMember(31)] public DrasaVioGetUserPinResponse GetUserPinResponseMessage { get; set; }
+        [ProtoMember(32)] public DrasaVioSetUserPinRequest SetUserPinRequestMessage { get; set; }
+        [ProtoMember(33)] public DrasaVioKeyRequest KeyRequestMessage { get; set; }
+        [ProtoMember(34)] public DrasaVioKeyResponse KeyResponseMessage { get; set; }
+        [ProtoMember(35)] public DrasaVioListTokensRequest ListTokensRequestMessage { get; set; }
+        [ProtoMember(36)] public DrasaVioListTokensResponse ListTokensResponseMessage { get; set; }
+        [ProtoMember(37)] public DrasaVioLogEventRequest LogEventRequestMessage { get; set; }
+        [ProtoMember(38)] public DrasaVioRetrieveDpapiKeyRequest RetrieveDpapiKeyRequestMessage { get; set; }
+        [ProtoMember(39)] public DrasaVioRetrieveDpapiKeyResponse RetrieveDpapiKeyResponseMessage { get; set; }
+        [ProtoMember(40)] public DrasaVioSetComputerLocation SetComputerLocationMessage { get; set; }
+        [ProtoMember(41)] public DrasaVioSetDpapiKeysRequest SetDpapiKeysRequestMessage { get; set; }
+
         /// <summary>
         /// The type of the request sub-message that is set, or null when none is. The service
         /// picks the handler factory registered for this type.
@@ -28,7 +51,12 @@ namespace Melvator.DrasaVio.Protocol
         {
             get
             {
-                object request = SettingsRequestMessage ?? (object)NLCacheLookupRequest;
+                object request = SettingsRequestMessage ?? (object)NLCacheLookupRequest
+                    ?? CacheKeyMappingRequestMessage ?? DisableTokenRequestMessage ?? GetComputersRequestMessage
+                    ?? GetOtpRequestMessage ?? GetUPNMapRequest ?? SetUPNMapRequest ?? GetUserPinRequestMessage
+                    ?? SetUserPinRequestMessage ?? KeyRequestMessage ?? ListTokensRequestMessage
+                    ?? LogEventRequestMessage ?? RetrieveDpapiKeyRequestMessage ?? SetComputerLocationMessage
+                    ?? (object)SetDpapiKeysRequestMessage;
                 return request == null ? null : request.GetType();
             }
         }

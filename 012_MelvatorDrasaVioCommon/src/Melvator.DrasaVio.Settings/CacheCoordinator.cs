@@ -87,6 +87,7 @@ namespace Melvator.DrasaVio.Settings
                     log.Error("Cache load failed: " + cache.GetType().Name, e);
                 }
             }
+            GlobalSettings.CacheReloaded();
             foreach (var postProcess in postProcesses)
             {
                 try

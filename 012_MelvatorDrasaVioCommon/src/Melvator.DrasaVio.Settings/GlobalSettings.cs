@@ -1,8 +1,8 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using log4net;
 using log4net.Core;
-using log4net.Repository.Hierarchy;
 
 namespace Melvator.DrasaVio.Settings
 {
@@ -15,13 +15,44 @@ namespace Melvator.DrasaVio.Settings
 
         internal static readonly AutoResetEvent ReloadRequested = new AutoResetEvent(false);
 
+        private static readonly object sync = new object();
+        private static int reloads;
+        private static readonly ConditionalWeakTable<ISettings, int[]> thresholds = new ConditionalWeakTable<ISettings, int[]>();
+
         /// <summary>
-        /// The level value below which nothing is logged: the LogThreshold setting when set,
-        /// otherwise the level of log4net's root logger.
+        /// The level value below which the service leaves details out: the LogThreshold setting
+        /// when set, otherwise INFO. It is read once per settings object and cache reload, so a
+        /// request that arrives while a reload holds the settings' write lock does not wait for it
+        /// (the reload may itself wait for that request's reply).
         /// </summary>
         public static int GetEffectiveLogThreshold(ISettings settings)
         {
-            string setting = settings == null ? null : settings.GetString(LOG_THRESHOLD, null);
+            if (settings == null)
+            {
+                return Level.Info.Value;
+            }
+            int reload;
+            int[] cached;
+            lock (sync)
+            {
+                reload = reloads;
+                if (thresholds.TryGetValue(settings, out cached) && cached[0] == reload)
+                {
+                    return cached[1];
+                }
+            }
+            int threshold = ReadLogThreshold(settings);
+            lock (sync)
+            {
+                thresholds.Remove(settings);
+                thresholds.Add(settings, new[] { reload, threshold });
+            }
+            return threshold;
+        }
+
+        private static int ReadLogThreshold(ISettings settings)
+        {
+            string setting = settings.GetString(LOG_THRESHOLD, null);
             if (!string.IsNullOrEmpty(setting))
             {
                 int value;
@@ -35,9 +66,18 @@ namespace Melvator.DrasaVio.Settings
                     return level.Value;
                 }
             }
-            var hierarchy = LogManager.GetRepository() as Hierarchy;
-            Level root = hierarchy == null ? null : hierarchy.Root.EffectiveLevel;
-            return root == null ? Level.All.Value : root.Value;
+            return Level.Info.Value;
+        }
+
+        /// <summary>
+        /// Called by the cache coordinator after each reload, with the write locks released.
+        /// </summary>
+        internal static void CacheReloaded()
+        {
+            lock (sync)
+            {
+                reloads++;
+            }
         }
 
         /// <summary>

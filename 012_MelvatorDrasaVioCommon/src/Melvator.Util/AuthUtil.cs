@@ -12,6 +12,7 @@ namespace Melvator.Util
         public enum OTPType
         {
             OTPTYPE_UNKNOWN = 0,
+            YUBIKEY = 1,
             OTPTYPE_YUBIKEY = 1,
             OTPTYPE_OATH = 2,
         }
