@@ -47,8 +47,15 @@ namespace Security.Tests.Service
         {
             for (int i = 0; i < seconds * 10; i++)
             {
-                var entry = Entries().FirstOrDefault(e => e.Message.Contains(text));
-                if (entry != null) return entry;
+                try
+                {
+                    var entry = Entries().FirstOrDefault(e => e.Message.Contains(text));
+                    if (entry != null) return entry;
+                }
+                catch (Exception)
+                {
+                    // An entry file still being written reads as malformed; look again.
+                }
                 Thread.Sleep(100);
             }
             throw new TimeoutException("No event log entry: " + text);

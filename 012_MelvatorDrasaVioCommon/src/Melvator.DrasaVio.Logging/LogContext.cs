@@ -48,7 +48,7 @@ namespace Melvator.DrasaVio.Logging
         /// <summary>
         /// A property whose value log4net reads, on the logging thread, when it fixes an event.
         /// </summary>
-        private sealed class Current
+        private sealed class Current : log4net.Core.IFixingRequired
         {
             private readonly Func<string> value;
 
@@ -60,6 +60,11 @@ namespace Melvator.DrasaVio.Logging
             public override string ToString()
             {
                 return value() ?? "";
+            }
+
+            public object GetFixedObject()
+            {
+                return ToString();
             }
         }
     }
