@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using log4net;
+using Melvator.Util;
 
 namespace Melvator.Oath
 {
@@ -10,8 +11,6 @@ namespace Melvator.Oath
     /// </summary>
     public class TOTP
     {
-        private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
         private readonly long t0;
         private readonly int stepSeconds;
         private readonly ILog log;
@@ -29,8 +28,7 @@ namespace Melvator.Oath
         /// </summary>
         public string GenerateTOTP(byte[] secret, DateTime utcNow, out long counter, int digits)
         {
-            long seconds = (utcNow.Ticks - UnixEpoch.Ticks) / TimeSpan.TicksPerSecond;
-            counter = (seconds - t0) / stepSeconds;
+            counter = (DateTimeHelper.ToUnixTimestamp(utcNow) - t0) / stepSeconds;
             byte[] message = new byte[8];
             for (int i = 0; i < 8; i++)
             {

@@ -1,12 +1,12 @@
 using System;
 using System.Linq;
 using Melvator.DrasaVio.Settings;
+using Melvator.YubiAuth;
 
 namespace Melvator.Util
 {
     public static class AuthUtil
     {
-        private const string MODHEX = "cbdefghijklnrtuv";
         private const int OTP_BODY_LENGTH = 32;
 
         public enum OTPType
@@ -33,7 +33,7 @@ namespace Melvator.Util
 
         public static bool IsModHex(string s)
         {
-            return s.All(c => MODHEX.IndexOf(c) >= 0);
+            return s.All(c => ModHex.MODHEX.IndexOf(c) >= 0);
         }
 
         /// <summary>

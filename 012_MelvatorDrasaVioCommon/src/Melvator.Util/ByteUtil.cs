@@ -1,6 +1,6 @@
 using System;
 using System.Security.Principal;
-using System.Text;
+using Melvator.YubiAuth;
 
 namespace Melvator.Util
 {
@@ -20,16 +20,7 @@ namespace Melvator.Util
         /// </summary>
         public static string ToSafeHexString(byte[] bytes)
         {
-            if (bytes == null)
-            {
-                return "(null)";
-            }
-            var sb = new StringBuilder(bytes.Length * 2);
-            foreach (byte b in bytes)
-            {
-                sb.Append(b.ToString("x2"));
-            }
-            return sb.ToString();
+            return bytes == null ? "(null)" : Hex.Encode(bytes);
         }
     }
 }

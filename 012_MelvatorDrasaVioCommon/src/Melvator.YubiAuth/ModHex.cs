@@ -17,7 +17,8 @@ namespace Melvator.YubiAuth
 
     public static class ModHex
     {
-        private const string MODHEX = "cbdefghijklnrtuv";
+        /// <summary>The modhex digits for the nibbles 0 to 15.</summary>
+        internal const string MODHEX = "cbdefghijklnrtuv";
 
         /// <summary>
         /// The classes whose alphabet holds every character of the text (in either case); None
