@@ -1,8 +1,5 @@
 using System.Linq;
-using log4net;
-using log4net.Appender;
 using log4net.Core;
-using log4net.Repository.Hierarchy;
 using Melvator.DrasaVio;
 using Melvator.DrasaVio.AccessControl;
 using Melvator.DrasaVio.Audit;
@@ -11,6 +8,7 @@ using Melvator.DrasaVio.Protocol;
 using Melvator.DrasaVio.Service.Settings;
 using Melvator.DrasaVio.Settings;
 using Melvator.Util;
+using Security.Tests.Handlers;
 using Xunit;
 
 namespace Security.Tests.Service
@@ -30,23 +28,21 @@ namespace Security.Tests.Service
         [Fact]
         public void AuditEntriesGoToTheAuditLoggerWithUserAndSubsystemAboveTheThreshold()
         {
-            var memory = new MemoryAppender();
-            var hierarchy = (Hierarchy)LogManager.GetRepository();
-            hierarchy.Configured = true;
-            hierarchy.Root.AddAppender(memory);
             var settings = new DataStoreCachingSettings();
             var warnSettings = new DataStoreCachingSettings();
             try
             {
                 var context = new Context { Settings = settings };
-                AuditLog.Success(context, "Tokens", "bob", "CORP", "info passes");
-                AuditLog.Warn(null, "Tokens", null, "CORP", "no context, no filter");
-                RegistryUtilities.SetRegistrySetting(RegistryUtilities.SETTINGS_PATH, "DSCache", "LogThreshold", "WARN");
-                context.Settings = warnSettings;
-                AuditLog.Success(context, "Tokens", "bob", "CORP", "info suppressed");
-                AuditLog.Failure(context, "Tokens", "bob", null, "error passes");
+                var events = HandlerTestKit.Logged(() =>
+                {
+                    AuditLog.Success(context, "Tokens", "bob", "CORP", "info passes");
+                    AuditLog.Warn(null, "Tokens", null, "CORP", "no context, no filter");
+                    RegistryUtilities.SetRegistrySetting(RegistryUtilities.SETTINGS_PATH, "DSCache", "LogThreshold", "WARN");
+                    context.Settings = warnSettings;
+                    AuditLog.Success(context, "Tokens", "bob", "CORP", "info suppressed");
+                    AuditLog.Failure(context, "Tokens", "bob", null, "error passes");
+                }).Where(e => e.LoggerName == "Melvator.DrasaVio.Audit.Tokens").ToArray();
 
-                var events = memory.GetEvents().Where(e => e.LoggerName == "Melvator.DrasaVio.Audit.Tokens").ToArray();
                 Assert.Equal(new[] { "info passes", "no context, no filter", "error passes" }, events.Select(e => e.RenderedMessage));
                 Assert.Equal(new[] { Level.Info, Level.Warn, Level.Error }, events.Select(e => e.Level));
                 Assert.Equal(new[] { @"CORP\bob", "CORP", "bob" }, events.Select(e => e.UserName));
@@ -54,7 +50,6 @@ namespace Security.Tests.Service
             }
             finally
             {
-                hierarchy.Root.RemoveAppender(memory);
                 RegistryUtilities.ClearSubKey(RegistryUtilities.SETTINGS_PATH, "DSCache");
                 settings.Dispose();
                 warnSettings.Dispose();

@@ -63,7 +63,7 @@ namespace Security.Tests.Service
         public void RepliesCarryOperationIdsOnceTheServedLogThresholdIsDebug()
         {
             // The member-server settings cache reloads what this same service serves.
-            SetStoreSetting("LogThreshold", "DEBUG");
+            service.Serve("LogThreshold", "DEBUG");
             try
             {
                 DrasaVioMessage first = null, second = null;
@@ -87,17 +87,9 @@ namespace Security.Tests.Service
             }
             finally
             {
-                SetStoreSetting("LogThreshold", "INFO");
+                service.Serve("LogThreshold", "INFO");
                 GlobalSettings.SignalReload();
             }
-        }
-
-        void SetStoreSetting(string name, string value)
-        {
-            if (service.Store.RetrieveSetting(name) == null)
-                service.Store.CreateSetting(new DrasaVioSetting(name, value));
-            else
-                service.Store.StoreSetting(new DrasaVioSetting(name, value));
         }
 
         [Theory]

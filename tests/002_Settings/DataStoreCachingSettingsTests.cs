@@ -14,10 +14,12 @@ namespace Security.Tests.Settings
     public class DataStoreCachingSettingsTests : IDisposable
     {
         readonly DataStoreCachingSettings settings = new DataStoreCachingSettings();
+        readonly ServiceFixture service;
 
         public DataStoreCachingSettingsTests(ServiceFixture service)
         {
-            settings.DataStore = ServedSettings.Store;
+            this.service = service;
+            settings.DataStore = service.Store;
         }
 
         public void Dispose()
@@ -48,16 +50,16 @@ namespace Security.Tests.Settings
         {
             // A long repetitive value makes the service send the pairs gzipped.
             string value = new string('x', 300);
-            ServedSettings.Serve("CacheProbe", value + "1");
+            service.Serve("CacheProbe", value + "1");
             Load();
             Assert.Equal(value + "1", settings.GetString("CacheProbe"));
-            Assert.Equal(ServedSettings.Store.GetSettingsRevisionHash(), settings.GetString("RevisionHash"));
+            Assert.Equal(service.Store.GetSettingsRevisionHash(), settings.GetString("RevisionHash"));
 
             PutInCache("LocalOnly", "kept");
             Load();
             Assert.Equal("kept", settings.GetString("LocalOnly"));
 
-            ServedSettings.Serve("CacheProbe", value + "2");
+            service.Serve("CacheProbe", value + "2");
             Load();
             Assert.Equal(value + "2", settings.GetString("CacheProbe"));
             Assert.Equal("gone", settings.GetString("LocalOnly", "gone"));

@@ -1,49 +1,23 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Melvator.DrasaVio.CSALnetClient;
 using Melvator.DrasaVio.DataStore;
-using Melvator.DrasaVio.DataStore.WindowsRegistry;
 using Melvator.DrasaVio.Protocol;
 using Xunit;
 
 namespace Security.Tests.CSALnetClient
 {
     /// <summary>
-    /// What the running service serves, and the service made unreachable for the LSA stand-in.
+    /// The service made unreachable for the LSA stand-in.
     /// </summary>
     public static class ServedSettings
     {
-        /// <summary>
-        /// The registry store the service serves from. Never disposed: under Mono, closing one
-        /// handle to a registry key makes every other open handle to it unusable, the service's
-        /// own included.
-        /// </summary>
-        public static readonly RegistryDataStore Store = new RegistryDataStore();
-
-        public static void Serve(string name, string value)
-        {
-            if (Store.RetrieveSetting(name) == null)
-            {
-                Store.CreateSetting(new DrasaVioSetting(name, value));
-            }
-            else
-            {
-                Store.StoreSetting(new DrasaVioSetting(name, value));
-            }
-        }
-
         /// <summary>
         /// Runs the action while the LSA stand-in relays to a loopback port nobody listens on.
         /// </summary>
         public static void WithServiceDown(Action action)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Environment.SetEnvironmentVariable("DRASAVIO_SERVICE_PORT", port.ToString());
+            Environment.SetEnvironmentVariable("DRASAVIO_SERVICE_PORT", TestEnvironment.FreePort().ToString());
             try
             {
                 action();
@@ -61,8 +35,11 @@ namespace Security.Tests.CSALnetClient
     [Collection("Service")]
     public class ClientRequestTests
     {
+        readonly ServiceFixture service;
+
         public ClientRequestTests(ServiceFixture service)
         {
+            this.service = service;
         }
 
         static DrasaVioInfrastructureRequest AllSettings()
@@ -73,7 +50,7 @@ namespace Security.Tests.CSALnetClient
         [Fact]
         public void ASettingsRequestComesBackWithTheServedSettings()
         {
-            ServedSettings.Serve("ClientProbe", "through the LSA");
+            service.Serve("ClientProbe", "through the LSA");
             using (var client = new Client())
             {
                 for (int i = 0; i < 2; i++)

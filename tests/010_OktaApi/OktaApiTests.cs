@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using Melvator.DrasaVio.OktaApi;
 using OktaServer;
 using Xunit;
@@ -13,7 +12,7 @@ namespace Security.Tests.Okta
     {
         const string Secret = "3132333435363738393031323334353637383930";
         readonly string dataFile = Path.GetTempFileName();
-        readonly int port = FreePort();
+        readonly int port = TestEnvironment.FreePort();
         readonly OktaStandIn server;
 
         public OktaApiTests()
@@ -32,15 +31,6 @@ namespace Security.Tests.Okta
         {
             server.Dispose();
             File.Delete(dataFile);
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int p = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return p;
         }
 
         OktaApi Api(string key = "key123")
@@ -96,7 +86,7 @@ namespace Security.Tests.Okta
         [Fact]
         public void RefusedConnectionGivesTheClientsApplicationException()
         {
-            var api = new OktaApi(string.Format("http://127.0.0.1:{0}/", FreePort()), "key123", 5);
+            var api = new OktaApi(string.Format("http://127.0.0.1:{0}/", TestEnvironment.FreePort()), "key123", 5);
             var e = Assert.Throws<ApplicationException>(() => api.GetUser("alice@example.com"));
             Assert.NotNull(e.InnerException);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using Melvator.DrasaVio.DataStore;
 using Melvator.DrasaVio.DataStore.WindowsRegistry;
 using Melvator.DrasaVio.Protocol;
 using Melvator.DrasaVio.Service;
@@ -43,6 +44,17 @@ namespace Security.Tests
         public void Dispose()
         {
             Core.StopService();
+        }
+
+        /// <summary>
+        /// Makes the store serve this setting value.
+        /// </summary>
+        public void Serve(string name, string value)
+        {
+            if (Store.RetrieveSetting(name) == null)
+                Store.CreateSetting(new DrasaVioSetting(name, value));
+            else
+                Store.StoreSetting(new DrasaVioSetting(name, value));
         }
 
         /// <summary>
