@@ -140,8 +140,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                 // This is to ensure we're comparing by the same values as what we will receive back from the database.
                 if (requestedDomain != null)
                 {
-                    // Settings that cannot normalize throw NotImplementedException, which leaves
-                    // the request's own domain in place.
+                    // Settings that cannot normalize throw NotImplementedException (the member-server
+                    // settings NotSupportedException), which leaves the request's own domain in place.
                     try 
                     {
                         string netbiosDomain, netbiosFqdn;
@@ -161,6 +161,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                         requestedDomain = netbiosDomain;                            
                     }
                     catch (NotImplementedException) { }
+                    catch (NotSupportedException) { }
                 }
             }
             else

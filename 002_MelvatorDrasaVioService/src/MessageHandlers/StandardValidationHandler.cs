@@ -574,9 +574,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
         {
             using (Locker.ReadLock(this.replayWindowsLock))
             {
-                // The write lock is taken while the read lock is still held. ReaderWriterLockSlim
-                // allows this only if the lock was created with recursion support, so that setting
-                // must stay.
+                // The write lock is taken while the read lock is still held; Locker gives the read
+                // lock up for it.
                 if (this.replayWindows.ContainsKey(otpLookupID))
                 {
                     using (Locker.WriteLock(this.replayWindowsLock))
@@ -1685,6 +1684,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
             catch (KeyNotFoundException)
             {
                 // API settings not supplied; so no JIT
+            }
+            catch (NotSupportedException)
+            {
+                // Settings that hold no secure strings (member server); so no JIT
             }
             catch (ApplicationException ax)
             {

@@ -107,9 +107,8 @@ namespace Melvator.DrasaVio.Service.Settings
 
 
     /// <summary>
-    /// Guards the registry caches and the ipRangeLists and regexSettings dictionaries. With
-    /// NoRecursion, the same thread cannot take the write lock while it already holds the read
-    /// lock.
+    /// Guards the registry caches and the ipRangeLists and regexSettings dictionaries. Under
+    /// NoRecursion, Locker gives a held read lock up for the write lock.
     /// </summary>
     private ReaderWriterLockSlim settingsLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
     private bool                 operationPending;
@@ -1006,8 +1005,8 @@ namespace Melvator.DrasaVio.Service.Settings
         log.Debug("CacheDomainInfo caught exception: " + topLevelCatch.ToString());
       }
 
-      // This path is reached from NormalizeDomain while that method holds the read lock. The
-      // WriteLock above fails under NoRecursion, and that failure is swallowed by the catch.
+      // This path is reached from NormalizeDomain while that method holds the read lock; Locker
+      // gives it up for the WriteLock above.
       using (Locker.ReadLock (domainLock)) return this.domainsRead;
     }
 
@@ -1313,8 +1312,7 @@ namespace Melvator.DrasaVio.Service.Settings
 
           if (ranges != null && ranges.Length > 0)  {
             List<IPAddressRange> lr = IPAddressRange.Serialize(ranges);
-            // Taking the write lock while holding the read lock throws LockRecursionException
-            // under NoRecursion.
+            // Locker gives the read lock held here up for the write lock.
             using (Locker.WriteLock (this.settingsLock)) {
               this.ipRangeLists[settingName] = lr;
             }

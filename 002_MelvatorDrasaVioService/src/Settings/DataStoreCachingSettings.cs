@@ -24,8 +24,8 @@ namespace Melvator.DrasaVio.Service.Settings
         public const string REVISION_HASH = "RevisionHash";
         public const string REVISION_NUMBER = "RevisionNumber";
         /// <summary>
-        /// NoRecursion: a thread holding the read lock cannot also enter the write lock on it, and
-        /// re-entering the same lock throws.
+        /// NoRecursion: Locker takes nothing more for a lock the thread already holds, and gives
+        /// a held read lock up for the write lock.
         /// </summary>
         readonly ReaderWriterLockSlim settingsLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
         readonly ReaderWriterLockSlim domainLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
@@ -335,8 +335,7 @@ namespace Melvator.DrasaVio.Service.Settings
         public override bool MatchesIPAddressRangeList(string settingName, IPAddress candidate)
         {
             log.Debug("MatchesIPAddressRangeList");
-            // Read lock first; the write lock taken below under it is an upgrade that NoRecursion
-            // rejects, so a first use of a setting throws.
+            // Read lock first; Locker gives it up for the write lock taken below under it.
             using (var rl = Locker.ReadLock(settingsLock))
             {
                 /* First check to see if we already cached this setting */

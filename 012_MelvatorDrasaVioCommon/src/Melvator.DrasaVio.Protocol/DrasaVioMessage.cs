@@ -14,6 +14,12 @@ namespace Melvator.DrasaVio.Protocol
         [ProtoMember(1)] public DrasaVioOperationIds OperationIds { get; set; }
         [ProtoMember(2)] public DrasaVioErrorMessage ErrorMessage { get; set; }
         [ProtoMember(3)] public bool MayCache { get; set; }
+        [ProtoMember(4)] public DrasaVioValidationRequest ValidationRequestMessage { get; set; }
+        [ProtoMember(5)] public DrasaVioValidationResponse ValidationResponseMessage { get; set; }
+        [ProtoMember(6)] public DrasaVioLookupRequest LookupRequestMessage { get; set; }
+        [ProtoMember(7)] public DrasaVioLookupResponse LookupResponseMessage { get; set; }
+        [ProtoMember(8)] public DrasaVioGetHmacResponsesRequest GetHmacResponsesRequestMessage { get; set; }
+        [ProtoMember(9)] public DrasaVioGetHmacResponsesResponse GetHmacResponsesResponseMessage { get; set; }
 
         [ProtoMember(10)] public DrasaVioSettingsRequest SettingsRequestMessage { get; set; }
         [ProtoMember(11)] public DrasaVioSettingsResponse SettingsResponseMessage { get; set; }
@@ -42,6 +48,12 @@ namespace Melvator.DrasaVio.Protocol
         [ProtoMember(39)] public DrasaVioRetrieveDpapiKeyResponse RetrieveDpapiKeyResponseMessage { get; set; }
         [ProtoMember(40)] public DrasaVioSetComputerLocation SetComputerLocationMessage { get; set; }
         [ProtoMember(41)] public DrasaVioSetDpapiKeysRequest SetDpapiKeysRequestMessage { get; set; }
+        [ProtoMember(60)] public DrasaVioProvisionRequest ProvisionRequestMessage { get; set; }
+        [ProtoMember(61)] public DrasaVioProvisionResponse ProvisionResponseMessage { get; set; }
+        [ProtoMember(62)] public DrasaVioProvisionTokenRequest ProvisionTokenRequestMessage { get; set; }
+        [ProtoMember(63)] public DrasaVioProvisionTokenResponse ProvisionTokenResponseMessage { get; set; }
+        /// <summary>Request and reply of the RADIUS handler (one class for both).</summary>
+        [ProtoMember(70)] public DrasaVioNpsRadiusMessage NpsRadiusMessage { get; set; }
 
         /// <summary>
         /// The type of the request sub-message that is set, or null when none is. The service
@@ -56,7 +68,9 @@ namespace Melvator.DrasaVio.Protocol
                     ?? GetOtpRequestMessage ?? GetUPNMapRequest ?? SetUPNMapRequest ?? GetUserPinRequestMessage
                     ?? SetUserPinRequestMessage ?? KeyRequestMessage ?? ListTokensRequestMessage
                     ?? LogEventRequestMessage ?? RetrieveDpapiKeyRequestMessage ?? SetComputerLocationMessage
-                    ?? (object)SetDpapiKeysRequestMessage;
+                    ?? ProvisionRequestMessage ?? ProvisionTokenRequestMessage
+                    ?? SetDpapiKeysRequestMessage ?? ValidationRequestMessage ?? LookupRequestMessage
+                    ?? GetHmacResponsesRequestMessage ?? (object)NpsRadiusMessage;
                 return request == null ? null : request.GetType();
             }
         }
@@ -66,8 +80,16 @@ namespace Melvator.DrasaVio.Protocol
     public class DrasaVioInfrastructureRequest
     {
         [ProtoMember(1)] public DrasaVioOperationIds OperationId { get; set; }
+        [ProtoMember(4)] public DrasaVioValidationRequest ValidationRequestMessage { get; set; }
+        [ProtoMember(6)] public DrasaVioLookupRequest LookupRequestMessage { get; set; }
         [ProtoMember(10)] public DrasaVioSettingsRequest SettingsRequestMessage { get; set; }
         [ProtoMember(12)] public DrasaVioNLCacheLookupRequest NLCacheLookupRequest { get; set; }
+        [ProtoMember(25)] public DrasaVioGetOtpRequest GetOtpRequest { get; set; }
+        [ProtoMember(30)] public DrasaVioGetUserPinRequest GetUserPinRequest { get; set; }
+        [ProtoMember(35)] public DrasaVioListTokensRequest ListTokensRequestMessage { get; set; }
+        [ProtoMember(62)] public DrasaVioProvisionTokenRequest ProvisionTokenRequestMessage { get; set; }
+        /// <summary>The domain the request is for (no twin in DrasaVioMessage).</summary>
+        [ProtoMember(42)] public string Domain { get; set; }
     }
 
     [ProtoContract]
@@ -75,8 +97,14 @@ namespace Melvator.DrasaVio.Protocol
     {
         [ProtoMember(1)] public DrasaVioOperationIds OperationId { get; set; }
         [ProtoMember(2)] public DrasaVioErrorMessage ErrorMessage { get; set; }
+        [ProtoMember(5)] public DrasaVioValidationResponse ValidationResponseMessage { get; set; }
+        [ProtoMember(7)] public DrasaVioLookupResponse LookupResponseMessage { get; set; }
         [ProtoMember(11)] public DrasaVioSettingsResponse SettingsResponseMessage { get; set; }
         [ProtoMember(13)] public DrasaVioNLCacheLookupResponse NLCacheLookupResponse { get; set; }
+        [ProtoMember(26)] public DrasaVioGetOtpResponse GetOtpResponse { get; set; }
+        [ProtoMember(31)] public DrasaVioGetUserPinResponse GetUserPinResponse { get; set; }
+        [ProtoMember(36)] public DrasaVioListTokensResponse ListTokensResponseMessage { get; set; }
+        [ProtoMember(63)] public DrasaVioProvisionTokenResponse ProvisionTokenResponseMessage { get; set; }
     }
 
     [ProtoContract]

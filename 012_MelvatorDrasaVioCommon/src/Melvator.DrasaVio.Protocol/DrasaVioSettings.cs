@@ -70,10 +70,18 @@ namespace Melvator.DrasaVio.Protocol
         [ProtoMember(5)] public string UPN { get; set; }
     }
 
+    /// <summary>
+    /// Shared by the name-cache and the OTP lookups: NOT_FOUND is FailureUnknownPublicId,
+    /// FOUND/Lookup_OK is Success.
+    /// </summary>
     public enum DrasaVioLookupStatus
     {
         NOT_FOUND = 0,
+        FailureUnknownPublicId = 0,
         FOUND = 1,
         Lookup_OK = 1,
+        Success = 1,
+        Failure = 2,
+        InvalidProtocol = 3,
     }
 }

@@ -5,11 +5,16 @@ using Melvator.Util;
 
 namespace Melvator.Oath
 {
+    public interface ITOTP
+    {
+        string GenerateTOTP(byte[] secret, DateTime utcNow, out long counter, int digits);
+    }
+
     /// <summary>
-    /// Time-based one-time passwords of RFC 6238 with HMAC-SHA1: the HOTP (RFC 4226) of the
+    /// Time-based one-time passwords of RFC 6238 with the HMAC T: the HOTP (RFC 4226) of the
     /// number of time steps since t0 (seconds after the Unix epoch).
     /// </summary>
-    public class TOTP
+    public class TOTP<T> : ITOTP where T : HMAC, new()
     {
         private readonly long t0;
         private readonly int stepSeconds;
@@ -28,15 +33,72 @@ namespace Melvator.Oath
         /// </summary>
         public string GenerateTOTP(byte[] secret, DateTime utcNow, out long counter, int digits)
         {
-            counter = (DateTimeHelper.ToUnixTimestamp(utcNow) - t0) / stepSeconds;
+            counter = TimeStep(utcNow);
+            if (log != null)
+            {
+                log.DebugFormat("TOTP for time step {0}", counter);
+            }
+            return HOTP<T>.Generate(secret, counter, digits);
+        }
+
+        /// <summary>
+        /// Whether otp (its length gives the digits) is the code of a time step within window
+        /// steps of utcNow's step moved by drift. On a match drift becomes the matched offset from
+        /// utcNow's step and counter the matched step; the nearest offset to drift wins.
+        /// </summary>
+        public bool ValidateTOTP(byte[] secret, DateTime utcNow, string otp, int window, ref int drift, out long counter)
+        {
+            long now = TimeStep(utcNow);
+            for (int distance = 0; distance <= window; distance++)
+            {
+                foreach (int offset in new[] { drift - distance, drift + distance })
+                {
+                    if (HOTP<T>.Generate(secret, now + offset, otp.Length) == otp)
+                    {
+                        drift = offset;
+                        counter = now + offset;
+                        return true;
+                    }
+                }
+            }
+            counter = 0;
+            return false;
+        }
+
+        private long TimeStep(DateTime utcNow)
+        {
+            return (DateTimeHelper.ToUnixTimestamp(utcNow) - t0) / stepSeconds;
+        }
+    }
+
+    /// <summary>TOTP with HMAC-SHA1.</summary>
+    public class TOTP : TOTP<HMACSHA1>
+    {
+        public TOTP(long t0, int stepSeconds, ILog log = null) : base(t0, stepSeconds, log) { }
+    }
+
+    /// <summary>TOTP with HMAC-SHA256.</summary>
+    public class TOTPSHA256 : TOTP<HMACSHA256>
+    {
+        public TOTPSHA256(long t0, int stepSeconds) : base(t0, stepSeconds) { }
+    }
+
+    /// <summary>
+    /// Counter-based one-time passwords of RFC 4226 with the HMAC T.
+    /// </summary>
+    public static class HOTP<T> where T : HMAC, new()
+    {
+        public static string Generate(byte[] secret, long counter, int digits)
+        {
             byte[] message = new byte[8];
             for (int i = 0; i < 8; i++)
             {
                 message[i] = (byte)(counter >> (8 * (7 - i)));
             }
             byte[] hash;
-            using (HMACSHA1 hmac = new HMACSHA1(secret))
+            using (T hmac = new T())
             {
+                hmac.Key = secret;
                 hash = hmac.ComputeHash(message);
             }
             // Dynamic truncation: 31 bits from the offset the last nibble gives.
@@ -46,10 +108,6 @@ namespace Melvator.Oath
             for (int i = 0; i < digits; i++)
             {
                 modulus *= 10;
-            }
-            if (log != null)
-            {
-                log.DebugFormat("TOTP for time step {0}", counter);
             }
             return (binary % modulus).ToString().PadLeft(digits, '0');
         }

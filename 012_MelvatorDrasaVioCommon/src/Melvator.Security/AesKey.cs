@@ -83,4 +83,20 @@ namespace Melvator.Security
             return pad;
         }
     }
+
+    /// <summary>
+    /// An AES key that is protected from the start: its bytes are masked until Unprotect.
+    /// clearSource zeroes the array the key was copied from.
+    /// </summary>
+    public class ProtectedAesKey : AesKey
+    {
+        public ProtectedAesKey(byte[] keyBytes, bool clearSource) : base(keyBytes)
+        {
+            Protect();
+            if (clearSource)
+            {
+                Array.Clear(keyBytes, 0, keyBytes.Length);
+            }
+        }
+    }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Melvator.DrasaVio;
 using Melvator.DrasaVio.Settings;
 using Melvator.YubiAuth;
 
@@ -12,8 +15,12 @@ namespace Melvator.Util
         public enum OTPType
         {
             OTPTYPE_UNKNOWN = 0,
+            Unknown = 0,
+            otp_unknown = 0,
             YUBIKEY = 1,
+            Yubikey = 1,
             OTPTYPE_YUBIKEY = 1,
+            OATH = 2,
             OTPTYPE_OATH = 2,
         }
 
@@ -31,9 +38,30 @@ namespace Melvator.Util
             public string password;
         }
 
+        /// <summary>
+        /// Whether hash (hex, either case) is the user's PIN hash of pin: SHA-256 of the UTF-8 of
+        /// "domain\username:pin", domain in upper case and user name in lower case.
+        /// </summary>
+        public static bool UserPinHashMatches(string hash, string domain, string username, string pin)
+        {
+            string salted = (domain ?? "").ToUpperInvariant() + "\\" + (username ?? "").ToLowerInvariant() + ":" + pin;
+            using (SHA256 sha = SHA256.Create())
+            {
+                return string.Equals(hash, Hex.Encode(sha.ComputeHash(Encoding.UTF8.GetBytes(salted))), StringComparison.OrdinalIgnoreCase);
+            }
+        }
+
         public static bool IsModHex(string s)
         {
             return s.All(c => ModHex.MODHEX.IndexOf(c) >= 0);
+        }
+
+        /// <summary>
+        /// TryParseOTPAndCredentials with the context's settings.
+        /// </summary>
+        public static bool TryParseOTPAndCredentials(IAuthContext context, string usernameOrOtp, string password, out ParsedOTPData parsed)
+        {
+            return TryParseOTPAndCredentials(context.Settings, usernameOrOtp, password, out parsed);
         }
 
         /// <summary>

@@ -18,5 +18,13 @@ namespace Melvator.Util
             }
             return host + "." + domain;
         }
+
+        /// <summary>
+        /// The address in IPv6 form (an IPv4 address as its IPv4-mapped IPv6 address).
+        /// </summary>
+        public static IPAddress To6(IPAddress address)
+        {
+            return address.MapToIPv6();
+        }
     }
 }

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 
 namespace Melvator.YubiAuth
 {
     /// <summary>
-    /// The alphabets a YubiKey's typed output can be read in, as flags: Classify gives every class
-    /// a text fits.
+    /// The alphabets a YubiKey's typed output or a public ID can be read in, as flags: Classify
+    /// gives every class a text fits. OTP, OTP_LEADING and STATIC name the kinds of typed input
+    /// the management program searches as typed; Classify gives alphabets only.
     /// </summary>
     [Flags]
     public enum ModHexClass
@@ -13,12 +15,20 @@ namespace Melvator.YubiAuth
         None = 0,
         /// <summary>Yubico's modhex: "cbdefghijklnrtuv" for the nibbles 0 to 15.</summary>
         ModHex = 0x1,
+        /// <summary>Plain hex, the form public IDs are provisioned in.</summary>
+        Welcome = 0x2,
+        /// <summary>Plain hex, the form the token provisioning request gives public IDs in.</summary>
+        HotpFiveBytePublic = 0x4,
+        OTP = 0x8,
+        OTP_LEADING = 0x10,
+        STATIC = 0x20,
     }
 
     public static class ModHex
     {
         /// <summary>The modhex digits for the nibbles 0 to 15.</summary>
         internal const string MODHEX = "cbdefghijklnrtuv";
+        private const string HEX = "0123456789abcdef";
 
         /// <summary>
         /// The classes whose alphabet holds every character of the text (in either case); None
@@ -28,12 +38,16 @@ namespace Melvator.YubiAuth
         {
             if (string.IsNullOrEmpty(text))
                 return ModHexClass.None;
+            ModHexClass classes = ModHexClass.ModHex | ModHexClass.Welcome | ModHexClass.HotpFiveBytePublic;
             foreach (char c in text)
             {
-                if (MODHEX.IndexOf(char.ToLowerInvariant(c)) < 0)
-                    return ModHexClass.None;
+                char lower = char.ToLowerInvariant(c);
+                if (MODHEX.IndexOf(lower) < 0)
+                    classes &= ~ModHexClass.ModHex;
+                if (HEX.IndexOf(lower) < 0)
+                    classes &= ~(ModHexClass.Welcome | ModHexClass.HotpFiveBytePublic);
             }
-            return ModHexClass.ModHex;
+            return classes;
         }
 
         /// <summary>
@@ -48,6 +62,17 @@ namespace Melvator.YubiAuth
                     single.Add(c);
             }
             return single.ToArray();
+        }
+
+        /// <summary>
+        /// Lower-case modhex of the bytes.
+        /// </summary>
+        public static string Encode(byte[] bytes)
+        {
+            StringBuilder sb = new StringBuilder(bytes.Length * 2);
+            foreach (byte b in bytes)
+                sb.Append(MODHEX[b >> 4]).Append(MODHEX[b & 0x0F]);
+            return sb.ToString();
         }
 
         /// <summary>
@@ -71,19 +96,35 @@ namespace Melvator.YubiAuth
         /// </summary>
         public static byte[] Decode(string text, ModHexClass modHexClass)
         {
-            if (modHexClass != ModHexClass.ModHex)
-                throw new YubiDecodeException("Unknown modhex class: " + modHexClass);
+            string digits = Digits(modHexClass);
             if (text == null || text.Length % 2 != 0)
                 throw new YubiDecodeException("A modhex string needs an even length.");
             byte[] bytes = new byte[text.Length / 2];
             for (int i = 0; i < bytes.Length; i++)
-                bytes[i] = (byte)((Nibble(text[2 * i]) << 4) | Nibble(text[2 * i + 1]));
+                bytes[i] = (byte)((Nibble(digits, text[2 * i]) << 4) | Nibble(digits, text[2 * i + 1]));
             return bytes;
         }
 
-        private static int Nibble(char c)
+        /// <summary>
+        /// The digits of a single alphabet class for the nibbles 0 to 15.
+        /// </summary>
+        internal static string Digits(ModHexClass modHexClass)
         {
-            int value = MODHEX.IndexOf(char.ToLowerInvariant(c));
+            switch (modHexClass)
+            {
+                case ModHexClass.ModHex:
+                    return MODHEX;
+                case ModHexClass.Welcome:
+                case ModHexClass.HotpFiveBytePublic:
+                    return HEX;
+                default:
+                    throw new YubiDecodeException("Unknown modhex class: " + modHexClass);
+            }
+        }
+
+        private static int Nibble(string digits, char c)
+        {
+            int value = digits.IndexOf(char.ToLowerInvariant(c));
             if (value < 0)
                 throw new YubiDecodeException("Not a modhex character: " + c);
             return value;
