@@ -12,6 +12,16 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory
         IDirectoryEntries Children { get; }
 
         /// <summary>
+        /// The entry's relative name, e.g. "CN=name".
+        /// </summary>
+        String Name { get; }
+
+        /// <summary>
+        /// Loads just these attributes (operational ones such as modifyTimeStamp included).
+        /// </summary>
+        void RefreshCache(String[] propertyNames);
+
+        /// <summary>
         /// Changes to Properties are only saved by this call.
         /// </summary>
         void CommitChanges();
