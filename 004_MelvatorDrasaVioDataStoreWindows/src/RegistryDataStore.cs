@@ -11,7 +11,6 @@ using Melvator.Util;
 using System.Security.Cryptography;
 using System.Security.AccessControl;
 using System.Globalization;
-using System.Reflection;
 using System.Text;
 
 namespace Melvator.DrasaVio.DataStore.WindowsRegistry
@@ -867,7 +866,7 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
         /// </summary>
         public DrasaVioKey RetrieveDrasaVioKey(string publicId, DrasaVioKey.Fields requestedFields, ref IDisposable handle)
         {
-            StartCall(ref handle);
+            DrasaVioKeyListing.Start(ref handle);
             return RetrieveDrasaVioKey(publicId, requestedFields);
         }
 
@@ -877,114 +876,25 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
         }
 
         /// <summary>
-        /// Lists this store's keys, reading each one. With searchProperty None every key is kept.
-        /// Otherwise a key is kept when one of the searched fields matches: without search text, a
-        /// null field matches if includeNull is set and a set field if it is not (the management
-        /// program's Unassigned and Assigned lists); with search text, a field whose text contains
-        /// it, ignoring case, matches, and a null field too if includeNull is set. RecoveryOath
-        /// tokens are left out unless includeRecovery is set. Keys are sorted by the sortProperty
-        /// field, nulls first when ascending, and by public ID where that field is equal. Returned
-        /// keys also carry PublicId, TokenType and the searched and sorted fields. Disposing the
-        /// handle makes the call throw OperationCanceledException before the next key is read.
+        /// The management program's listing: this store's keys that DrasaVioKeyListing keeps, in
+        /// its order. Returned keys also carry PublicId, TokenType and the searched and sorted
+        /// fields. Disposing the handle makes the call throw OperationCanceledException before
+        /// the next key is read.
         /// </summary>
         public IList<DrasaVioKey> RetrieveDrasaVioKeys(string search, DrasaVioKey.Fields searchProperty, DrasaVioKey.Fields sortProperty, bool sortAscending, DrasaVioKey.Fields requestedFields, bool includeRecovery, bool includeNull, ref IDisposable handle)
         {
-            CallHandle call = StartCall(ref handle);
-            requestedFields |= DrasaVioKey.Fields.PublicId | DrasaVioKey.Fields.TokenType | searchProperty | sortProperty;
+            DrasaVioKeyListing call = DrasaVioKeyListing.Start(ref handle);
+            requestedFields |= DrasaVioKeyListing.FieldsToRead(searchProperty, sortProperty);
             List<DrasaVioKey> keys = new List<DrasaVioKey>();
             foreach (string publicId in ListDrasaVioKeys())
             {
                 call.ThrowIfCancelled();
                 DrasaVioKey key = RetrieveDrasaVioKey(publicId, requestedFields);
-                if (key == null || (!includeRecovery && key.TokenType == DrasaVioKey.TokenTypes.RecoveryOath))
-                    continue;
-                if (searchProperty == DrasaVioKey.Fields.None || MatchesSearch(key, search, searchProperty, includeNull))
+                if (key != null && DrasaVioKeyListing.Keeps(key, search, searchProperty, includeRecovery, includeNull))
                     keys.Add(key);
             }
-
-            keys.Sort((a, b) =>
-            {
-                int order = CompareValues(GetFieldValue(a, sortProperty), GetFieldValue(b, sortProperty));
-                if (order == 0)
-                    order = String.CompareOrdinal(a.PublicId, b.PublicId);
-                return sortAscending ? order : -order;
-            });
+            DrasaVioKeyListing.Sort(keys, sortProperty, sortAscending);
             return keys;
-        }
-
-        private bool MatchesSearch(DrasaVioKey key, string search, DrasaVioKey.Fields searchProperty, bool includeNull)
-        {
-            foreach (DrasaVioKey.Fields field in Enum.GetValues(typeof(DrasaVioKey.Fields)))
-            {
-                // Single fields that are properties of the key only.
-                if (field == DrasaVioKey.Fields.None || (field & (field - 1)) != 0 ||
-                    (searchProperty & field) != field || typeof(DrasaVioKey).GetProperty(field.ToString()) == null)
-                    continue;
-
-                object value = GetFieldValue(key, field);
-                if (value == null ? includeNull :
-                    search == null ? !includeNull :
-                    Convert.ToString(value, CultureInfo.InvariantCulture).IndexOf(search, StringComparison.CurrentCultureIgnoreCase) >= 0)
-                    return true;
-            }
-            return false;
-        }
-
-        /// <summary>
-        /// The key's property named as the field's registry value, or null where there is none. A
-        /// timestamp never stored (DateTime.MinValue) counts as null.
-        /// </summary>
-        private static object GetFieldValue(DrasaVioKey key, DrasaVioKey.Fields field)
-        {
-            PropertyInfo property = typeof(DrasaVioKey).GetProperty(field.ToString());
-            object value = property == null ? null : property.GetValue(key, null);
-            return value is DateTime && (DateTime)value == DateTime.MinValue ? null : value;
-        }
-
-        /// <summary>
-        /// Null sorts first, text (and values without an order) by text ignoring case, the rest
-        /// by their own order.
-        /// </summary>
-        private static int CompareValues(object a, object b)
-        {
-            if (a == null || b == null)
-                return (a == null ? 0 : 1) - (b == null ? 0 : 1);
-            if (a is string || !(a is IComparable))
-                return String.Compare(Convert.ToString(a, CultureInfo.InvariantCulture),
-                                      Convert.ToString(b, CultureInfo.InvariantCulture),
-                                      StringComparison.CurrentCultureIgnoreCase);
-            return ((IComparable)a).CompareTo(b);
-        }
-
-        /// <summary>
-        /// A null handle is given a new one; a disposed one cancels the call.
-        /// </summary>
-        private static CallHandle StartCall(ref IDisposable handle)
-        {
-            if (handle == null)
-                handle = new CallHandle();
-            CallHandle call = (CallHandle)handle;
-            call.ThrowIfCancelled();
-            return call;
-        }
-
-        /// <summary>
-        /// The handle of the management program's calls: disposing it cancels them.
-        /// </summary>
-        private class CallHandle : IDisposable
-        {
-            private volatile bool cancelled;
-
-            public void Dispose()
-            {
-                cancelled = true;
-            }
-
-            public void ThrowIfCancelled()
-            {
-                if (cancelled)
-                    throw new OperationCanceledException();
-            }
         }
 
         public void CreateDrasaVioKey(string publicId, DrasaVioKey keyToStore, DrasaVioKey.Fields fieldsToStore, ref IDisposable handle)

@@ -33,24 +33,10 @@ namespace Melvator.YubiAuth
         {
             if (encryptedToken == null || encryptedToken.Length != TOKEN_LENGTH)
                 throw new YubiDecodeException("The OTP's token is not 16 bytes.");
-            byte[] clearKey = key.GetClearBytes();
             byte[] token;
-            try
+            using (ICryptoTransform decryptor = CryptoUtil.CreateAesBlockTransform(key, false))
             {
-                using (Aes aes = Aes.Create())
-                {
-                    aes.Mode = CipherMode.ECB;
-                    aes.Padding = PaddingMode.None;
-                    aes.Key = clearKey;
-                    using (ICryptoTransform decryptor = aes.CreateDecryptor())
-                    {
-                        token = decryptor.TransformFinalBlock(encryptedToken, 0, TOKEN_LENGTH);
-                    }
-                }
-            }
-            finally
-            {
-                Array.Clear(clearKey, 0, clearKey.Length);
+                token = decryptor.TransformFinalBlock(encryptedToken, 0, TOKEN_LENGTH);
             }
             if (Crc16(token) != CRC_RESIDUE)
             {
