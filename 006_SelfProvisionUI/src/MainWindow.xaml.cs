@@ -1814,7 +1814,7 @@ namespace SelfProvisionUI
 
         const string UserDnsDomain = "USERDNSDOMAIN";
 
-        const string DSCacheKey = @"SOFTWARE\Northwind Labs\DrasaVio\Settings\DSCache";
+        const string DSCacheKey = @"Software\Melvator Software\DrasaVio\Settings\DSCache";
         const string RevisionNumber = "RevisionNumber";
         const string RevisionHash = "RevisionHash";
         const string ReloadSettings = @"C:\Program Files\Northwind Labs\DrasaVio\ReloadSettings.exe";
