@@ -107,7 +107,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 		private byte[] GetPublicIdFromOtp(string otp)
 		{
 			log.DebugFormat ("Splitting OTP string.");
-			byte[] otpBytes = ModHex.Decode(otp);
+			byte[][] otpBytes = ModHex.Decode(otp);
 
 			byte[] publicId;
 			byte[] data;

@@ -58,7 +58,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
             }
             else if (request.AesKey == null && request.Otp != null) {
                 log.Debug ("Switch UpdatePasswordHash");
-                response = UpdatePasswordHash ();
+                response = userData != null ? UpdatePasswordHash () : new DrasaVioProvisionResponse { Status = DrasaVioProvisionStatus.KEY_NOT_FOUND };
             }
             else if (request.Otp != null) {
                 log.Debug ("Switch InitializeExistingToken");
@@ -423,7 +423,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                     }
 
                     userData.PublicId = publicIdHash;
-                    userData.AesKey = Hex.Encode (CryptoUtil.WrapAes128KeyWithAes128 (request.AesKey, new AesKey (request.AesProtectionKey)));
+                    userData.AesKey = Hex.Encode (CryptoUtil.WrapAes128KeyWithAes128 (request.AesKey, GetAesProtectionKey ()));
                     userData.Username = request.Username;
                     userData.Domain = request.Domain;
 
@@ -479,8 +479,13 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                     log.Info ("Updating password hash on existing record.");
                     string hashHexString = Hex.Encode (request.PasswordHash);
                     DrasaVioHash hashToUpdate = Context.DataStore.RetrieveHash (userData.Username, userData.Domain);
-                    hashToUpdate.PasswordHash = hashHexString;
-                    Context.DataStore.StoreHash (hashToUpdate);
+                    if (hashToUpdate == null) {
+                        Context.DataStore.CreateHash (new DrasaVioHash { Username = userData.Username, Domain = userData.Domain, PasswordHash = hashHexString });
+                    }
+                    else {
+                        hashToUpdate.PasswordHash = hashHexString;
+                        Context.DataStore.StoreHash (hashToUpdate);
+                    }
                     AuditLog.Success (Context, AUDIT_SUBSYSTEM, request.Username, request.Domain, "Updated password hash record.");
                 }
 
