@@ -166,8 +166,8 @@ namespace DrasaVioManagementUI
 		{
 			// this would populate the map by index value, except
 			// that these index values are invalid once the sort changes!
-			for (uint i = (uint)e.StartIndex; i <= (uint)e.EndIndex; i++)
-				GetItem(i);
+			for (int i = e.StartIndex; i <= e.EndIndex; i++)
+				GetItem((uint)i);
 		}
 
 		DrasaVioKeyListViewItem GetItem(uint index)

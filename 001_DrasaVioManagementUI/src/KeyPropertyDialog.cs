@@ -81,9 +81,9 @@ namespace DrasaVioManagementUI
                 // The use counter is the low byte of OtpCounter. For example, 0x00050312 shows
                 // 0x12 = 18.
                 useCounterTextBox.Text = Convert.ToString(data.Data.OtpCounter & 0xFF);
-                // The session counter combines the upper 16 bits shifted down with bits 8-15 kept
-                // in place. For 0x00050312 that is 0x0005 | 0x0300 = 773.
-                sessionCounterTextBox.Text = Convert.ToString((data.Data.OtpCounter >> 16) | (data.Data.OtpCounter & 0xFF00));
+                // The session counter is the 16 bits above the use counter, as the validation
+                // handler stores them. For 0x00050312 that is 0x0503 = 1283.
+                sessionCounterTextBox.Text = Convert.ToString((data.Data.OtpCounter >> 8) & 0xFFFF);
                 keyPictureBox.Image = data.IsIntegrated ? integratedKeyImage : splitKeyImage;
                 // The current code can only be fetched for recovery OATH tokens, so the link stays
                 // hidden for other types.
