@@ -39,7 +39,7 @@ namespace Security.Tests
             return port;
         }
 
-        static void CopyTree(string from, string to)
+        internal static void CopyTree(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))

@@ -41,6 +41,7 @@ namespace Melvator.DrasaVio.Service.Connectors
         // an arbitrary cap on how large incoming message may be.
         private const int MAX_SANE_MESSAGE_SIZE = 32768;
 
+		private int port = DRASAVIO_PORT;
 		private Socket listenSocket = null;
 		private bool isRunning = false;
 
@@ -79,6 +80,7 @@ namespace Melvator.DrasaVio.Service.Connectors
             // around rather than failing.
             sendTimeoutMS = 1000 * uint.Parse(send_timeout_sec);
             log.DebugFormat("Timeouts in ms: recv({0}) send({1})", recvTimeoutMS, sendTimeoutMS);
+            port = (int)ConfigUtil.GetLong(config, "Port", DRASAVIO_PORT);
 		}
 
 		#endregion
@@ -140,11 +142,11 @@ namespace Melvator.DrasaVio.Service.Connectors
 
 		/// <summary>
 		/// Binding to IPAddress.Loopback means only local clients can connect; a second instance on
-		/// the same port fails at Bind.
+		/// the same port (setting "Port", default 7455) fails at Bind.
 		/// </summary>
 		private void CreateSocket()
 		{
-			IPEndPoint serverAddress = new IPEndPoint(IPAddress.Loopback, SocketConnector.DRASAVIO_PORT);
+			IPEndPoint serverAddress = new IPEndPoint(IPAddress.Loopback, port);
 			log.InfoFormat("Creating socket and binding to address: {0}", serverAddress);
 			listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			listenSocket.Bind(serverAddress);

@@ -51,6 +51,16 @@ namespace Melvator.Util
             }
         }
 
+        /// <summary>
+        /// Splits "DOMAIN\user" at the first backslash; a name without one has a null domain.
+        /// </summary>
+        public static void ParseUsername(string fullyQualifiedUsername, out string domain, out string username)
+        {
+            int backslash = fullyQualifiedUsername.IndexOf('\\');
+            domain = backslash < 0 ? null : fullyQualifiedUsername.Substring(0, backslash);
+            username = fullyQualifiedUsername.Substring(backslash + 1);
+        }
+
         public static bool IsModHex(string s)
         {
             return s.All(c => ModHex.MODHEX.IndexOf(c) >= 0);

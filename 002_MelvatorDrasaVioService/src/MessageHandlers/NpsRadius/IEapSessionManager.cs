@@ -4,11 +4,15 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 
+using Melvator.DrasaVio.Audit;
 using Melvator.DrasaVio.Util;
 
 namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
 {
-    interface IEapSessionManager
+    /// <summary>
+    /// Sessions are keyed by domain and username together.
+    /// </summary>
+    internal interface IEapSessionManager
     {
         void BeginSession(EapSession session);
         bool ContainsSession(string domain, string username);
@@ -98,8 +102,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
 
         private Timer cleanupTimer;
         /// <summary>
-        /// NoRecursion means a method holding this lock must not call another locking member of
-        /// this class.
+        /// NoRecursion; Locker lets a method holding this lock call another locking member of this
+        /// class.
         /// </summary>
         private ReaderWriterLockSlim readWriteLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
 

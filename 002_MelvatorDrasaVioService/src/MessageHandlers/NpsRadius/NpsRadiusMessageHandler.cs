@@ -5,11 +5,8 @@ using System.Text.RegularExpressions;
 using log4net;
 using Melvator.DrasaVio.Protocol;
 using Melvator.DrasaVio.AccessControl;
-using Melvator.DrasaVio.Messages;
 using Melvator.DrasaVio.Settings;
-using Melvator.DrasaVio.Service.Config;
 using Melvator.DrasaVio.DataStore;
-using Melvator.DrasaVio.Context;
 using Melvator.DrasaVio.Audit;
 using Melvator.DrasaVio.CSALnetClient;
 using Melvator.Configuration;
@@ -100,8 +97,12 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
                         case NpsRadiusExtensionPoint.AuthRequest:
                             ProcessExtensionRequest(request.ExtensionPoint);
                             // This runs after processing, so a successful lookup during this
-                            // request also rewrites the User-Name in the response.
-                            SetUsernameResponseRequestAttributes();
+                            // request also rewrites the User-Name in the response, except in a
+                            // reject, which goes out with its reason code alone.
+                            if (response.MessageType != NpsRadiusCode.AccessReject)
+                            {
+                                SetUsernameResponseRequestAttributes();
+                            }
                             break;
                         default:
                             log.DebugFormat("Unsupported extension point: {0}", request.ExtensionPoint);
@@ -877,7 +878,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
                 DrasaVioValidationRequest vreq = new DrasaVioValidationRequest();
                 vreq.OtpString = otp;
                 vreq.Strategy = strategy;
-                vreq.SourceIP = RadiusUtil.GetDataAttribute(request.RequestRadiusAttributes, NpsRadiusAttributeType.ClientIPAddress);
+                vreq.SourceIP = RadiusUtil.GetDataAttribute(this.request.RequestRadiusAttributes, NpsRadiusAttributeType.ClientIPAddress);
 
                 DrasaVioInfrastructureRequest request = new DrasaVioInfrastructureRequest();
                 request.ValidationRequestMessage = vreq;

@@ -1,6 +1,4 @@
 using Melvator.DrasaVio.Util;
-using Melvator.DrasaVio.Client.Csa;
-using Melvator.DrasaVio.Client.Okta;
 
 using Melvator.Configuration;
 
