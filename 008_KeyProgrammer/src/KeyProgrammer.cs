@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using Melvator.DrasaVio.DataStore;
+using Melvator.DrasaVio.DataStore.Serialization;
 
 namespace KeyProgrammer
 {

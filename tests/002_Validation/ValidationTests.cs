@@ -165,7 +165,7 @@ namespace Security.Tests.Validation
             service.Core.AddHandlerFactory(typeof(DrasaVioValidationRequest), factory);
             var factoryLog = (Logger)LogManager.GetLogger(typeof(StandardValidationHandlerFactory)).Logger;
             factoryLog.Level = Level.Debug;
-            var settings = new Dictionary<string, string> { ["ReplayName_0"] = "apps", ["ReplayMS_0"] = "1000", ["ReplayIPRangesPermission_0"] = "192.0.2.0/24" };
+            var settings = new Dictionary<string, string> { ["ReplayName_0"] = "apps", ["ReplayMS_0"] = "3000", ["ReplayIPRangesPermission_0"] = "192.0.2.0/24" };
             foreach (var s in settings) Setting(s.Key, s.Value);
             Action<DrasaVioValidationRequest> fromApp = r => { r.Strategy = DrasaVioValidationStrategy.ValidateAndOpenReplayWindow; r.SourceIP = new byte[] { 192, 0, 2, 5 }; };
             try
@@ -178,7 +178,7 @@ namespace Security.Tests.Validation
                 // A new OTP of a key with open windows closes them under the read lock (Locker).
                 string next = YubiOtp(publicId, aesKey, 1, 1);
                 Assert.Equal(DrasaVioValidationStatus.Success, Validate(next, fromApp).Status);
-                var events = Logged(() => Thread.Sleep(1500));
+                var events = Logged(() => Thread.Sleep(3500));
                 Assert.Contains(events, e => e.RenderedMessage.StartsWith("Cleaned up 1 replay windows"));
                 Assert.Equal(DrasaVioValidationStatus.Replay, Validate(next, fromApp).Status);
             }
