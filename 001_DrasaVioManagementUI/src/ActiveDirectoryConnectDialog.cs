@@ -46,7 +46,7 @@ namespace DrasaVioManagementUI
 
         private TextBox AddField(string label, int top)
         {
-            this.Controls.Add(new Label { Text = label, Location = new Point(12, top + 3), Size = new Size(110, 13) });
+            this.Controls.Add(new Label { Text = label, Location = new Point(12, top + 3), AutoSize = true });
             TextBox box = new TextBox { Location = new Point(128, top), Size = new Size(260, 20) };
             this.Controls.Add(box);
             return box;

@@ -744,7 +744,9 @@ namespace DrasaVioManagementUI
 				{
 					Disconnect();
 					ConnectToActiveDirectory(dialog.Config);
-					RefreshData();
+					// A failed connect keeps its red message: reloading would connect to the guessed store.
+					if (IsConnected)
+						RefreshData();
 				}
 			}
 		}
@@ -758,7 +760,8 @@ namespace DrasaVioManagementUI
 		{
 			Disconnect();
 			ConnectToActiveDirectoryWithDefaults();
-			RefreshData();
+			if (IsConnected)
+				RefreshData();
 		}
 
 		private void localRegistryToolStripMenuItem_Click(object sender, EventArgs e)

@@ -41,11 +41,11 @@ namespace Tulpep.ActiveDirectoryObjectPicker
         {
             using (Form form = new Form())
             {
-                Label label = new Label { Text = string.Format("Enter the name of the object to select ({0}, {1}):", AllowedObjectTypes, AllowedLocations), Location = new Point(12, 12), AutoSize = true };
+                Label label = new Label { Text = "Name of the object (DOMAIN\\name or name):", Location = new Point(12, 12), AutoSize = true };
                 TextBox name = new TextBox { Name = "objectName", Location = new Point(12, 36), Width = 320 };
-                Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(176, 70) };
+                Button ok = new Button { Name = "okButton", Text = "OK", DialogResult = DialogResult.OK, Location = new Point(176, 70) };
                 Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(257, 70) };
-                form.Text = "Select Object";
+                form.Text = string.Format("Select Object ({0}, {1})", AllowedObjectTypes, AllowedLocations);
                 form.ClientSize = new Size(344, 105);
                 form.FormBorderStyle = FormBorderStyle.FixedDialog;
                 form.StartPosition = FormStartPosition.CenterParent;
