@@ -102,8 +102,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
 
         private Timer cleanupTimer;
         /// <summary>
-        /// NoRecursion means a method holding this lock must not call another locking member of
-        /// this class.
+        /// NoRecursion; Locker lets a method holding this lock call another locking member of this
+        /// class.
         /// </summary>
         private ReaderWriterLockSlim readWriteLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
 
