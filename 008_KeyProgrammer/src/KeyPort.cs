@@ -365,6 +365,7 @@ namespace KeyProgrammer
             // key is removed and NO_KEY is returned above.
             if (cur.state == States.ERROR) {
                 // Else, the programmer loop goes nuts invoking state changes and resetting messages
+                ykpersDLL.yk_close_key(key);
                 ret.state = cur.state;
                 return ret;
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -86,6 +85,12 @@ namespace Security.Tests.YubiKeyProgramming
             };
         }
 
+        /// <summary>Key handles open in the stand-in (in libykpers each holds the USB device).</summary>
+        public static int OpenHandles()
+        {
+            return ((System.Collections.IDictionary)typeof(ykpersDLL).Assembly.GetType("ykpersDLLPINVOKE").GetField("handles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Count;
+        }
+
         /// <summary>The keys the form has saved for its export.</summary>
         public static List<DrasaVioKey> Saved(ProgrammerForm form)
         {
@@ -107,6 +112,49 @@ namespace Security.Tests.YubiKeyProgramming
             Assert.Equal("DONE (remove key)", message);
             Pull(key);
             return saved;
+        }
+    }
+
+    /// <summary>
+    /// Drives the form as its user does: its controls, and the modal dialogs it opens.
+    /// </summary>
+    static class FormDriver
+    {
+        public static T Field<T>(ProgrammerForm form, string name)
+        {
+            return (T)typeof(ProgrammerForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        public static IEnumerable<Control> All(Control control)
+        {
+            return new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(All));
+        }
+
+        public static void Click(Form dialog, string button)
+        {
+            All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
+        }
+
+        /// <summary>
+        /// Answers the modal dialogs the form opens, one answer each in turn, from a timer on the
+        /// form's thread; a message box's text is added to the list before it is answered.
+        /// </summary>
+        public static List<string> Answer(params Action<Form>[] answers)
+        {
+            var said = new List<string>();
+            var queue = new Queue<Action<Form>>(answers);
+            var timer = new System.Windows.Forms.Timer { Interval = 300 };
+            timer.Tick += (s, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
+                if (dialog == null || queue.Count == 0) return;
+                FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (text != null) said.Add((string)text.GetValue(dialog));
+                queue.Dequeue()(dialog);
+                if (queue.Count == 0) timer.Stop();
+            };
+            timer.Start();
+            return said;
         }
     }
 
@@ -163,8 +211,10 @@ namespace Security.Tests.YubiKeyProgramming
                 keys.Plug("a");
                 EmulatedKeys.WaitFor(() => row.Text == "Error");
                 Assert.Equal(new object[] { "Error result: write error", 3 }, new object[] { row.SubItems[2].Text, row.ImageIndex });
+                Thread.Sleep(1000);
                 port.Stop();
                 keys.Pull("a");
+                Assert.Equal(0, EmulatedKeys.OpenHandles());
                 Assert.Equal(new int?[] { 1000001, 1000002 }, EmulatedKeys.Saved(form).Select(k => k.SerialNumber));
                 Assert.EndsWith("010203040506", keys.Line("a", "slot1").Substring(0, 88));
             }
@@ -216,6 +266,20 @@ namespace Security.Tests.YubiKeyProgramming
         }
 
         [Fact]
+        public void APublicIdLengthOutOfRangeIsRefused()
+        {
+            using (var form = new ProgrammerForm(new string[0]))
+            {
+                form.Show();
+                FormDriver.Field<TextBox>(form, "PublicIdByteLength").Text = "17";
+                List<string> said = FormDriver.Answer(d => FormDriver.Click(d, "Yes"), d => FormDriver.Click(d, "OK"));
+                FormDriver.Field<Button>(form, "operationNext").PerformClick();
+                Assert.Equal(new[] { "Ready to start programming?", "Public ID Bytes out of range" }, said);
+                Assert.Same(FormDriver.Field<TabPage>(form, "chooseOperation"), FormDriver.Field<TabControl>(form, "Steps").SelectedTab);
+            }
+        }
+
+        [Fact]
         public void ClearEmptiesBothSlots()
         {
             keys.ProgramOnce("key", "serial 9\n", a => { });
@@ -226,8 +290,8 @@ namespace Security.Tests.YubiKeyProgramming
     }
 
     /// <summary>
-    /// A key the form saved, exported by the form's own worker and imported into the service's
-    /// store, validates the OTPs the emulated key types.
+    /// A key the form programmed and exported on Finish, imported into the service's store,
+    /// validates the OTPs the emulated key types.
     /// </summary>
     [Collection("Service")]
     public sealed class KeyExportTests : IDisposable
@@ -251,26 +315,41 @@ namespace Security.Tests.YubiKeyProgramming
         }
 
         [Fact]
-        public void AnExportedKeyImportedIntoTheStoreValidatesTheOtpsItTypes()
+        public void FinishExportsTheKeysAndTheImportedKeyValidatesTheOtpsItTypes()
         {
             string file = Path.Combine(TestEnvironment.Root, Guid.NewGuid().ToString("N") + ".xml");
             using (var form = new ProgrammerForm(new string[0]))
             {
-                keys.ProgramOnce("key", "serial 1000009\n", a => a.sk = form.SaveKey);
-                typeof(ProgrammerForm).GetMethod("importExportWorker_DoWork", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(form, new object[] { null, new DoWorkEventArgs(new XmlExportOperation(file, EmulatedKeys.Saved(form))) });
+                form.Show();
+                FormDriver.Field<TextBox>(form, "publicIdStart").Text = "5";
+                FormDriver.Field<TextBox>(form, "PublicIdByteLength").Text = "6";
+                List<string> said = FormDriver.Answer(d => FormDriver.Click(d, "Yes"), d => FormDriver.Click(d, "Cancel"), d => FormDriver.Click(d, "OK"), d =>
+                {
+                    FormDriver.All(d).OfType<ComboBox>().First(c => c.Text == "YUBIKEY SECRETS.xml").Text = file;
+                    FormDriver.Click(d, "Save");
+                }, d => FormDriver.Click(d, "OK"));
+                FormDriver.Field<Button>(form, "operationNext").PerformClick();
+                var row = FormDriver.Field<ListView>(form, "portList2").Items[0];
+                keys.Plug("key", "serial 1000009\n");
+                EmulatedKeys.WaitFor(() => row.SubItems[2].Text == "DONE (remove key)");
+                FormDriver.Field<Button>(form, "finish").PerformClick();
+                FormDriver.Field<Button>(form, "finish").PerformClick();
+                EmulatedKeys.WaitFor(() => said.Count == 3);
+                Assert.Equal(new[] { "Ready to start programming?", "You have not yet saved the key data. Click \"Finish\" again to do that", "Export to xml file completed" }, said);
+                Assert.Equal("6", FormDriver.Field<TextBox>(form, "publicIdStart").Text);
             }
             var import = new XmlImportOperation(file, service.Store);
             import.RunOperation();
             Assert.Empty(import.Summary.Details);
-            string publicId = XDocument.Load(file).Descendants("PublicId").Single().Value;
+            XElement exported = XDocument.Load(file).Descendants("DrasaVioKey").Single();
+            Assert.Equal("050000000000", exported.Element("PublicIdReadable").Value);
+            Assert.Equal(40, exported.Element("ChallengeSecret").Value.Length);
+            string publicId = exported.Element("PublicId").Value;
             DrasaVioKey key = service.Store.RetrieveDrasaVioKey(publicId, DrasaVioKey.Fields.All);
-            Assert.Equal(1000009, key.SerialNumber);
             key.Username = "programmed" + publicId.Substring(0, 8);
             key.Domain = DomainConfigUtil.GetDomainInfo().DomainNameFlat;
             service.Store.StoreDrasaVioKey(publicId, key, DrasaVioKey.Fields.Username | DrasaVioKey.Fields.Domain);
 
-            keys.Plug("key");
             string[] typed = { EmulatedYubiKey.Touch(1), EmulatedYubiKey.Touch(1) };
             Assert.All(typed, otp => Assert.EndsWith("\t", otp));
             DrasaVioValidationResponse accepted = Validate(typed[0].TrimEnd('\t'));

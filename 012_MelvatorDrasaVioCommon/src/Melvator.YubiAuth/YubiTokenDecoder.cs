@@ -59,17 +59,19 @@ namespace Melvator.YubiAuth
         }
 
         /// <summary>
-        /// Splits a decoded OTP into the public ID in front and the 16-byte token at the end.
-        /// Throws YubiDecodeException for an OTP with no public ID.
+        /// Splits a decoded OTP into the public ID in front, at the stored length of 16 bytes
+        /// (zero-padded as NormalizePublicId does; it also wraps the key's AES key), and the
+        /// 16-byte token at the end. Throws YubiDecodeException for an OTP with no public ID.
         /// </summary>
         public static void SplitYubiString(byte[] otp, out byte[] publicId, out byte[] token)
         {
             if (otp == null || otp.Length <= TOKEN_LENGTH)
                 throw new YubiDecodeException("OTP too short to hold a public ID.");
-            publicId = new byte[otp.Length - TOKEN_LENGTH];
+            int length = otp.Length - TOKEN_LENGTH;
+            publicId = new byte[PUBLIC_ID_LENGTH / 2];
             token = new byte[TOKEN_LENGTH];
-            Buffer.BlockCopy(otp, 0, publicId, 0, publicId.Length);
-            Buffer.BlockCopy(otp, publicId.Length, token, 0, TOKEN_LENGTH);
+            Buffer.BlockCopy(otp, 0, publicId, 0, Math.Min(length, publicId.Length));
+            Buffer.BlockCopy(otp, length, token, 0, TOKEN_LENGTH);
         }
 
         /// <summary>
