@@ -205,7 +205,7 @@ namespace Security.Tests.YubiKeyProgramming
                 keys.Pull("a");
                 EmulatedKeys.WaitFor(() => row.Text == "No key");
                 keys.Plug("b", "serial 1000002\nfirmware 4.3.7\n");
-                EmulatedKeys.WaitFor(() => row.SubItems[2].Text == "DONE (remove key)");
+                EmulatedKeys.WaitFor(() => EmulatedKeys.Saved(form).Count() == 2 && row.SubItems[2].Text == "DONE (remove key)");
                 keys.Pull("b");
                 EmulatedKeys.WaitFor(() => row.Text == "No key");
                 keys.Plug("a");
