@@ -31,9 +31,6 @@ namespace Security.Tests.YubiKeyProgramming
         {
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("YKPERS_KEY_FILE", Path.Combine(folder, "plugged"));
-            // Without a sound card Mono's beep for each finished key holds a pool thread; the
-            // ports' workers must not wait for new ones.
-            ThreadPool.SetMinThreads(32, 32);
         }
 
         public void Dispose()

@@ -11,7 +11,7 @@ namespace Security.Tests
 {
     /// <summary>
     /// Before any test runs: Mono's registry (HKLM) and event log go to a fresh temporary folder,
-    /// and HKLM starts with the service's shipped default settings.
+    /// HKLM starts with the service's shipped default settings, and sound goes to ALSA's null device.
     /// </summary>
     internal static class TestEnvironment
     {
@@ -25,6 +25,10 @@ namespace Security.Tests
             CopyTree(Path.Combine(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location), "registry"), registry);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogPath);
+            // With no sound card each beep (KeyProgrammer's, per finished key) holds a pool thread
+            // for good; ALSA's null device lets it end.
+            File.WriteAllText(Path.Combine(Root, "alsa.conf"), "pcm.!default { type null }\n");
+            Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", Path.Combine(Root, "alsa.conf"));
         }
 
         /// <summary>
