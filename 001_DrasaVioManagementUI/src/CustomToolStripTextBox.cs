@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using Melvator.DrasaVio.Common.UI;
 
 namespace DrasaVioManagementUI
 {
@@ -53,11 +54,8 @@ namespace DrasaVioManagementUI
             protected override void WndProc(ref Message m)
             {
                 base.WndProc(ref m);
-                if (m.Msg == WM_PAINT && !string.IsNullOrEmpty(Cue) && box.TextLength == 0 && !box.Focused)
-                {
-                    using (Graphics graphics = box.CreateGraphics())
-                        TextRenderer.DrawText(graphics, Cue, box.Font, box.ClientRectangle, SystemColors.GrayText, box.BackColor, TextFormatFlags.Left);
-                }
+                if (m.Msg == WM_PAINT)
+                    CueTextBox.DrawCue(box, Cue);
             }
         }
     }

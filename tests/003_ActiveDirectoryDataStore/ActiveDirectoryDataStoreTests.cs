@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using Melvator.DrasaVio.DataStore;
 using Melvator.DrasaVio.DataStore.ActiveDirectory;
 using Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration;
@@ -89,15 +88,7 @@ namespace Security.Tests.ActiveDirectoryStore
         [Fact]
         public void EveryFieldRoundTripsUnderItsAttribute()
         {
-            var key = new DrasaVioKey
-            {
-                AesKey = "aa", Username = "u", Domain = "d", OtpCounter = 7, Timestamp = 8, SecretId = "bb",
-                PublicIdReadable = "cc", ChallengeSecret = "dd", SerialNumber = 9, OathSecret = "ee", OathInterval = 30,
-                OathDrift = -1, DescriptiveID = "desc", CounterUpdateTimestamp = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc),
-                TokenType = DrasaVioKey.TokenTypes.RecoveryOath, LastValidOtp = "123456",
-                TokenAlgorithm = DrasaVioKey.TokenAlgorithmType.OATHSHA256, LastReplayOpenSourceSymbolic = "host",
-                LastReplayOpenSourceIP = IPAddress.Parse("10.1.2.3"),
-            };
+            DrasaVioKey key = RegistryStore.RegistryDataStoreTests.KeyWithEveryField();
             store.CreateDrasaVioKey("f1e1d", key, F.All);
 
             string entry = directory.Ldap("ldapsearch", "-LLL -o ldif-wrap=no -s base -b CN=f1e1d,CN=DrasaVioKeys," + SlapdFixture.Partition);

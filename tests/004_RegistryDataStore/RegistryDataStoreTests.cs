@@ -100,10 +100,10 @@ namespace Security.Tests.RegistryStore
             Assert.Equal("00ff", k.AesKey);
         }
 
-        [Fact]
-        public void EveryFieldRoundTripsUnderTheSwitchesValueName()
+        /// <summary>A key with a value in every field a store keeps (the registry and the directory store).</summary>
+        internal static DrasaVioKey KeyWithEveryField()
         {
-            var key = new DrasaVioKey
+            return new DrasaVioKey
             {
                 AesKey = "aa", Username = "u", Domain = "d", OtpCounter = 7, Timestamp = 8, SecretId = "bb",
                 PublicIdReadable = "cc", ChallengeSecret = "dd", SerialNumber = 9, OathSecret = "ee", OathInterval = 30,
@@ -112,6 +112,12 @@ namespace Security.Tests.RegistryStore
                 TokenAlgorithm = DrasaVioKey.TokenAlgorithmType.OATHSHA256, LastReplayOpenSourceSymbolic = "host",
                 LastReplayOpenSourceIP = IPAddress.Parse("10.1.2.3"),
             };
+        }
+
+        [Fact]
+        public void EveryFieldRoundTripsUnderTheSwitchesValueName()
+        {
+            DrasaVioKey key = KeyWithEveryField();
             store.CreateDrasaVioKey("0a1b", key, F.All);
 
             using (RegistryKey raw = Registry.LocalMachine.OpenSubKey(basePath + @"\Keys\0a1b"))

@@ -25,10 +25,19 @@ namespace Melvator.DrasaVio.Common.UI
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
-            if (m.Msg == WM_PAINT && !string.IsNullOrEmpty(cue) && TextLength == 0 && !Focused)
+            if (m.Msg == WM_PAINT)
+                DrawCue(this, cue);
+        }
+
+        /// <summary>
+        /// Draws the cue in grey over a box that has painted itself, while it is empty and has no focus.
+        /// </summary>
+        public static void DrawCue(TextBox box, string cue)
+        {
+            if (!string.IsNullOrEmpty(cue) && box.TextLength == 0 && !box.Focused)
             {
-                using (Graphics graphics = CreateGraphics())
-                    TextRenderer.DrawText(graphics, cue, Font, ClientRectangle, SystemColors.GrayText, BackColor, TextFormatFlags.Left);
+                using (Graphics graphics = box.CreateGraphics())
+                    TextRenderer.DrawText(graphics, cue, box.Font, box.ClientRectangle, SystemColors.GrayText, box.BackColor, TextFormatFlags.Left);
             }
         }
 
