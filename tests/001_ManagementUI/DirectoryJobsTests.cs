@@ -30,6 +30,7 @@ namespace Security.Tests.ManagementUI
 
         public DirectoryJobsTests(SlapdFixture directory)
         {
+            TestEnvironment.PostWindowCallbacksToThisThread();
             this.directory = directory;
             // NameTranslate's global catalog: the stand-in directory.
             Environment.SetEnvironmentVariable("ACTIVEDS_GC_PATH", "LDAP://127.0.0.1:" + directory.Port + "/DC=example,DC=com");

@@ -42,6 +42,7 @@ namespace Security.Tests.ManagementUI
 
         public ManagementFormTests(ServiceFixture service)
         {
+            TestEnvironment.PostWindowCallbacksToThisThread();
             this.service = service;
             timer.Tick += (sender, e) =>
             {

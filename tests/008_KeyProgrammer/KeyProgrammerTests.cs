@@ -31,6 +31,7 @@ namespace Security.Tests.YubiKeyProgramming
         {
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("YKPERS_KEY_FILE", Path.Combine(folder, "plugged"));
+            TestEnvironment.PostWindowCallbacksToThisThread();
         }
 
         public void Dispose()

@@ -32,6 +32,20 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Mono's WindowsFormsSynchronizationContext posts every callback (a BackgroundWorker's
+        /// progress and completion) to one control, made on the first thread that made a control;
+        /// xunit runs each test on some thread, and only that thread pumps the test's messages. A
+        /// window test calls this on its own thread first, as a program has its one UI thread.
+        /// </summary>
+        public static void PostWindowCallbacksToThisThread()
+        {
+            var control = new System.Windows.Forms.Control();
+            control.CreateControl();
+            typeof(System.Windows.Forms.WindowsFormsSynchronizationContext)
+                .GetField("invoke_control", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, control);
+        }
+
+        /// <summary>
         /// A loopback port that nothing listens on.
         /// </summary>
         public static int FreePort()
