@@ -433,7 +433,7 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory
         /// <summary>
         /// The highest change number of the container's entries: Active Directory's uSNChanged
         /// (this server's own count), or where a directory has none (OpenLDAP) the time of its
-        /// entryCSN in ticks.
+        /// entryCSN in Unix seconds, which fits the 32 bits a member's settings cache reads it with.
         /// </summary>
         private long GetLocalCommitNumber(string container)
         {
@@ -442,8 +442,8 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory
             {
                 object usn = FirstValue(entry, "uSNChanged");
                 number = Math.Max(number, usn == null
-                    ? DateTime.ParseExact(((string)FirstValue(entry, "entryCSN")).Substring(0, 21), "yyyyMMddHHmmss.ffffff",
-                        CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal).Ticks
+                    ? DateTimeHelper.ToUnixTimestamp(DateTime.ParseExact(((string)FirstValue(entry, "entryCSN")).Substring(0, 21), "yyyyMMddHHmmss.ffffff",
+                        CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal))
                     : LargeInteger(usn));
             }
             return number;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Melvator.DrasaVio.DataStore;
 using Melvator.DrasaVio.DataStore.ActiveDirectory;
 using Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration;
@@ -185,6 +186,7 @@ namespace Security.Tests.ActiveDirectoryStore
             string hash = store.GetSettingsRevisionHash();
             long number = store.GetSettingsLocalCommitNumber(), secureNumber = store.GetSecureSettingsLocalCommitNumber();
 
+            Thread.Sleep(1000); // the stand-in directory's commit number counts seconds
             store.CreateSetting(new DrasaVioSetting("Probe", "1"));
             Assert.ThrowsAny<Exception>(() => store.CreateSetting(new DrasaVioSetting("Probe", "x")));
             Assert.Equal("1", store.RetrieveSetting("Probe").Value);
@@ -192,7 +194,9 @@ namespace Security.Tests.ActiveDirectoryStore
             Assert.Contains("Probe", store.ListSettings());
             Assert.NotEqual(hash, hash = store.GetSettingsRevisionHash());
             Assert.True(number < (number = store.GetSettingsLocalCommitNumber()));
+            Assert.InRange(number, 1, uint.MaxValue); // a member's settings cache reads it as a uint
 
+            Thread.Sleep(1000);
             store.StoreSetting(new DrasaVioSetting("Probe", "2"));
             Assert.Equal("2", store.RetrieveSetting("Probe").Value);
             Assert.NotEqual(hash, hash = store.GetSettingsRevisionHash());
