@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Xml.Linq;
 using log4net;
 using Melvator.Configuration;
 using Melvator.DrasaVio.DataStore;
@@ -26,7 +24,6 @@ namespace Security.Tests.NpsRadius
     /// </summary>
     public sealed class NpsRadiusPinTests : IClassFixture<SlapdFixture>, IDisposable
     {
-        const string PolicyPath = @"Software\Policies\Melvator Software\DrasaVio";
         static readonly string Domain = DomainConfigUtil.GetDomainInfo().DomainNameFlat;
         readonly LanriTraCore core = new LanriTraCore();
         readonly IDataStore store;
@@ -34,13 +31,8 @@ namespace Security.Tests.NpsRadius
         public NpsRadiusPinTests(SlapdFixture directory)
         {
             store = directory.Store;
-            string shipped = Path.Combine(Path.GetDirectoryName(typeof(NpsRadiusPinTests).Assembly.Location),
-                "registry-ad", "LocalMachine", "software", "policies", "melvator software", "drasavio", "values.xml");
-            using (RegistryKey policy = Registry.LocalMachine.CreateSubKey(PolicyPath))
+            using (RegistryKey policy = directory.WriteShippedPolicy())
             {
-                foreach (XElement value in XDocument.Load(shipped).Root.Elements("value"))
-                    policy.SetValue((string)value.Attribute("name"), value.Value);
-                policy.SetValue("DomainControllerName", "127.0.0.1:" + directory.Port);
                 // The domain controller's settings class maps domains through the forest API,
                 // which Mono lacks.
                 policy.SetValue("DSCS", typeof(DataStoreCachingSettings).AssemblyQualifiedName);
@@ -56,7 +48,7 @@ namespace Security.Tests.NpsRadius
         public void Dispose()
         {
             core.StopService();
-            Registry.LocalMachine.DeleteSubKeyTree(PolicyPath, false);
+            Registry.LocalMachine.DeleteSubKeyTree(SlapdFixture.PolicyPath, false);
             RegistryUtilities.ClearSubKey(RegistryUtilities.SETTINGS_PATH, DataStoreCachingSettings.CACHE_SUBKEY);
             LogManager.GetRepository().ResetConfiguration();
         }

@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Xml.Linq;
 using Melvator.Configuration;
 using Melvator.DrasaVio.DataStore.ActiveDirectory;
+using Microsoft.Win32;
 
 namespace Security.Tests.ActiveDirectoryStore
 {
@@ -14,6 +16,7 @@ namespace Security.Tests.ActiveDirectoryStore
     {
         public const string Admin = "CN=admin,DC=example,DC=com";
         public const string Partition = "DC=DrasaVio,DC=example,DC=com";
+        public const string PolicyPath = @"Software\Policies\Melvator Software\DrasaVio";
         public readonly int Port = TestEnvironment.FreePort();
         public readonly ActiveDirectoryDataStore Store;
         readonly string folder = Path.Combine(TestEnvironment.Root, "slapd-" + Guid.NewGuid().ToString("N"));
@@ -30,6 +33,21 @@ namespace Security.Tests.ActiveDirectoryStore
         {
             Store.Dispose();
             Run("/bin/sh", Script + " stop " + folder, null);
+        }
+
+        /// <summary>
+        /// Writes 002's shipped registry-ad policy key, pointed at this directory, and hands it back
+        /// open; the caller deletes PolicyPath when done.
+        /// </summary>
+        public RegistryKey WriteShippedPolicy()
+        {
+            string shipped = Path.Combine(Path.GetDirectoryName(typeof(SlapdFixture).Assembly.Location),
+                "registry-ad", "LocalMachine", "software", "policies", "melvator software", "drasavio", "values.xml");
+            RegistryKey policy = Registry.LocalMachine.CreateSubKey(PolicyPath);
+            foreach (XElement value in XDocument.Load(shipped).Root.Elements("value"))
+                policy.SetValue((string)value.Attribute("name"), value.Value);
+            policy.SetValue("DomainControllerName", "127.0.0.1:" + Port);
+            return policy;
         }
 
         public static DictionaryConfiguration Settings(string password, int port)
