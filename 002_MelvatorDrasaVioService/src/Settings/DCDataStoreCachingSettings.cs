@@ -861,11 +861,16 @@ namespace Melvator.DrasaVio.Service.Settings
                                                              ErrorDialog = false,
                                                              WindowStyle = ProcessWindowStyle.Hidden });
 
-        p.WaitForExit(10000);
+        using (p) {
+          // A helper still running after the wait is killed rather than left alive, and counts as
+          // a failure.
+          if (!p.WaitForExit(10000)) {
+            p.Kill();
+            return false;
+          }
 
-        // If the helper is still running after the wait, reading ExitCode throws, and that throw
-        // lands in the catch as a failure.
-        return p.ExitCode == 42;
+          return p.ExitCode == 42;
+        }
       } catch (Exception ) {
         // Pretend it didn't work.
       }
@@ -908,16 +913,16 @@ namespace Melvator.DrasaVio.Service.Settings
                   foreach (TopLevelName tln in fti.TopLevelNames) {
                     if (tln.Status == TopLevelNameStatus.Enabled) {
                       log.DebugFormat("Enabled UPN route: {0}->{1}", tln.Name, fti.TargetName);
-                      // Dictionary.Add throws on a duplicate suffix. That abort is caught by the
-                      // top-level catch, so domainsRead stays false.
-                      this.forestByUPNSuffix.Add (tln.Name.ToLowerInvariant(), fti.TargetName.ToLowerInvariant());
+                      // Set rather than added: a retry after a failed attempt meets the suffixes
+                      // that attempt already routed.
+                      this.forestByUPNSuffix[tln.Name.ToLowerInvariant()] = fti.TargetName.ToLowerInvariant();
                     }
                   }
                   foreach (string ex_tln in fti.ExcludedTopLevelNames) {
                     log.DebugFormat("UPN route exception: {0}-> my forest ({1})", ex_tln, currentForest.Name);
                     // Excluded suffixes are routed back to this forest, so the UPN lookup stops
                     // searching the trusting forest for them.
-                    this.forestByUPNSuffix.Add (ex_tln.ToLowerInvariant(), currentForest.Name);
+                    this.forestByUPNSuffix[ex_tln.ToLowerInvariant()] = currentForest.Name;
                   }
                 }
               } else {
@@ -1099,7 +1104,8 @@ namespace Melvator.DrasaVio.Service.Settings
                                      UPN, StringUtil.LDAPEscapeSearchAttribute(upn),
                                      SAM, StringUtil.LDAPEscapeSearchAttribute(parts [0]),
                                      UPN);
-          foreach (SearchResult sr in ds.FindAll ()) {
+          using (var srl = ds.FindAll ())
+          foreach (SearchResult sr in srl) {
             string srUPN = this.GetPropertyStringOrNull(sr, UPN)?.ToLowerInvariant();
             string saml  = this.GetPropertyStringOrNull(sr, SAM)?.ToLowerInvariant();
             string dn    = this.GetPropertyStringOrNull(sr, DN)?.ToLowerInvariant();
@@ -1221,7 +1227,8 @@ namespace Melvator.DrasaVio.Service.Settings
 
             ds.Filter = string.Format ("(&({0}={1})(objectClass=user))",
                                        SAM, StringUtil.LDAPEscapeSearchAttribute(nbUsername));
-            foreach (SearchResult sr in ds.FindAll ()) {
+            using (var srl = ds.FindAll ())
+            foreach (SearchResult sr in srl) {
               string srUPN = this.GetPropertyStringOrNull(sr, UPN)?.ToLowerInvariant(); // Optional, may be null
               string dn    = this.GetPropertyStringOrNull(sr, DN)?.ToLowerInvariant(); 
 
@@ -1353,10 +1360,11 @@ namespace Melvator.DrasaVio.Service.Settings
             return false;
           }
 
+          Regex regex = new Regex(regexStr, RegexOptions.IgnoreCase);
           using (Locker.WriteLock (this.settingsLock)) {
-            this.regexSettings[settingName] = new Regex(regexStr, RegexOptions.IgnoreCase);
+            this.regexSettings[settingName] = regex;
           }
-          return this.regexSettings[settingName].IsMatch(testString);
+          return regex.IsMatch(testString);
         }
       }
     }

@@ -384,11 +384,12 @@ namespace Melvator.DrasaVio.Service.Settings
                 // An empty or missing pattern matches nothing; otherwise the pattern is compiled
                 // once and reused, case-insensitive.
                 if (regexString == String.Empty) return false;
+                var regex = new Regex(regexString, RegexOptions.IgnoreCase);
                 using (var wl = Locker.WriteLock(settingsLock))
                 {
-                    regexSettings[settingName] = new Regex(regexString, RegexOptions.IgnoreCase);
+                    regexSettings[settingName] = regex;
                 }
-                return regexSettings[settingName].IsMatch(testString);
+                return regex.IsMatch(testString);
             }
         }
         DrasaVioNLCacheLookupResponse LookupUserInCache(string domain, string username)
