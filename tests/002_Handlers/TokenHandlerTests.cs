@@ -97,12 +97,13 @@ namespace Security.Tests.Handlers
         }
 
         [Fact]
-        public void TheCurrentCodeOfARecoveryTotpTokenIsReturnedAndOtherTokensAreRefused()
+        public void TheCurrentCodeOfARecoveryTotpTokenIsReturnedAndOtherOrDisabledTokensAreRefused()
         {
             byte[] secret = System.Text.Encoding.ASCII.GetBytes("12345678901234567890");
             Assert.Equal("287082", Hotp(secret, 1)); // RFC 4226 appendix D
             string id = store.Seed(new DrasaVioKey { Username = "otp", Domain = "CORP", TokenType = DrasaVioKey.TokenTypes.RecoveryOath, OathSecret = Hex.Encode(secret), OathInterval = 60 });
             string oath = store.Seed(new DrasaVioKey { Username = "otp", Domain = "CORP", TokenType = DrasaVioKey.TokenTypes.Oath, OathSecret = Hex.Encode(secret) });
+            string disabled = store.Seed(new DrasaVioKey { Username = "otp", Domain = "CORP-Disabled", TokenType = DrasaVioKey.TokenTypes.RecoveryOath, OathSecret = Hex.Encode(secret) });
             Func<string, DrasaVioGetOtpResponse> getOtp = tokenId => SendOnSocket(new DrasaVioMessage { GetOtpRequestMessage = new DrasaVioGetOtpRequest { PublicIdHash = Hex.Decode(tokenId) } }).GetOtpResponseMessage;
 
             long before = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60;
@@ -114,6 +115,7 @@ namespace Security.Tests.Handlers
 
             Assert.Equal(DrasaVioGetOtpStatus.INVALID_TOKEN_TYPE, getOtp(oath).Status);
             Assert.Equal(DrasaVioGetOtpStatus.UNKNOWN_PUBLIC_ID, getOtp(NewId()).Status);
+            Assert.Equal(DrasaVioGetOtpStatus.UNKNOWN_PUBLIC_ID, getOtp(disabled).Status);
         }
 
         [Fact]

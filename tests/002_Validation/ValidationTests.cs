@@ -7,6 +7,7 @@ using log4net;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
 using Melvator.Configuration;
+using Melvator.DrasaVio.Auth;
 using Melvator.DrasaVio.DataStore;
 using Melvator.DrasaVio.DataStore.WindowsRegistry;
 using Melvator.DrasaVio.Protocol;
@@ -162,6 +163,7 @@ namespace Security.Tests.Validation
             byte[] publicId = SeedYubiKey("rw-" + NewId(), aesKey);
             var factory = new StandardValidationHandlerFactory();
             factory.Configure(new DictionaryConfiguration { ["OtpReplayWindowCleanupInterval"] = "100" });
+            IMessageHandler early = factory.CreateNewMessageHandler(null);
             service.Core.AddHandlerFactory(typeof(DrasaVioValidationRequest), factory);
             var factoryLog = (Logger)LogManager.GetLogger(typeof(StandardValidationHandlerFactory)).Logger;
             factoryLog.Level = Level.Debug;
@@ -181,11 +183,30 @@ namespace Security.Tests.Validation
                 var events = Logged(() => Thread.Sleep(3500));
                 Assert.Contains(events, e => e.RenderedMessage.StartsWith("Cleaned up 1 replay windows"));
                 Assert.Equal(DrasaVioValidationStatus.Replay, Validate(next, fromApp).Status);
+                // A handler made before those cleanup cycles shares the windows it opens with the later ones.
+                service.Core.AddHandlerFactory(typeof(DrasaVioValidationRequest), new FirstThen { First = early, Then = factory });
+                string last = YubiOtp(publicId, aesKey, 1, 2);
+                Assert.Equal(DrasaVioValidationStatus.Success, Validate(last, fromApp).Status);
+                Assert.Equal(DrasaVioValidationStatus.Success, Validate(last, fromApp).Status);
             }
             finally
             {
                 foreach (var s in settings) Setting(s.Key, null);
                 factoryLog.Level = null;
+            }
+        }
+
+        /// <summary>Hands out a given handler once, then the factory's.</summary>
+        sealed class FirstThen : IMessageHandlerFactory
+        {
+            public IMessageHandler First;
+            public IMessageHandlerFactory Then;
+
+            public IMessageHandler CreateNewMessageHandler(Melvator.DrasaVio.IAuthContext context)
+            {
+                IMessageHandler handler = First ?? Then.CreateNewMessageHandler(context);
+                First = null;
+                return handler;
             }
         }
 

@@ -32,6 +32,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 			DrasaVioKey.Fields.OATH_COUNTER |
 			DrasaVioKey.Fields.OATH_INTERVAL |
 			DrasaVioKey.Fields.TOKEN_TYPE |
+			DrasaVioKey.Fields.DOMAIN |
 			DrasaVioKey.Fields.ACTIVE;
 
 		public override void Dispose()
@@ -106,6 +107,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 		{
 			key = Context.DataStore.RetrieveDrasaVioKey(otpLookupId, RETRIEVE_FIELDS);
 			if (key == null) throw new UnknownPublicIdException("Unknown public ID hash: " + otpLookupId);
+			// A disabled token keeps its record under the domain "{domain}-Disabled" (DisableToken).
+			if (key.Domain != null && key.Domain.EndsWith("-Disabled")) throw new UnknownPublicIdException("Disabled public ID hash: " + otpLookupId);
 			if (key.TokenType != DrasaVioKey.TokenTypes.OathTotp) throw new WrongTokenTypeException();
 
 			log.Debug("Retrieved key data");

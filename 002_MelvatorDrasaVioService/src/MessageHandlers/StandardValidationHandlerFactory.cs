@@ -210,9 +210,11 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                         // E.g. 5 windows before and 3 kept gives 2 deleted; afterCount never
                         // exceeds beforeCount, so the unsigned subtraction cannot wrap.
                         deletedWindowCount = (beforeCount - afterCount);
-                        // The swap happens under the write lock so no reader sees a half-built
-                        // map.
-                        replayWindows = windowsCopy;
+                        // The kept windows go back into the same dictionary, which every handler
+                        // holds, under the write lock so no reader sees a half-built map.
+                        replayWindows.Clear();
+                        foreach (KeyValuePair<string, IList<ReplayWindow>> kept in windowsCopy)
+                            replayWindows[kept.Key] = kept.Value;
                     }
 
                     log.DebugFormat("Cleaned up {0} replay windows and {1} OATH OTPs.", deletedWindowCount, deletedOtpCount);
