@@ -80,6 +80,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
             log.DebugFormat("Splitting OTP string.");
 
             var publicIdHashLength = int.Parse(Context.Settings.GetString("PublicIDLength", "32"));
+            if (otp == null || otp.Length < publicIdHashLength) throw new YubiDecodeException("OTP too short to hold a public ID.");
             publicIdBytes = ModHex.Decode(otp.Substring(0, publicIdHashLength))[0];
         }
 

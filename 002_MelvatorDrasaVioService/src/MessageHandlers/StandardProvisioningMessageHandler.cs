@@ -87,6 +87,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                     throw new AuthenticationException ("Tried to associate to an already associated key");
                 }
 
+                if (request.SubType == DrasaVioProvisionSubType.INIT_AND_ASSOCIATE && (request.PasswordHash == null || request.PasswordHash.Length == 0 || request.Otp == null || request.Otp.Length == 0)) {
+                    throw new ArgumentException ("This operation requires an OTP and plain password hash");
+                }
+
                 userData.Domain = request.Domain;
                 userData.Username = request.Username;
 
@@ -268,7 +272,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
             if (userDataExisting != null) {
                 log.InfoFormat ("Oath token already exists {0}\\{1}", userDataExisting.Domain, userDataExisting.Username);
                 if (request.TokenType != DrasaVioTokenType.DRASAVIO_OTP_WINDOWS_GLOBAL_OFFLINE_TOKEN) {
-                    AuditLog.Failure (Context, AUDIT_SUBSYSTEM, userData.Username, userData.Domain, "Key already associated.");
+                    AuditLog.Failure (Context, AUDIT_SUBSYSTEM, userDataExisting.Username, userDataExisting.Domain, "Key already associated.");
                 }
                 else {
                     if (userDataExisting.Domain.Equals (request.Domain, StringComparison.InvariantCultureIgnoreCase) &&
