@@ -135,13 +135,14 @@ namespace Melvator.DrasaVio.Service
         try
         {
           log.InfoFormat("Starting DrasaVio Service Core. (v {0})", LanriTra.DrasaVioVersion);
-          // Configure runs only once per instance. A stop and a later start reuse the same
-          // connectors and handlers rather than building and subscribing them a second time. The
-          // connectors of a Configure that failed are dropped, so its retry does not add them twice.
+          // Configure builds the connectors and handlers only once per instance. A stop and a later
+          // start reuse them rather than building and subscribing them a second time, and build
+          // afresh the data store, security, settings and cache coordinator that the stop disposed.
+          // The connectors of a Configure that failed are dropped, so its retry does not add them twice.
           int configuredConnectors = connectors.Count;
           try
           {
-            if (!_configured) Configure();
+            Configure();
           }
           catch
           {
@@ -225,21 +226,24 @@ namespace Melvator.DrasaVio.Service
 
       using (config)
       {
-        log.Debug("Configuring connectors.");
-        using (IConfiguration connectorsConfig = ConfigUtil.GetRequiredChild(config, "Connectors"))
+        if (!_configured)
         {
-          foreach (IConfiguration childConfig in connectorsConfig.Children)
+          log.Debug("Configuring connectors.");
+          using (IConfiguration connectorsConfig = ConfigUtil.GetRequiredChild(config, "Connectors"))
           {
-            String connectorTypeName = childConfig["ConnectorType"];
-            log.DebugFormat("Creating connector: {0}", connectorTypeName);
-            IConnector connector =
-              Activator.CreateInstance(Type.GetType(connectorTypeName, true))
-              as IConnector;
-            ConfigUtil.Configure(childConfig, connector);
-            connector.MessageReceived += HandleMessage;
-            connectors.Add(connector);
+            foreach (IConfiguration childConfig in connectorsConfig.Children)
+            {
+              String connectorTypeName = childConfig["ConnectorType"];
+              log.DebugFormat("Creating connector: {0}", connectorTypeName);
+              IConnector connector =
+                Activator.CreateInstance(Type.GetType(connectorTypeName, true))
+                as IConnector;
+              ConfigUtil.Configure(childConfig, connector);
+              connector.MessageReceived += HandleMessage;
+              connectors.Add(connector);
 
-            childConfig.Dispose();
+              childConfig.Dispose();
+            }
           }
         }
         if (connectors.Count <= 0)
@@ -247,35 +251,43 @@ namespace Melvator.DrasaVio.Service
           log.Warn("No connectors configured.  The DrasaVio service won't be listening for any requests!");
         }
 
-        String dataStoreType = config["DataStore"];
-        log.DebugFormat("Creating data store: {0}", dataStoreType);
-        dataStore = Activator.CreateInstance(Type.GetType(dataStoreType, true)) as IDataStore;
-        IConfiguration dataStoreConfig = new DictionaryConfiguration();
-        // This default sits behind the main config in the chain, so it applies only when the
-        // config itself has no CustomLdapSource value.
-        dataStoreConfig["CustomLdapSource"] = "true";
-        ConfigUtil.Configure(new ChainedConfiguration(config, dataStoreConfig), dataStore);
-
-        log.Debug("Configuring message handlers.");
-        foreach (IConfiguration childConfig in config.GetChild("MessageHandlers").Children)
+        // A store given to the constructor is kept; the stop disposes and clears the store, so the
+        // start after it creates one from the settings.
+        if (dataStore == null)
         {
-          String requestTypeName = childConfig["MessageType"];
-          String factoryTypeName = childConfig["FactoryType"];
-          // Entries that lack a message type or a factory type are logged and skipped, not treated
-          // as errors.
-          if (requestTypeName != "" && factoryTypeName != "")
+          String dataStoreType = config["DataStore"];
+          log.DebugFormat("Creating data store: {0}", dataStoreType);
+          dataStore = Activator.CreateInstance(Type.GetType(dataStoreType, true)) as IDataStore;
+          IConfiguration dataStoreConfig = new DictionaryConfiguration();
+          // This default sits behind the main config in the chain, so it applies only when the
+          // config itself has no CustomLdapSource value.
+          dataStoreConfig["CustomLdapSource"] = "true";
+          ConfigUtil.Configure(new ChainedConfiguration(config, dataStoreConfig), dataStore);
+        }
+
+        if (!_configured)
+        {
+          log.Debug("Configuring message handlers.");
+          foreach (IConfiguration childConfig in config.GetChild("MessageHandlers").Children)
           {
-            log.DebugFormat("Creating message handler: {0} -> {1}", requestTypeName, factoryTypeName);
-            Type requestType = Type.GetType(requestTypeName, true);
-            IMessageHandlerFactory factory = Activator.CreateInstance(Type.GetType(factoryTypeName, true)) as IMessageHandlerFactory;
-            ConfigUtil.Configure(childConfig, factory);
-            AddHandlerFactory(requestType, factory);
+            String requestTypeName = childConfig["MessageType"];
+            String factoryTypeName = childConfig["FactoryType"];
+            // Entries that lack a message type or a factory type are logged and skipped, not treated
+            // as errors.
+            if (requestTypeName != "" && factoryTypeName != "")
+            {
+              log.DebugFormat("Creating message handler: {0} -> {1}", requestTypeName, factoryTypeName);
+              Type requestType = Type.GetType(requestTypeName, true);
+              IMessageHandlerFactory factory = Activator.CreateInstance(Type.GetType(factoryTypeName, true)) as IMessageHandlerFactory;
+              ConfigUtil.Configure(childConfig, factory);
+              AddHandlerFactory(requestType, factory);
+            }
+            else
+            {
+              log.DebugFormat("No MessageType or FactoryType under {0}", childConfig.Name);
+            }
+            childConfig.Dispose();
           }
-          else
-          {
-            log.DebugFormat("No MessageType or FactoryType under {0}", childConfig.Name);
-          }
-          childConfig.Dispose();
         }
 
         log.Debug("Configuring cache.");
@@ -402,6 +414,7 @@ namespace Melvator.DrasaVio.Service
     private void StopDataStore()
     {
       DisposeUtil.SafeDispose(dataStore);
+      dataStore = null;
     }
 
     private void StartCache()
@@ -772,15 +785,16 @@ namespace Melvator.DrasaVio.Service
       string toDir = System.IO.Path.GetDirectoryName(to);
       // split file name without extension at first _
       string fromBase = System.IO.Path.GetFileNameWithoutExtension(from);
-      // The failover file name must contain an underscore. "SRV01_x.elog" gives the prefix "SRV01"
-      // and the extension ".elog", so every "SRV01_*.elog" file is moved.
-      fromBase = fromBase.Substring(0, fromBase.IndexOf('_'));
-      // get extension
-      string ext = System.IO.Path.GetExtension(from);
-      LogLog.Debug(typeof(LanriTraCore), 
-        String.Format("DrasaVio: try sweep {0}_*{1} from {2} to {3}", fromBase, ext, fromDir, toDir));
       try
       {
+        // The failover file name must contain an underscore; one without ends the sweep in the
+        // catch below. "SRV01_x.elog" gives the prefix "SRV01" and the extension ".elog", so every
+        // "SRV01_*.elog" file is moved.
+        fromBase = fromBase.Substring(0, fromBase.IndexOf('_'));
+        // get extension
+        string ext = System.IO.Path.GetExtension(from);
+        LogLog.Debug(typeof(LanriTraCore), 
+          String.Format("DrasaVio: try sweep {0}_*{1} from {2} to {3}", fromBase, ext, fromDir, toDir));
         // Nothing moves unless both directories already exist. Any move failure is caught and
         // logged, and it ends the sweep for the remaining files.
         if (System.IO.Directory.Exists(fromDir) && System.IO.Directory.Exists(toDir))

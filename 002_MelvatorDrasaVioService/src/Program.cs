@@ -29,6 +29,9 @@ namespace Melvator.DrasaVio.Service
         public const string TRIGGER_EVENT = @"Global\CSTriggerEvent";
         private EventWaitHandle trigger;
         private RegisteredWaitHandle threadPoolWaiter;
+        // Set by OnStop under the lock each start attempt holds, so no attempt follows the stop, not
+        // even one of a core that did not exist yet when OnStop ran.
+        private bool stopped;
         public static readonly string DrasaVioVersion = typeof(LanriTra).Assembly.GetName().Version.ToString();
 
         public bool Preshutdown { get; private set; }
@@ -87,8 +90,12 @@ namespace Melvator.DrasaVio.Service
             }
             SafeWriteEntry(EVENT_SOURCE, "Stopping DrasaVio Service.", EventLogEntryType.Information);
             // serviceCore is null if the stop arrives before the worker thread has created it.
-            if (serviceCore != null)
-                serviceCore.StopService();
+            lock (this)
+            {
+                if (serviceCore != null)
+                    serviceCore.StopService();
+                stopped = true;
+            }
             base.OnStop();
             // Cleared only after StopService and base.OnStop so the core is stopped before its
             // reference is dropped.
@@ -140,7 +147,11 @@ namespace Melvator.DrasaVio.Service
             {
                 try
                 {
-                    core.StartService();
+                    lock (this)
+                    {
+                        if (stopped) return;
+                        core.StartService();
+                    }
                     serviceOk = true;
                 }
                 catch (Exception)
@@ -148,8 +159,7 @@ namespace Melvator.DrasaVio.Service
                     core.StopService();
                     Thread.Sleep(10000);
                 }
-            } while (!serviceOk && serviceCore == core);
-            if (!serviceOk) return;
+            } while (!serviceOk);
 
             SafeWriteEntry(EVENT_SOURCE, "DrasaVio Service Started.", EventLogEntryType.Information);
 

@@ -9,7 +9,13 @@ using System.Security.Cryptography;
 using System.Threading;
 using log4net;
 using log4net.Ext.ECFileStream;
+using log4net.Util;
+using Melvator.DrasaVio.DataStore;
+using Melvator.DrasaVio.DataStore.WindowsRegistry;
+using Melvator.DrasaVio.Protocol;
 using Melvator.DrasaVio.Service;
+using Melvator.DrasaVio.Service.Connectors;
+using Melvator.DrasaVio.Settings;
 using Melvator.Util;
 using Xunit;
 
@@ -109,6 +115,77 @@ namespace Security.Tests.Service
         }
 
         [Fact]
+        public void AStopBeforeTheStartMadeItsCoreStartsNoCore()
+        {
+            var host = new Host();
+            host.Start();
+            host.Stop();
+            WaitForEntry("DrasaVio Service Stopped.");
+            Thread.Sleep(3000);
+            Assert.DoesNotContain(Entries().Select(e => e.Message), m => m.Contains("Service Started."));
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 7455));
+        }
+
+        static DrasaVioSettingsResponse AllSettings(Func<DrasaVioMessage, DrasaVioMessage> send)
+        {
+            DrasaVioMessage reply = send(new DrasaVioMessage { SettingsRequestMessage = new DrasaVioSettingsRequest { AllSettings = true } });
+            Assert.Null(reply.ErrorMessage);
+            return reply.SettingsResponseMessage;
+        }
+
+        static DrasaVioMessage SendOnSocket(DrasaVioMessage request)
+        {
+            using (var client = new TcpClient("127.0.0.1", 7455))
+                return ServiceFixture.SendFramed(new BinaryWriter(client.GetStream()), new BinaryReader(client.GetStream()), ServiceFixture.Serialize(request));
+        }
+
+        [Fact]
+        public void ACoreStoppedAndStartedAgainServesFromAFreshStore()
+        {
+            var core = new LanriTraCore();
+            core.StartService();
+            core.StopService();
+            core.StartService();
+            try
+            {
+                Assert.Equal(DrasaVioSettingsResponseStatus.Ok, AllSettings(SendOnSocket).Status);
+            }
+            finally
+            {
+                core.StopService();
+            }
+        }
+
+        sealed class HandConnector : IConnector
+        {
+            public event DrasaVioMessageHandler MessageReceived;
+            public DrasaVioMessage Send(DrasaVioMessage request) { return MessageReceived(request); }
+            public void Start() { }
+            public void Stop() { }
+        }
+
+        [Fact]
+        public void ACoreGivenAStoreServesFromThatStore()
+        {
+            string path = @"Software\CoreTests\" + Guid.NewGuid().ToString("N");
+            var store = new RegistryDataStore(Microsoft.Win32.Registry.LocalMachine, path + @"\Keys", path + @"\Hashes",
+                path + @"\Settings", path + @"\Dpapi", path + @"\CacheKeys", path + @"\Upns");
+            store.CreateSetting(new DrasaVioSetting("GivenStore", "yes"));
+            var connector = new HandConnector();
+            var core = new LanriTraCore(connector, store);
+            core.StartService();
+            try
+            {
+                Assert.Contains(AllSettings(connector.Send).SettingPairs, p => p.SettingName == "GivenStore" && p.SettingValue == "yes");
+            }
+            finally
+            {
+                core.StopService();
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(path);
+            }
+        }
+
+        [Fact]
         public void ACoreWhoseConfigurationFailedStartsOnRetryWithItsConnectorsOnce()
         {
             string dataStore = RegistryUtilities.GetRegistrySetting("DataStore");
@@ -162,6 +239,52 @@ namespace Security.Tests.Service
             Assert.Contains("Test.Reconfigure", text);
             Assert.Contains("a debug line", text);
             Assert.Contains("Starting DrasaVio Service Core.", text);
+        }
+
+        [Fact]
+        public void AFailoverNameWithoutAnUnderscoreEndsTheSweepAndTheServiceRuns()
+        {
+            string logDir = Path.Combine(TestEnvironment.Root, "logs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(logDir);
+            // Cached for the start, and served by the store for the reload (the settings cache
+            // loads them from this same service).
+            SetCached("LogThreshold", "DEBUG");
+            SetCached("UNCLogPath", logDir);
+            using (var served = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryDataStore.SETTINGS_PATH))
+            {
+                served.SetValue("LogThreshold", "DEBUG");
+                served.SetValue("UNCLogPath", logDir);
+            }
+            var swept = new ManualResetEvent(false);
+            LogReceivedEventHandler received = (sender, e) => { if (e.LogLog.Message.Contains("exiting sweep")) swept.Set(); };
+            LogLog.LogReceived += received;
+            LogLog.EmitInternalMessages = false;
+            LogLog.InternalDebugging = true;
+            var host = new Host();
+            try
+            {
+                host.Start();
+                WaitForEntry("DrasaVio Service Started.");
+                Assert.True(swept.WaitOne(10000));
+                swept.Reset();
+                var failover = (UniqueFileAppender)LogManager.GetRepository().GetAppenders().First(a => a.Name == "Failover");
+                failover.FilePattern = Path.Combine(logDir, "failover.elog");
+                GlobalSettings.SignalReload();
+                Assert.True(swept.WaitOne(10000));
+                using (var client = new TcpClient("127.0.0.1", 7455)) { }
+            }
+            finally
+            {
+                host.Stop();
+                using (var served = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryDataStore.SETTINGS_PATH))
+                {
+                    served.DeleteValue("LogThreshold");
+                    served.DeleteValue("UNCLogPath");
+                }
+                LogLog.InternalDebugging = false;
+                LogLog.EmitInternalMessages = true;
+                LogLog.LogReceived -= received;
+            }
         }
     }
 }
