@@ -13,9 +13,12 @@ using Melvator.DrasaVio.Auth;
 using Melvator.DrasaVio.DataStore;
 using Melvator.DrasaVio.Protocol;
 using Melvator.DrasaVio.Settings;
+using Melvator.DrasaVio.Common;
 using Melvator.DrasaVio.Service;
+using Melvator.DrasaVio.Service.Connectors;
 using Melvator.DrasaVio.Service.MessageHandlers;
 using Melvator.Util;
+using Security.Tests.ActiveDirectoryStore;
 using Xunit;
 
 namespace Security.Tests.Service
@@ -175,6 +178,61 @@ namespace Security.Tests.Service
             }
 
             public void Dispose() { }
+        }
+    }
+
+    /// <summary>
+    /// The directory user lookup against the stand-in directory.
+    /// </summary>
+    public class LdapConnectorTests : IClassFixture<SlapdFixture>
+    {
+        const string ServiceUser = "svc-lookup";
+        readonly SlapdFixture directory;
+
+        static LdapConnectorTests()
+        {
+            // The shipped list of service users that look up with an anonymous bind is empty.
+            typeof(Constants).GetField("ALLOWED_LDAP_USERNAMES").SetValue(null, new[] { ServiceUser });
+        }
+
+        public LdapConnectorTests(SlapdFixture directory)
+        {
+            this.directory = directory;
+        }
+
+        LdapConnector Connector()
+        {
+            return new LdapConnector("LDAP://127.0.0.1:" + directory.Port + "/DC=example,DC=com", SlapdFixture.Admin, "secret",
+                "(sAMAccountName=$USERNAME)");
+        }
+
+        void AddUser(string name, string expires = null)
+        {
+            directory.Ldap("ldapadd", "", string.Format("dn: CN={0},CN=Users,DC=example,DC=com\nobjectClass: user\ncn: {0}\nsAMAccountName: {0}\n{1}",
+                name, expires == null ? "" : "accountExpires: " + expires + "\n"));
+        }
+
+        [Fact]
+        public void AServiceUserLookupLeavesTheBindAccountForLaterLookups()
+        {
+            AddUser(ServiceUser);
+            AddUser("carol");
+            var connector = Connector();
+            Assert.Equal(ServiceUser, connector.retrieveUser(ServiceUser).Username);
+            Assert.Equal("carol", connector.retrieveUser("carol").Username);
+        }
+
+        [Fact]
+        public void AnExpiryBecomesValidUntilAndAnAccountThatNeverExpiresHasNone()
+        {
+            var expiry = new DateTime(2031, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            AddUser("dave", long.MaxValue.ToString());
+            AddUser("erin", "0");
+            AddUser("frank", expiry.ToFileTimeUtc().ToString());
+            var connector = Connector();
+            Assert.Null(connector.retrieveUser("dave").ValidUntil);
+            Assert.Null(connector.retrieveUser("erin").ValidUntil);
+            Assert.Equal(expiry, connector.retrieveUser("frank").ValidUntil.Value.ToUniversalTime());
         }
     }
 }

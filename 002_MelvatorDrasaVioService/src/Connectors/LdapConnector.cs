@@ -86,13 +86,15 @@ namespace Melvator.DrasaVio.Service.Connectors
                 throw new ArgumentException("ldap server");
             }
 
+            // The bind account of this lookup only; the configured one stays for later lookups.
+            string bindUser = user, bindPw = pw;
             if (Constants.ALLOWED_LDAP_USERNAMES.Where(v => username == v).Any())
             {
                 // The user is trying to login as the service user. This can only work
                 // if the user is enabled as service user by setting the LdapDomain to
                 // an empty string.
-                user = "";
-                pw = "";
+                bindUser = "";
+                bindPw = "";
             }
             else if (String.IsNullOrEmpty(user))
             {
@@ -104,9 +106,7 @@ namespace Melvator.DrasaVio.Service.Connectors
             {
                 List<KeyValuePair<String, String>> retVal = new List<KeyValuePair<string, string>>();
 
-                // The field is qualified because a local named user is declared later in this
-                // block.
-                ldapConnection = new DirectoryEntry(server, this.user, pw);
+                ldapConnection = new DirectoryEntry(server, bindUser, bindPw);
                 // The filter must contain $USERNAME; otherwise every username runs the same query.
                 String ldapQuery = filter.Replace("$USERNAME", EscapeLdapFilterValue(username));
 
@@ -135,27 +135,27 @@ namespace Melvator.DrasaVio.Service.Connectors
 
                     foreach (Object userValue in valueCollection)
                     {
-                        if (USEREMAIL_ATT.Equals(userKey) && userValue != null)
+                        if (USEREMAIL_ATT.Equals(userKey, StringComparison.OrdinalIgnoreCase) && userValue != null)
                         {
                             retUser.Email = (string)userValue;
                         }
 
-                        if (USERPHONE_ATT.Equals(userKey) && userValue != null)
+                        if (USERPHONE_ATT.Equals(userKey, StringComparison.OrdinalIgnoreCase) && userValue != null)
                         {
                             retUser.Phone = (string)userValue;
                         }
 
-                        if (USERMPHONE_ATT.Equals(userKey) && userValue != null)
+                        if (USERMPHONE_ATT.Equals(userKey, StringComparison.OrdinalIgnoreCase) && userValue != null)
                         {
                             retUser.MobilePhone = (string)userValue;
                         }
 
-                        if (USERHPHONE_ATT.Equals(userKey) && userValue != null)
+                        if (USERHPHONE_ATT.Equals(userKey, StringComparison.OrdinalIgnoreCase) && userValue != null)
                         {
                             retUser.HomePhone = (string)userValue;
                         }
 
-                        if (USERCOMPUTERS_ATT.Equals(userKey) && userValue != null)
+                        if (USERCOMPUTERS_ATT.Equals(userKey, StringComparison.OrdinalIgnoreCase) && userValue != null)
                         {
                             // Entries are separated by ':' and each is "name;value", so
                             // "pc1;a:pc2;b" gives pc1=a and pc2=b. An entry without ';' or a
@@ -168,7 +168,7 @@ namespace Melvator.DrasaVio.Service.Connectors
                             }
                         }
 
-                        if (USERROLES_ATT.Equals(userKey) && userValue != null)
+                        if (USERROLES_ATT.Equals(userKey, StringComparison.OrdinalIgnoreCase) && userValue != null)
                         {
                             // Roles are separated by ':' and each is stored as both key and value;
                             // a repeated role throws.
@@ -179,11 +179,14 @@ namespace Melvator.DrasaVio.Service.Connectors
                             }
                         }
 
-                        if (USERVALIDUNTIL_ATT.Equals(userKey) && userValue != null)
+                        if (USERVALIDUNTIL_ATT.Equals(userKey, StringComparison.OrdinalIgnoreCase) && userValue != null)
                         {
                             // The attribute holds a Windows file time as a long in UTC and is
-                            // shown in the server's local time.
-                            var utc = DateTime.FromFileTimeUtc((long)userValue);
+                            // shown in the server's local time. 0 and the largest long mean the
+                            // account never expires, and ValidUntil stays null.
+                            long fileTime = Convert.ToInt64(userValue);
+                            if (fileTime == 0 || fileTime == long.MaxValue) continue;
+                            var utc = DateTime.FromFileTimeUtc(fileTime);
                             var local = utc.ToLocalTime();
                             retUser.ValidUntil = local;
                         }
