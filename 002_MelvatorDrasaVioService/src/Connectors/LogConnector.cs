@@ -90,48 +90,51 @@ namespace Melvator.DrasaVio.Service.Connectors
 		{
 			// Callbacks that fire after Stop, including when the closed socket completes the
 			// pending accept, are ignored here.
-			if (this.isRunning)
-			{
-				bool noAsyncAccept = false;
-				try
+			// Held as Stop holds it, so Stop cannot close the socket between the running check and
+			// EndAccept or the re-arm.
+			lock (syncRoot)
+				if (this.isRunning)
 				{
-					Socket conn = this.listenSocket.EndAccept(async);
-					ClientConnection client = new ClientConnection(conn);
-					LogContext.EnterConnection(client.Id);
-					log.InfoFormat("Accepted connection from {0}", conn.RemoteEndPoint);
-					// happy path
-					ThreadPool.QueueUserWorkItem(HandleConnection, client);
-				}
-				catch (SocketException e)
-				{
-					// one of a few conditions.  Handle special cases
-					log.ErrorFormat("Caught socket exception in AsyncAccept: {0}, {1}", e.ErrorCode, e.ToString());
-
-					// safest thing to do is shut everything down and restart; we don't know what the
-					// hell is going on, after all.
-					if (this.isRunning)
+					bool noAsyncAccept = false;
+					try
 					{
-						// Start already queues a fresh accept, so the finally block must not add a
-						// second one.
-						noAsyncAccept = true;
-						this.Stop();
-						this.Start();
+						Socket conn = this.listenSocket.EndAccept(async);
+						ClientConnection client = new ClientConnection(conn);
+						LogContext.EnterConnection(client.Id);
+						log.InfoFormat("Accepted connection from {0}", conn.RemoteEndPoint);
+						// happy path
+						ThreadPool.QueueUserWorkItem(HandleConnection, client);
+					}
+					catch (SocketException e)
+					{
+						// one of a few conditions.  Handle special cases
+						log.ErrorFormat("Caught socket exception in AsyncAccept: {0}, {1}", e.ErrorCode, e.ToString());
+
+						// safest thing to do is shut everything down and restart; we don't know what the
+						// hell is going on, after all.
+						if (this.isRunning)
+						{
+							// Start already queues a fresh accept, so the finally block must not add a
+							// second one.
+							noAsyncAccept = true;
+							this.Stop();
+							this.Start();
+						}
+					}
+					finally
+					{
+						// always set the context back for the main thread.
+						// Note that Exit always happens first, so even if we
+						// throw an exception, we keep our log context synced.
+						LogContext.ExitConnection();
+
+						// accept another connection after we return
+						if (!noAsyncAccept && this.isRunning)
+						{
+							this.listenSocket.BeginAccept(new AsyncCallback(AsyncAccept), null);
+						}
 					}
 				}
-				finally
-				{
-					// always set the context back for the main thread.
-					// Note that Exit always happens first, so even if we
-					// throw an exception, we keep our log context synced.
-					LogContext.ExitConnection();
-
-					// accept another connection after we return
-					if (!noAsyncAccept && this.isRunning)
-					{
-						this.listenSocket.BeginAccept(new AsyncCallback(AsyncAccept), null);
-					}
-				}
-			}
 		}
 
 		private void HandleConnection(object data)

@@ -165,40 +165,43 @@ namespace Melvator.DrasaVio.Service.Connectors
 		private void AsyncAccept(IAsyncResult async)
 		{
 			
-			if (isRunning)
-			{
-				bool hasError = false;
-				try
+			// Held as Stop holds it, so Stop cannot close the socket between the running check and
+			// EndAccept or the re-arm.
+			lock (syncRoot)
+				if (isRunning)
 				{
-					Socket clientSocket = listenSocket.EndAccept(async);
-					ClientConnection conn = new ClientConnection(clientSocket);
-					LogContext.EnterConnection(conn.Id);
-					log.InfoFormat("Accepted connection from {0}", clientSocket.RemoteEndPoint);
-					ThreadPool.QueueUserWorkItem(new WaitCallback(HandleConnection), conn);
-				}
-				catch (SocketException se)
-				{
-					log.ErrorFormat("Caught socket exception in AsyncAccept: {0}, {1}", se.ErrorCode, se.ToString());
-					// A socket error while running restarts the connector. Start has already armed
-					// a new BeginAccept, so hasError stops the finally block from arming a second
-					// one.
-					if (isRunning)
+					bool hasError = false;
+					try
 					{
-						hasError = true;
-						this.Stop();
-						this.Start();
-					}	
-				}
-				finally
-				{
-					LogContext.ExitConnection();
-					// Re-arming here keeps exactly one accept pending after a normal accept.
-					if (!hasError && isRunning)
+						Socket clientSocket = listenSocket.EndAccept(async);
+						ClientConnection conn = new ClientConnection(clientSocket);
+						LogContext.EnterConnection(conn.Id);
+						log.InfoFormat("Accepted connection from {0}", clientSocket.RemoteEndPoint);
+						ThreadPool.QueueUserWorkItem(new WaitCallback(HandleConnection), conn);
+					}
+					catch (SocketException se)
 					{
-						listenSocket.BeginAccept(new AsyncCallback(AsyncAccept), null);
+						log.ErrorFormat("Caught socket exception in AsyncAccept: {0}, {1}", se.ErrorCode, se.ToString());
+						// A socket error while running restarts the connector. Start has already armed
+						// a new BeginAccept, so hasError stops the finally block from arming a second
+						// one.
+						if (isRunning)
+						{
+							hasError = true;
+							this.Stop();
+							this.Start();
+						}	
+					}
+					finally
+					{
+						LogContext.ExitConnection();
+						// Re-arming here keeps exactly one accept pending after a normal accept.
+						if (!hasError && isRunning)
+						{
+							listenSocket.BeginAccept(new AsyncCallback(AsyncAccept), null);
+						}
 					}
 				}
-			}
 		}
 
 		/// <summary>
