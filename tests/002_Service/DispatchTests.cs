@@ -92,6 +92,9 @@ namespace Security.Tests.Service
             {
                 service.Serve("LogThreshold", "INFO");
                 GlobalSettings.SignalReload();
+                // The reload is awaited, so the next test does not see this one's threshold.
+                for (int i = 0; i < 100 && service.Send(SettingRequest("LogThreshold")).OperationIds != null; i++)
+                    Thread.Sleep(100);
             }
         }
 
