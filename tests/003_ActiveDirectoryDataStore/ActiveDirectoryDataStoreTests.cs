@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Melvator.Configuration;
 using Melvator.DrasaVio.DataStore;
 using Melvator.DrasaVio.DataStore.ActiveDirectory;
 using Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration;
@@ -55,6 +56,31 @@ namespace Security.Tests.ActiveDirectoryStore
             {
                 other.Dispose();
             }
+        }
+
+        /// <summary>
+        /// With no DC name in the settings the name is discovered, and SSL is on unless set.
+        /// </summary>
+        [Theory]
+        [InlineData(null, true)]
+        [InlineData("false", false)]
+        public void ADiscoveredDomainControllerIsReachedOverSSLUnlessSetOtherwise(string ssl, bool expected)
+        {
+            var settings = new DictionaryConfiguration();
+            settings["DomainControllerSSL"] = ssl;
+            Assert.Equal(expected, new ActiveDirectoryDataStoreConfiguration(settings).SSL);
+        }
+
+        [Fact]
+        public void AWritableDomainControllerSetByHandIsKeptWhenTheAccountOrPartitionChanges()
+        {
+            var settings = new DictionaryConfiguration();
+            settings["DomainControllerName"] = "dc1.example.com";
+            var config = new ActiveDirectoryDataStoreConfiguration(settings) { WriteableDomainControllerName = "dc2.example.com" };
+            config.DomainControllerUsername = SlapdFixture.Admin;
+            config.DomainControllerPassword = "secret";
+            config.PartitionName = SlapdFixture.Partition;
+            Assert.Equal(new[] { "dc1.example.com", "dc2.example.com" }, new[] { config.DomainControllerName, config.WriteableDomainControllerName });
         }
 
         [Fact]

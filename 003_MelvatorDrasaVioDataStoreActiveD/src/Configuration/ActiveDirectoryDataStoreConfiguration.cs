@@ -35,9 +35,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
             this.password = config["DomainControllerPassword"];
             this.partition = config["DomainControllerPartition"];
             // Sealing is on unless the setting is exactly "false", while SSL and CustomLdapSource
-            // are on only when the setting is exactly "true".
+            // are on only when the setting is exactly "true". A missing SSL setting stays unset,
+            // so SetDefaults turns SSL on when it has to discover the DC name.
             this.sealing = config["DomainControllerSealing"] != "false";
-            this.ssl = config["DomainControllerSSL"] == "true";
+            this.ssl = config["DomainControllerSSL"] == null ? (bool?)null : config["DomainControllerSSL"] == "true";
             this.customLdapSource = config["CustomLdapSource"] == "true";
 
             // Hooks are installed before SetDefaults, so any directory lookups made while
@@ -258,9 +259,8 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
                     }
                 }
 
-                // This logs the partition as it was before the caller assigns the new default, so
-                // the value shown can be stale.
-                log.DebugFormat("Application partition defaulted to: {0}", HttpUtility.HtmlEncode(this.partition));
+                // Logs the default partition the caller makes of this domain's distinguished name.
+                log.DebugFormat("Application partition defaulted to: {0}", HttpUtility.HtmlEncode("DC=DrasaVio," + defaultPartition));
             } else {
                 defaultPartition = null;
             }
@@ -306,7 +306,12 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
                 if ((info.Flags & (uint)DomainConfigUtil.DSROLE_FLAGS.DS_ROLE_PRIMARY_DS_READONLY_DC) == (uint)DomainConfigUtil.DSROLE_FLAGS.DS_ROLE_PRIMARY_DS_READONLY_DC)
                 {
                     log.DebugFormat("Machine role reports {0}", "DSROLE_PRIMARY_DS_READONLY " + info.Flags);
-                    String writeableDC = Domain.GetComputerDomain().FindDomainController(LocatorOptions.WriteableRequired).Name;
+                    String writeableDC;
+                    using (Domain domain = Domain.GetComputerDomain())
+                    using (DomainController dc = domain.FindDomainController(LocatorOptions.WriteableRequired))
+                    {
+                        writeableDC = dc.Name;
+                    }
 
                     // If the discovered name is not a valid hostname, the field stays empty and
                     // the lookup is tried again on the next read.
@@ -353,7 +358,11 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
                     // the error is only logged.
                     try
                     {
-                        dcName = Domain.GetComputerDomain().FindDomainController(LocatorOptions.WriteableRequired).Name;
+                        using (Domain domain = Domain.GetComputerDomain())
+                        using (DomainController dc = domain.FindDomainController(LocatorOptions.WriteableRequired))
+                        {
+                            dcName = dc.Name;
+                        }
 
                         if (StringUtil.IsWellFormattedHostname(dcName))
                         {
@@ -384,9 +393,9 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
             }
             else
             {
-                log.DebugFormat("DC is specified in the configuration; setting writeable DC to same");
-                // With an explicit DC name, any previously set writable name is overwritten.
-                this.writeableDCName = this.dcName;
+                // An explicitly set writable name is kept; an unset one is filled on first read by
+                // LazySetWriteableDC, with this DC or, on a read-only DC machine, a writable one.
+                log.DebugFormat("DC is specified in the configuration; writeable DC defaults to it when first read");
             }
             this.LazySetDefaultPartitionName();   
 
