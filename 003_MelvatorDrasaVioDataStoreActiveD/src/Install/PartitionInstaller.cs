@@ -346,6 +346,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                     {
                                                         Context.LogMessage("Warning, DrasaVioKeys container does not exist (partition not fully replicated yet?)");
                                                     }
+                                                    else
+                                                    {
+                                                        throw;
+                                                    }
                                                 }
 
                                                 try
@@ -364,6 +368,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                     if (e.ErrorCode == HRESULT_DS_NO_SUCH_OBJECT)
                                                     {
                                                         Context.LogMessage("Warning, DrasaVioHashes container does not exist (partition not fully replicated yet?)");
+                                                    }
+                                                    else
+                                                    {
+                                                        throw;
                                                     }
                                                 }
 
@@ -387,6 +395,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                     {
                                                         Context.LogMessage("Warning, DrasaVioSecureSettings container does not exist (partition not fully replicated yet?)");
                                                     }
+                                                    else
+                                                    {
+                                                        throw;
+                                                    }
                                                 }
 
 
@@ -406,6 +418,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                     if (e.ErrorCode == HRESULT_DS_NO_SUCH_OBJECT)
                                                     {
                                                         Context.LogMessage("Warning, DrasaVioUserPins container does not exist (partition not fully replicated yet?)");
+                                                    }
+                                                    else
+                                                    {
+                                                        throw;
                                                     }
                                                 }
 
@@ -517,6 +533,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                     if (e.ErrorCode == HRESULT_DS_NO_SUCH_OBJECT)
                                                     {
                                                         Context.LogMessage("Warning, DrasaVioKeys container does not exist (partition not fully replicated yet?)");
+                                                    }
+                                                    else
+                                                    {
+                                                        throw;
                                                     }
                                                 }
 
@@ -650,6 +670,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                         {
                                                             Context.LogMessage("Warning, DrasaVioKeys container does not exist (partition not fully replicated yet?)");
                                                         }
+                                                        else
+                                                        {
+                                                            throw;
+                                                        }
                                                     }
                                                 }
 
@@ -672,6 +696,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                     if (e.ErrorCode == HRESULT_DS_NO_SUCH_OBJECT)
                                                     {
                                                         Context.LogMessage("Warning, DrasaVioHashes container does not exist (partition not fully replicated yet?)");
+                                                    }
+                                                    else
+                                                    {
+                                                        throw;
                                                     }
                                                 }
                                                 catch (Win32Exception e)
@@ -784,7 +812,10 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                 var entries = e.Children;
                 foreach (DirectoryEntry childEntry in entries)
                 {
-                    RemoveAccess(childEntry, sidlist, recursive);
+                    using (childEntry)
+                    {
+                        RemoveAccess(childEntry, sidlist, recursive);
+                    }
                 }
             }
             
