@@ -425,9 +425,11 @@ namespace KeyProgrammer
         {
             status_st s1 = new status_st();
             rc = YKLIB_RC.YKLIB_NOT_READY;
-            // Polls every 50 ms until a status read succeeds; rc is always OK on return.
-            while (ykpersDLL.yk_get_status(key, s1) == 0)
+            // Polls every 50 ms until a status read succeeds, for at most 2 s: a key pulled right
+            // after its write never answers again, and rc then stays YKLIB_NOT_READY.
+            for (int tries = 0; ykpersDLL.yk_get_status(key, s1) == 0; tries++)
             {
+                if (tries == 40) return s1;
                 Thread.Sleep(50);
             }
             rc = YKLIB_RC.YKLIB_OK;

@@ -148,12 +148,12 @@ namespace KeyProgrammer
                 if (slot2Nothing.Checked) slot2Operation = KeyOperation.Nothing;
 
                 // This parse runs before the byte-length range check and resets the sequential
-                // counter on every start. Non-numeric text throws here instead of showing an error
-                // box.
-                internalIDCounter = ulong.Parse(publicIdStart.Text);
-                uint publicIdBytes = uint.Parse(PublicIdByteLength.Text);
+                // counter on every start. Text that does not parse as a number (empty or negative
+                // included) in either box shows the range error box too.
+                bool startParsed = ulong.TryParse(publicIdStart.Text, out internalIDCounter);
+                uint publicIdBytes;
                 // 2 to 16 bytes, matching the range shown in the label text.
-                if ((publicIdBytes < 2) || (publicIdBytes > 16))
+                if (!startParsed || !uint.TryParse(PublicIdByteLength.Text, out publicIdBytes) || (publicIdBytes < 2) || (publicIdBytes > 16))
                 {
                     MessageBox.Show("Public ID Bytes out of range", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return false;
@@ -161,7 +161,8 @@ namespace KeyProgrammer
 
                 // The semaphore starts with no free slots and can hold at most one release per
                 // listed port, so it can never count past the number of KeyPort instances that
-                // share it.
+                // share it. The previous run's, whose ports were stopped, is disposed first.
+                if (sem != null) sem.Dispose();
                 sem = new Semaphore(0, portList2.Items.Count);
 
                 for (var i = 0; i < portList2.Items.Count; i++)
@@ -250,6 +251,13 @@ namespace KeyProgrammer
 
         private void importExportWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A failed export keeps the keys and enables Finish again, as a cancelled one does.
+            if (e.Error != null)
+            {
+                MessageBox.Show("Export to xml file failed: " + e.Error.Message);
+                finish.Enabled = true;
+                return;
+            }
             // Emptying the list after the export finishes keeps the next Finish from writing the
             // same secrets again.
             dataItems.Clear();

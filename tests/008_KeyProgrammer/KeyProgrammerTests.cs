@@ -133,6 +133,16 @@ namespace Security.Tests.YubiKeyProgramming
             All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
         }
 
+        /// <summary>Answers the export dialog with the file name given, in place of the one it shows.</summary>
+        public static Action<Form> SaveAs(string file)
+        {
+            return dialog =>
+            {
+                All(dialog).OfType<ComboBox>().First(c => c.Text.EndsWith(".xml")).Text = file;
+                Click(dialog, "Save");
+            };
+        }
+
         /// <summary>
         /// Answers the modal dialogs the form opens, one answer each in turn, from a timer on the
         /// form's thread; a message box's text is added to the list before it is answered.
@@ -151,6 +161,8 @@ namespace Security.Tests.YubiKeyProgramming
                 queue.Dequeue()(dialog);
                 if (queue.Count == 0) timer.Stop();
             };
+            // The answers end with the form shown, so those a failed test leaves answer no later test's dialogs.
+            Application.OpenForms[0].Disposed += (s, e) => timer.Stop();
             timer.Start();
             return said;
         }
@@ -263,18 +275,61 @@ namespace Security.Tests.YubiKeyProgramming
             Assert.Equal(expected, keys.Line("key", line));
         }
 
-        [Fact]
-        public void APublicIdLengthOutOfRangeIsRefused()
+        [Theory]
+        [InlineData("0", "17")]
+        [InlineData("0", "")]
+        [InlineData("0", "sixteen")]
+        [InlineData("-1", "16")]
+        public void APublicIdLengthOutOfRangeOrAStartOrLengthThatIsNoNumberIsRefused(string start, string length)
         {
             using (var form = new ProgrammerForm(new string[0]))
             {
                 form.Show();
-                FormDriver.Field<TextBox>(form, "PublicIdByteLength").Text = "17";
+                FormDriver.Field<TextBox>(form, "publicIdStart").Text = start;
+                FormDriver.Field<TextBox>(form, "PublicIdByteLength").Text = length;
                 List<string> said = FormDriver.Answer(d => FormDriver.Click(d, "Yes"), d => FormDriver.Click(d, "OK"));
                 FormDriver.Field<Button>(form, "operationNext").PerformClick();
                 Assert.Equal(new[] { "Ready to start programming?", "Public ID Bytes out of range" }, said);
                 Assert.Same(FormDriver.Field<TabPage>(form, "chooseOperation"), FormDriver.Field<TabControl>(form, "Steps").SelectedTab);
             }
+        }
+
+        [Fact]
+        public void AKeyPulledRightAfterAWriteEndsTheWaitForItsStatusAsNotReady()
+        {
+            var port = new KeyPort("YubiKey", (context, state, text) => { }, null, EmulatedKeys.Arguments(k => { }));
+            keys.Plug("key", "serial 10\n");
+            SWIGTYPE_p_yubikey_st key = ykpersDLL.yk_open_first_key();
+            Assert.Equal(1, ykpersDLL.yk_write_config(key, null, 1, null));
+            keys.Pull("key");
+            object[] call = { key, null };
+            var wait = new Thread(() => typeof(KeyPort).GetMethod("WaitForReady", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(port, call)) { IsBackground = true };
+            wait.Start();
+            bool ended = wait.Join(10000);
+            ykpersDLL.yk_close_key(key);
+            Assert.True(ended);
+            Assert.Equal(KeyProgrammer.YKLIB_RC.YKLIB_NOT_READY, call[1]);
+        }
+
+        [Fact]
+        public void AnExportThatFailsSaysSoAndKeepsTheKeysForTheNextFinish()
+        {
+            string missing = Path.Combine(TestEnvironment.Root, "missing", "keys.xml"), file = Path.Combine(TestEnvironment.Root, Guid.NewGuid().ToString("N") + ".xml");
+            using (var form = new ProgrammerForm(new string[0]))
+            {
+                form.Show();
+                List<string> said = FormDriver.Answer(d => FormDriver.Click(d, "Yes"), FormDriver.SaveAs(missing), d => FormDriver.Click(d, "OK"), FormDriver.SaveAs(file), d => FormDriver.Click(d, "OK"));
+                FormDriver.Field<Button>(form, "operationNext").PerformClick();
+                form.SaveKey(new DrasaVioKey { PublicId = "0102", PublicIdReadable = "0102" });
+                FormDriver.Field<Button>(form, "finish").PerformClick();
+                EmulatedKeys.WaitFor(() => said.Count == 2);
+                Assert.StartsWith("Export to xml file failed: ", said[1]);
+                Assert.Contains(missing, said[1]);
+                FormDriver.Field<Button>(form, "finish").PerformClick();
+                EmulatedKeys.WaitFor(() => said.Count == 3);
+                Assert.Equal("Export to xml file completed", said[2]);
+            }
+            Assert.Equal("0102", XDocument.Load(file).Descendants("PublicIdReadable").Single().Value);
         }
 
         [Fact]
@@ -321,11 +376,7 @@ namespace Security.Tests.YubiKeyProgramming
                 form.Show();
                 FormDriver.Field<TextBox>(form, "publicIdStart").Text = "5";
                 FormDriver.Field<TextBox>(form, "PublicIdByteLength").Text = "6";
-                List<string> said = FormDriver.Answer(d => FormDriver.Click(d, "Yes"), d => FormDriver.Click(d, "Cancel"), d => FormDriver.Click(d, "OK"), d =>
-                {
-                    FormDriver.All(d).OfType<ComboBox>().First(c => c.Text == "YUBIKEY SECRETS.xml").Text = file;
-                    FormDriver.Click(d, "Save");
-                }, d => FormDriver.Click(d, "OK"));
+                List<string> said = FormDriver.Answer(d => FormDriver.Click(d, "Yes"), d => FormDriver.Click(d, "Cancel"), d => FormDriver.Click(d, "OK"), FormDriver.SaveAs(file), d => FormDriver.Click(d, "OK"));
                 FormDriver.Field<Button>(form, "operationNext").PerformClick();
                 var row = FormDriver.Field<ListView>(form, "portList2").Items[0];
                 keys.Plug("key", "serial 1000009\n");
