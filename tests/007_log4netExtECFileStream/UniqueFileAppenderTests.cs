@@ -26,8 +26,8 @@ namespace Security.Tests.Log4netExt
         }
 
         // One run of a program: configure from XML as a caller does, log through the buffer in
-        // front of the appender (as the service does), shut down.
-        void LogRun(params string[] messages)
+        // front of the appender (as the service does) or straight to it, shut down.
+        void LogRun(string rootAppender, params string[] messages)
         {
             var xml = new XmlDocument();
             xml.LoadXml(string.Format(@"<log4net>
@@ -42,8 +42,8 @@ namespace Security.Tests.Log4netExt
       <conversionPattern value='%level %crlfmessage|' />
     </layout>
   </appender>
-  <root><level value='ALL' /><appender-ref ref='Buffer' /></root>
-</log4net>", Path.Combine(dir, "service.elog"), Sodium.Utilities.BinaryToHex(keys.PublicKey)));
+  <root><level value='ALL' /><appender-ref ref='{2}' /></root>
+</log4net>", Path.Combine(dir, "service.elog"), Sodium.Utilities.BinaryToHex(keys.PublicKey), rootAppender));
             var repository = LogManager.CreateRepository(Guid.NewGuid().ToString());
             XmlConfigurator.Configure(repository, xml.DocumentElement);
             var log = LogManager.GetLogger(repository.Name, "test");
@@ -64,7 +64,7 @@ namespace Security.Tests.Log4netExt
         [Fact]
         public void LoggedTextIsSealedAndReadsBackWithCrlfLineBreaks()
         {
-            LogRun("first line\nsecond part", "plain", "a\r\nb");
+            LogRun("Buffer", "first line\nsecond part", "plain", "a\r\nb");
 
             var file = Assert.Single(Directory.GetFiles(dir));
             Assert.Equal("service.elog", Path.GetFileName(file));
@@ -72,14 +72,27 @@ namespace Security.Tests.Log4netExt
             Assert.Equal("INFO first line\r\nsecond part|INFO plain|INFO a\r\nb|", Decrypt(file));
         }
 
+        /// <summary>
+        /// Events appended one at a time, with no buffer in front, go into the one file and read
+        /// back through the Decrypt transform.
+        /// </summary>
+        [Fact]
+        public void EventsAppendedOneByOneReadBackFromOneFile()
+        {
+            LogRun("Primary", "one", "two", "three");
+
+            var file = Assert.Single(Directory.GetFiles(dir));
+            Assert.Equal("INFO one|INFO two|INFO three|", Decrypt(file));
+        }
+
         [Fact]
         public void SecondRunToTheSamePatternMakesANewUniqueFileBesideTheFirst()
         {
-            LogRun("one", "two");
+            LogRun("Buffer", "one", "two");
             var first = Path.Combine(dir, "service.elog");
             var firstBytes = File.ReadAllBytes(first);
 
-            LogRun("three", "four");
+            LogRun("Buffer", "three", "four");
 
             var files = Directory.GetFiles(dir);
             Assert.Equal(2, files.Length);
