@@ -126,13 +126,13 @@ namespace Melvator.DrasaVio.CSALnetClient {
         }
 
         /// <summary>
-        /// Does nothing if Initialize never ran.
+        /// Frees the package name and any LSA connection; the native library is finalized only if
+        /// Initialize finished.
         /// </summary>
         private void Cleanup(bool disposing) {
+            bool initialized;
             lock (this) {
-                if (!_initialized) {
-                    return;
-                }
+                initialized = _initialized;
             }
 
             _initialized = false;
@@ -146,7 +146,9 @@ namespace Melvator.DrasaVio.CSALnetClient {
                 authPackageName.Buffer = IntPtr.Zero;
             }
 
-            CSALcClientFinalize();
+            if (initialized) {
+                CSALcClientFinalize();
+            }
 
             // Only the Dispose path suppresses the finalizer, so a disposed client is not cleaned
             // up a second time.
@@ -170,7 +172,9 @@ namespace Melvator.DrasaVio.CSALnetClient {
             uint opId = 0;
             // Post-increment, so the first request carries 0; the uint wraps back to 0 after
             // 4294967295.
-            opId = _operationId++;
+            lock (this) {
+                opId = _operationId++;
+            }
             // Machine name and process id, for example "WS01:4120". Together with opId this tags
             // each request so it can be matched in the logs.
             string connId = string.Format("{0}:{1}", Environment.MachineName, System.Diagnostics.Process.GetCurrentProcess().Id);
@@ -196,18 +200,18 @@ namespace Melvator.DrasaVio.CSALnetClient {
             uint clientError = 0;
 
             // The return value is the LSA status for the call itself; protocolStatusR is the value
-            // the package reports.
+            // the package reports, defined only when the call itself succeeded.
             clientError = LsaCallAuthenticationPackage(lsa, authPackageId, bufferS, bufferS.Length, out bufferR, out bufferLengthR, out protocolStatusR);
 
-            // Only a package status of 2 is accepted. The exception carries the LSA status, not
-            // the package status.
-            if (protocolStatusR != 2) {
-                // The request bytes are logged in hex so that a failing message can be inspected.
-                log.DebugFormat("Failing proto buffer was {0} bytes: {1}", bufferS.Length, ByteUtil.ToSafeHexString(bufferS));
-                throw new LsaOperationException("LsaCallAuthenticationPackage", clientError);
-            }
-
             try {
+                // Only a successful call with a package status of 2 is accepted. The exception
+                // carries the LSA status, or the package status when the call itself succeeded.
+                if (clientError != STATUS_SUCCESS || protocolStatusR != 2) {
+                    // The request bytes are logged in hex so that a failing message can be inspected.
+                    log.DebugFormat("Failing proto buffer was {0} bytes: {1}", bufferS.Length, ByteUtil.ToSafeHexString(bufferS));
+                    throw new LsaOperationException("LsaCallAuthenticationPackage", clientError != STATUS_SUCCESS ? clientError : protocolStatusR);
+                }
+
                 // If the package returns no buffer or a zero length, an empty response object is
                 // returned, never null.
                 byte[] bufferArr = new byte[bufferLengthR];
