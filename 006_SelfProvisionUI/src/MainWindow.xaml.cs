@@ -135,7 +135,7 @@ namespace SelfProvisionUI
 
         /// <summary>
         /// The client is created and initialised on first use only. Closing disposes it through
-        /// _client.
+        /// _client if it was created.
         /// </summary>
         readonly Lazy<Client> lazyClient = new Lazy<Client>(() =>
         {
@@ -441,7 +441,8 @@ namespace SelfProvisionUI
 
         /// <summary>
         /// Runs one status check, retrying until it passes. Each failure shows its message with
-        /// "Try Again" / "Quit" and waits 500 ms before the next try. Returns only true.
+        /// "Try Again" / "Quit" and waits 500 ms before the next try. Returns true once the check
+        /// passes, or false when Quit has closed the window.
         /// </summary>
         async Task<bool> CheckStatus(Statuses item, string errorMessage)
         {
@@ -513,7 +514,9 @@ namespace SelfProvisionUI
                 _ = await UpdateStatus(status, ((CheckStatusOutcome)false).ToColor(), false);
                 if (!await ShowError(errmsg))
                 {
-                    Close();
+                    // The checks may run on a pool thread, so the window is closed on its own.
+                    await Dispatcher.InvokeAsync(() => Close());
+                    return false;
                 }
                 _ = await UpdateStatus(status, StatusControl.Colors.Yellow, true);
                 await Task.Delay(500);
@@ -572,7 +575,7 @@ namespace SelfProvisionUI
             if (!_Connected)
             {
                 await Task.Delay(500);
-                var pingSender = new Ping();
+                using var pingSender = new Ping();
                 var options = new PingOptions();
                 options.DontFragment = true;
                 var data = "DrasaVio";
@@ -1495,10 +1498,11 @@ namespace SelfProvisionUI
                 await UpdateStatus(Statuses.LogonCache, StatusControl.Colors.Green, true);
                 await ShowMessage("Wait for credential to be cached...");
                 // The wait is for instance ID 25 or 26 in the "DrasaVio Security" log.
-                var eventTask = WaitForEvent("DrasaVio Security", new List<long> { 25, 26 });
+                var timeout = Task.Delay(10000);
+                var eventTask = WaitForEvent("DrasaVio Security", new List<long> { 25, 26 }, timeout);
                 // If neither entry appears within 10 s, this counts as a failure. The light turns
                 // Red and the user may retry the whole caching step.
-                var task = await Task.WhenAny(Task.Delay(10000), eventTask);
+                var task = await Task.WhenAny(timeout, eventTask);
                 if (task != eventTask)
                 {
                     await UpdateStatus(Statuses.LogonCache, StatusControl.Colors.Red, false);
@@ -1518,7 +1522,7 @@ namespace SelfProvisionUI
             }
             return true;
         }
-        async Task<EventLogEntry> WaitForEvent(string logname, IEnumerable<long> ids)
+        async Task<EventLogEntry> WaitForEvent(string logname, IEnumerable<long> ids, Task timeout)
         {
             var written = new TaskCompletionSource<EventLogEntry>();
             // Reads the log on the local machine ("."). The source name is used only to open it.
@@ -1535,8 +1539,11 @@ namespace SelfProvisionUI
                 // Only entries written after this point raise EntryWritten. An entry written
                 // earlier is never seen.
                 log.EnableRaisingEvents = true;
-                return await written.Task;
+                // The log is watched only until the caller's timeout passes; then it is closed and
+                // the returned task is left waiting.
+                await Task.WhenAny(written.Task, timeout);
             }
+            return await written.Task;
         }
 
         async Task<bool> NewOath(bool online)
@@ -1827,7 +1834,10 @@ namespace SelfProvisionUI
 
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
-            _client.Dispose();
+            if (lazyClient.IsValueCreated)
+            {
+                _client.Dispose();
+            }
         }
 
         private void window_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -1841,8 +1851,8 @@ namespace SelfProvisionUI
             var workingArea = currentScreen.WorkingArea;
             int centreX = (int)Math.Floor((workingArea.Width * wpfUnitsX));
             int centreY = (int)Math.Floor((workingArea.Height * wpfUnitsX));
-            Application.Current.MainWindow.Left = (centreX - e.NewSize.Width * wpfUnitsX) / 2 + workingArea.Left * wpfUnitsX;
-            Application.Current.MainWindow.Top = (centreY - e.NewSize.Height * wpfUnitsX) / 2 + workingArea.Top * wpfUnitsX;
+            Application.Current.MainWindow.Left = (centreX - e.NewSize.Width) / 2 + workingArea.Left * wpfUnitsX;
+            Application.Current.MainWindow.Top = (centreY - e.NewSize.Height) / 2 + workingArea.Top * wpfUnitsX;
         }
 
         /*
