@@ -118,8 +118,8 @@ namespace log4net.Ext.ECFileStream
                 try
                 {
                     CreateECStream( m_filename, m_append, FileShare.Read );
-                    // Any reopen of the same file must append, or the file would be truncated and
-                    // what it holds lost.
+                    // Any reopen after a release must append, or the file would be truncated and
+                    // earlier segments lost.
                     m_append = true;
                 }
                 catch ( Exception e )
@@ -134,10 +134,9 @@ namespace log4net.Ext.ECFileStream
 
         public override void ReleaseLock()
         {
-            // The stream stays open until CloseFile, so every append to the file goes into one
-            // compressed and sealed stream, which the Decrypt transform reads back; sealed boxes
-            // carry no length, so separate segments could not be split apart.
-            m_deflateStream?.Flush();
+            // Each acquire and release pair leaves its own compressed and sealed segment in the
+            // file.
+            FinalizeStream();
         }
 
         public override void ActivateOptions()

@@ -47,13 +47,15 @@ namespace log4net.Ext.ECFileStream
         {
             AdjustFileBeforeAppend();
             base.Append( loggingEvent );
+            didAnAppendOnThisFileAlready = true;
         }
 
         protected override void Append( LoggingEvent[] loggingEvents )
         {
             AdjustFileBeforeAppend();
             base.Append( loggingEvents );
-            // Only this batch overload marks the file as already written.
+            // Either overload marks the file as written, so the next append goes to a new file:
+            // each append is sealed as its own stream, and a file holds one stream.
             didAnAppendOnThisFileAlready = true;
         }
 

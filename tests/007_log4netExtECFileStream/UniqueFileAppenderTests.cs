@@ -73,16 +73,17 @@ namespace Security.Tests.Log4netExt
         }
 
         /// <summary>
-        /// Events appended one at a time, with no buffer in front, go into the one file and read
-        /// back through the Decrypt transform.
+        /// Events appended one at a time, with no buffer in front, each go into a file of their
+        /// own that reads back through the Decrypt transform.
         /// </summary>
         [Fact]
-        public void EventsAppendedOneByOneReadBackFromOneFile()
+        public void EventsAppendedOneByOneEachReadBackFromTheirOwnFile()
         {
             LogRun("Primary", "one", "two", "three");
 
-            var file = Assert.Single(Directory.GetFiles(dir));
-            Assert.Equal("INFO one|INFO two|INFO three|", Decrypt(file));
+            var texts = Array.ConvertAll(Directory.GetFiles(dir), Decrypt);
+            Array.Sort(texts);
+            Assert.Equal(new[] { "INFO one|", "INFO three|", "INFO two|" }, texts);
         }
 
         [Fact]
