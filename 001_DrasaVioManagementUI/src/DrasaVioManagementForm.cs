@@ -956,9 +956,9 @@ namespace DrasaVioManagementUI
 				foreach (int i in usersListView.SelectedIndices)
 					publicIds.Add(sparseKeys[i].PublicId);
 				var rdwr = ShowReassignmentWizard(publicIds);
-				EnableEverything(true);
-				if (rdwr == DialogResult.OK)
-					RefreshData();
+				// On OK the wizard's reload has started, and it re-enables the window when it ends.
+				if (rdwr != DialogResult.OK)
+					EnableEverything(true);
 			}
 		}
 
@@ -1106,7 +1106,9 @@ namespace DrasaVioManagementUI
 				catch (OperationCanceledException)
 				{
 				}
-				EnableEverything(true);
+				// A started export re-enables the window when it completes.
+				if (!importExportWorker.IsBusy)
+					EnableEverything(true);
 			}
 		}
 
@@ -1214,11 +1216,12 @@ namespace DrasaVioManagementUI
 		private void importExportWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
 			// A negative percentage selects the marquee style, and any other value selects blocks.
+			// The bar's value cannot go below zero, so a marquee keeps it at zero.
 			if (e.ProgressPercentage < 0)
 				statusProgressBar.Style = ProgressBarStyle.Marquee;
 			else
 				statusProgressBar.Style = ProgressBarStyle.Blocks;
-			statusProgressBar.Value = e.ProgressPercentage;
+			statusProgressBar.Value = Math.Max(e.ProgressPercentage, 0);
 
 			// extra data
 			if (e.UserState != null)

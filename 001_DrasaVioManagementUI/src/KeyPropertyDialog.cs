@@ -94,8 +94,8 @@ namespace DrasaVioManagementUI
         private void changeAssignmentLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             // This throws if Owner is null or is not the management form. The dialog closes only
-            // when the wizard reports OK.
-            if(((DrasaVioManagementForm)Owner).ShowReassignmentWizard(new string[]{data.Data.PublicId}) == DialogResult.OK) {
+            // when the wizard reports OK. With no key data there is no key to reassign.
+            if(data != null && ((DrasaVioManagementForm)Owner).ShowReassignmentWizard(new string[]{data.Data.PublicId}) == DialogResult.OK) {
                 this.DialogResult = DialogResult.OK;
                 this.Close();
             }

@@ -350,8 +350,61 @@ namespace Security.Tests.ManagementUI
         }
 
         /// <summary>
+        /// The wizard's OK reloads the list once, and the window stays off until it is loaded.
+        /// The properties of no key have no key to reassign: their link does nothing.
+        /// </summary>
+        [Fact]
+        public void ReassigningReloadsTheListOnceAndTheLinkOfNoKeysPropertiesDoesNothing()
+        {
+            Seed("rae", new DrasaVioKey { TokenType = T.Local });
+            Open();
+            Select("rae");
+            var strip = (ToolStrip)Get("mainToolStrip");
+            var enabled = new List<string>();
+            strip.EnabledChanged += (sender, e) =>
+            {
+                if (strip.Enabled)
+                    enabled.Add(((System.ComponentModel.BackgroundWorker)Get("dataStoreWorker")).IsBusy ? "on while loading" : "on");
+            };
+            Expect("ReassignKeyDialog", f =>
+            {
+                Button Find(string name) => (Button)f.Controls.Find(name, true)[0];
+                ((System.ComponentModel.BackgroundWorker)Get("reassignKeysWorker", f)).RunWorkerCompleted += (sender, e) => Find("forwardButton").PerformClick();
+                Find("unassociate").PerformClick();
+                Find("forwardButton").PerformClick();
+            });
+            Call("reassignButton_Click", null, EventArgs.Empty);
+            Wait();
+            Assert.Equal(new[] { "on" }, enabled);
+            Assert.Empty(Users);
+
+            using (var keyless = new KeyPropertyDialog(null, null, null))
+            {
+                keyless.Show(form);
+                Invoke(keyless, "changeAssignmentLinkLabel_LinkClicked", null, null);
+                Assert.True(keyless.Visible);
+            }
+        }
+
+        /// <summary>
+        /// An import that cannot tell how far it is reports a negative percentage, which turns the
+        /// bar to a marquee.
+        /// </summary>
+        [Fact]
+        public void ImportProgressShowsAPercentageAsBlocksAndANegativeOneAsAMarquee()
+        {
+            var bar = (ToolStripProgressBar)Get("statusProgressBar");
+            foreach (var shown in new[] { Tuple.Create(40, ProgressBarStyle.Blocks, 40), Tuple.Create(-1, ProgressBarStyle.Marquee, 0) })
+            {
+                Call("importExportWorker_ProgressChanged", null, new System.ComponentModel.ProgressChangedEventArgs(shown.Item1, "Imported " + shown.Item1));
+                Assert.Equal(new object[] { shown.Item2, shown.Item3, "Imported " + shown.Item1 }, new object[] { bar.Style, bar.Value, Item("toolStripStatusLabel").Text });
+            }
+        }
+
+        /// <summary>
         /// Selected keys exported to XML come back, every field the same, when the file is
-        /// imported into an empty store; Exit then closes the window and disconnects.
+        /// imported into an empty store; Exit then closes the window and disconnects. The window
+        /// stays off while the export runs.
         /// </summary>
         [Fact]
         public void SelectedKeysExportedToXmlImportIntoAnEmptyStoreAndExitCloses()
@@ -373,7 +426,10 @@ namespace Security.Tests.ManagementUI
             Expect("DialogForm", f => { }, "Save");
             Expect("OperationReportDialog", f => report = f.Controls[0].Text, "OK");
             Call("exportKeysToolStripMenuItem_Click", null, EventArgs.Empty);
+            // The window stays off while the export runs: an import would find its worker busy.
+            var exporting = new[] { ((System.ComponentModel.BackgroundWorker)Get("importExportWorker")).IsBusy, ((MenuStrip)Get("mainMenuStrip")).Enabled };
             Wait();
+            Assert.Equal(new[] { true, false }, exporting);
             Assert.Equal("Export: " + file + "\r\nExported 2 keys.\r\n", report);
             Assert.Equal(2, XDocument.Load(file).Root.Elements("DrasaVioKey").Count());
 
