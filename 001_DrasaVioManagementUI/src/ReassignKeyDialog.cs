@@ -276,31 +276,36 @@ namespace DrasaVioManagementUI
 						if (groupSid != null)
 						{
 							DirectoryEntry group = new DirectoryEntry(String.Format("LDAP://<SID={0}>", groupSid.Value));
-
-							NameTranslateClass t = new NameTranslateClass();
-							t.Init((int)ADS_NAME_INITTYPE_ENUM.ADS_NAME_INITTYPE_GC, "");
-							t.Set((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_NT4, String.Format("{0}\\{1}", targetDomain, targetUsername));
-
-							String userDN = StringUtil.FixDNForADSI(t.Get(1));
-
-							group.Properties["member"].Add(userDN);
-
 							try
 							{
-								group.CommitChanges();
-								this.reassignKeysWorker.ReportProgress(100, String.Format("Added {0}\\{1} to the new users group.", targetDomain, targetUsername));
+								NameTranslateClass t = new NameTranslateClass();
+								t.Init((int)ADS_NAME_INITTYPE_ENUM.ADS_NAME_INITTYPE_GC, "");
+								t.Set((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_NT4, String.Format("{0}\\{1}", targetDomain, targetUsername));
 
-							}
-							catch (DirectoryServicesCOMException ex)
-							{
-								// Only this one error code is tolerated. Any other directory error
-								// is rethrown and ends the run.
-								if (ex.ErrorCode != ErrorObjectAlreadyExists)
+								String userDN = StringUtil.FixDNForADSI(t.Get(1));
+
+								group.Properties["member"].Add(userDN);
+
+								try
 								{
-									throw;
+									group.CommitChanges();
+									this.reassignKeysWorker.ReportProgress(100, String.Format("Added {0}\\{1} to the new users group.", targetDomain, targetUsername));
+
+								}
+								catch (DirectoryServicesCOMException ex)
+								{
+									// Only this one error code is tolerated. Any other directory error
+									// is rethrown and ends the run.
+									if (ex.ErrorCode != ErrorObjectAlreadyExists)
+									{
+										throw;
+									}
 								}
 							}
-							group.Close();
+							finally
+							{
+								group.Close();
+							}
 						}
 					}
 				}
@@ -335,7 +340,7 @@ namespace DrasaVioManagementUI
 			}
 			if (e.Error != null)
 			{
-				if (e.Error is OperationCanceledException && e.Error is Melvator.Util.LicenseException)
+				if (!(e.Error is OperationCanceledException || e.Error is Melvator.Util.LicenseException))
 				{
 					this.reassignmentOutputTextBox.Text += "\r\n" + e.Error.StackTrace;
 				}

@@ -81,7 +81,7 @@ namespace Security.Tests.ManagementUI
         /// No key has a domain, so the wizard offers this domain's name. The picked user is found
         /// and the key stored; adding the user to the bootstrap group then stops where it binds
         /// LDAP://&lt;SID=…&gt;, which Mono's directory services cannot resolve (no domain
-        /// controller locator).
+        /// controller locator); the error's stack trace follows its message.
         /// </summary>
         [Fact]
         public void ReassignsAKeyToAPickedUserAndStopsAtBindingTheBootstrapGroup()
@@ -103,7 +103,8 @@ namespace Security.Tests.ManagementUI
                 },
                 Done));
 
-            Assert.Equal(new object[] { Flat, true, "Reassigning 1 keys.\r\nConnect Error" }, new object[] { offered, bootstrap, output });
+            Assert.Equal(new object[] { Flat, true }, new object[] { offered, bootstrap });
+            Assert.StartsWith("Reassigning 1 keys.\r\nConnect Error\r\n  at ", output);
             DrasaVioKey key = directory.Store.RetrieveDrasaVioKey("d0a", F.Username | F.Domain);
             Assert.Equal(new[] { "dora", Flat }, new[] { key.Username, key.Domain });
             Assert.DoesNotContain("member:", directory.Ldap("ldapsearch", "-LLL -b \"CN=DrasaVio New Users,CN=Users,DC=example,DC=com\" member"));
