@@ -118,8 +118,13 @@ namespace Security.Tests.Service
         public void AStopBeforeTheStartMadeItsCoreStartsNoCore()
         {
             var host = new Host();
-            host.Start();
-            host.Stop();
+            // Holding the lock each start attempt takes keeps the worker from starting until the
+            // stop has come, whichever thread runs first.
+            lock (host)
+            {
+                host.Start();
+                host.Stop();
+            }
             WaitForEntry("DrasaVio Service Stopped.");
             Thread.Sleep(3000);
             Assert.DoesNotContain(Entries().Select(e => e.Message), m => m.Contains("Service Started."));
