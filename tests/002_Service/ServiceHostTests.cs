@@ -138,12 +138,6 @@ namespace Security.Tests.Service
             return reply.SettingsResponseMessage;
         }
 
-        static DrasaVioMessage SendOnSocket(DrasaVioMessage request)
-        {
-            using (var client = new TcpClient("127.0.0.1", 7455))
-                return ServiceFixture.SendFramed(new BinaryWriter(client.GetStream()), new BinaryReader(client.GetStream()), ServiceFixture.Serialize(request));
-        }
-
         [Fact]
         public void ACoreStoppedAndStartedAgainServesFromAFreshStore()
         {
@@ -153,7 +147,7 @@ namespace Security.Tests.Service
             core.StartService();
             try
             {
-                Assert.Equal(DrasaVioSettingsResponseStatus.Ok, AllSettings(SendOnSocket).Status);
+                Assert.Equal(DrasaVioSettingsResponseStatus.Ok, AllSettings(Handlers.HandlerTestKit.SendOnSocket).Status);
             }
             finally
             {

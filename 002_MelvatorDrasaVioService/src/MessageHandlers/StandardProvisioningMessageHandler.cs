@@ -87,14 +87,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                     throw new AuthenticationException ("Tried to associate to an already associated key");
                 }
 
-                if (request.SubType == DrasaVioProvisionSubType.INIT_AND_ASSOCIATE && (request.PasswordHash == null || request.PasswordHash.Length == 0 || request.Otp == null || request.Otp.Length == 0)) {
-                    throw new ArgumentException ("This operation requires an OTP and plain password hash");
-                }
-
                 userData.Domain = request.Domain;
                 userData.Username = request.Username;
-
-                StoreUserData (DrasaVioKey.Fields.Username | DrasaVioKey.Fields.Domain);
 
                 response = new DrasaVioProvisionResponse ();
                 response.Status = DrasaVioProvisionStatus.SUCCESS;
@@ -132,6 +126,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                         throw new ArgumentException ("This operation requires an OTP and plain password hash");
                     }
                 }
+
+                // Stored once the OTP and password hash have passed, so a failed request leaves no
+                // association behind.
+                StoreUserData (DrasaVioKey.Fields.Username | DrasaVioKey.Fields.Domain);
 
                 if (response.Status == DrasaVioProvisionStatus.SUCCESS) {
                     AuditLog.Success (Context, AUDIT_SUBSYSTEM, request.Username, request.Domain, "Token associated.");
