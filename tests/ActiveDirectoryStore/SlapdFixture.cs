@@ -36,8 +36,8 @@ namespace Security.Tests.ActiveDirectoryStore
         }
 
         /// <summary>
-        /// Writes 002's shipped registry-ad policy key, pointed at this directory, and hands it back
-        /// open; the caller deletes PolicyPath when done.
+        /// Writes the service's shipped registry-ad policy key, pointed at this directory, and hands it
+        /// back open; the caller deletes PolicyPath when done.
         /// </summary>
         public RegistryKey WriteShippedPolicy()
         {

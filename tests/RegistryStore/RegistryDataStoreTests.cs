@@ -18,7 +18,7 @@ namespace Security.Tests.RegistryStore
     public sealed class RegistryDataStoreTests : IDisposable
     {
         static readonly bool RegistryPathSet = SetRegistryPath();
-        readonly string basePath = @"Software\Tests004\" + Guid.NewGuid().ToString("N");
+        readonly string basePath = @"Software\RegistryStoreTests\" + Guid.NewGuid().ToString("N");
         readonly RegistryDataStore store;
 
         static bool SetRegistryPath()
