@@ -265,7 +265,7 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                             // The guest SID is used only as a way to join the
                                                             // domain SID with a fixed last part. Its own RID is
                                                             // replaced on the next lines.
-                                                            string sidStringTry = new SecurityIdentifier(WellKnownSidType.AccountGuestSid,
+                                                            string guestSidString = new SecurityIdentifier(WellKnownSidType.AccountGuestSid,
                                                                 new SecurityIdentifier(bytesSID, 0)).ToString();
 
                                                             Regex r = new Regex("-501\\}?$");
@@ -275,8 +275,8 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                             // example, S-1-5-21-1-2-3-501 becomes
                                                             // S-1-5-21-1-2-3-498. The optional "}" in the
                                                             // pattern lets a braced form match too.
-                                                            string sidString = r.Replace(sidStringTry, "-498");
-                                                            Context.LogMessage("Created E-RODC SID " + sidString + " from group sid " + sidStringTry);
+                                                            string sidString = r.Replace(guestSidString, "-498");
+                                                            Context.LogMessage("Created E-RODC SID " + sidString + " from group sid " + guestSidString);
 
                                                             // Kept for the counter-write rules later in this
                                                             // pass.
@@ -508,12 +508,12 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
                                                         //give creator/owner full control over their records
                                                         //this should make the attribute list above redundant, but we
                                                         //should keep it in case we need to downgrade a system
-                                                        SecurityIdentifier securityRule = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
+                                                        SecurityIdentifier creatorOwner = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
                                                         // Creator Owner gets write rights on key records
                                                         // they create. The object-type GUID limits the rule
                                                         // to the key class.
                                                         keysContainer.ObjectSecurity.AddAccessRule(
-                                            new ActiveDirectoryAccessRule(securityRule,
+                                            new ActiveDirectoryAccessRule(creatorOwner,
                                                 ActiveDirectoryRights.ReadControl | ActiveDirectoryRights.WriteOwner | ActiveDirectoryRights.Self | ActiveDirectoryRights.WriteProperty | ActiveDirectoryRights.ListObject,
                                                 AccessControlType.Allow,
                                                 ActiveDirectorySecurityInheritance.Descendents, //containers only apply container-only aces
@@ -790,26 +790,26 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
         /// then does the same depth-first on every child. The entry name is logged before any
         /// failure is rethrown.
         /// </summary>
-        private void RemoveAccess(DirectoryEntry e, List<SecurityIdentifier> sidlist, bool recursive)
+        private void RemoveAccess(DirectoryEntry entry, List<SecurityIdentifier> sidlist, bool recursive)
         {
             try
             {
                 foreach (SecurityIdentifier sid in sidlist)
-                    e.ObjectSecurity.RemoveAccess(sid, AccessControlType.Allow);
+                    entry.ObjectSecurity.RemoveAccess(sid, AccessControlType.Allow);
                 // Commit before walking the children, so a failure lower down leaves this level
                 // already cleaned.
-                e.CommitChanges();
+                entry.CommitChanges();
             }
             catch (Exception)
             {
-                Context.LogMessage("Exception during entry " + e.Name);
+                Context.LogMessage("Exception during entry " + entry.Name);
                 throw;
             }
                        
 
             if (recursive)
             {
-                var entries = e.Children;
+                var entries = entry.Children;
                 foreach (DirectoryEntry childEntry in entries)
                 {
                     using (childEntry)
@@ -829,14 +829,14 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
         {
             using (DirectoryEntry container = parentEntry.Children.Find("CN=" + containerName))
             {
-                using (DirectorySearcher ds = new DirectorySearcher(container, "(objectClass=" + objectClass + ")", new string[] { "cn" }))
+                using (DirectorySearcher searcher = new DirectorySearcher(container, "(objectClass=" + objectClass + ")", new string[] { "cn" }))
                 {
                     // Paging lets the count pass the server's default result limit. The check only
                     // needs to know whether the count is zero.
-                    ds.PageSize = 1000;
-                    using (SearchResultCollection src = ds.FindAll())
+                    searcher.PageSize = 1000;
+                    using (SearchResultCollection results = searcher.FindAll())
                     {
-                        if (src.Count > 0)
+                        if (results.Count > 0)
                         {
                             Context.LogMessage("Cannot continue; there are items in the " + containerName + " container");
                             throw new Win32Exception(145);
