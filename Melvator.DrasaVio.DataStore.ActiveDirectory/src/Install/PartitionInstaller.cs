@@ -809,8 +809,7 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
 
             if (recursive)
             {
-                var entries = entry.Children;
-                foreach (DirectoryEntry childEntry in entries)
+                foreach (DirectoryEntry childEntry in entry.Children)
                 {
                     using (childEntry)
                     {
