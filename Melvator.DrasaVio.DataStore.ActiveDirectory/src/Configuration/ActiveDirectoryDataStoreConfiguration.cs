@@ -237,7 +237,7 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
         /// </summary>
         protected internal virtual String GetDomainDN()
         {
-            String defaultPartition;
+            String domainDN;
             Domain domain;
 
             try {
@@ -255,17 +255,17 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
                         log.Debug("Extract distinguishedName from computer domain entry.");
                         // The domain and its entry are both disposed here, because each holds a
                         // directory connection.
-                        defaultPartition = entry.Properties["distinguishedName"].Value.ToString();
+                        domainDN = entry.Properties["distinguishedName"].Value.ToString();
                     }
                 }
 
                 // Logs the default partition the caller makes of this domain's distinguished name.
-                log.DebugFormat("Application partition defaulted to: {0}", HttpUtility.HtmlEncode("DC=DrasaVio," + defaultPartition));
+                log.DebugFormat("Application partition defaulted to: {0}", HttpUtility.HtmlEncode("DC=DrasaVio," + domainDN));
             } else {
-                defaultPartition = null;
+                domainDN = null;
             }
 
-            return defaultPartition;            
+            return domainDN;            
         }
 
         private void LazySetDefaultPartitionName()
