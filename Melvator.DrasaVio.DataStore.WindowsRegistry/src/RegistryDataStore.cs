@@ -666,14 +666,14 @@ namespace Melvator.DrasaVio.DataStore.WindowsRegistry
             {
                 foreach (KeyValuePair<string, string> kvp in publicIDHashesAndResponses)
                 {
-                    using (RegistryKey serialNumberKey = CreateDpapiKey(kvp.Key))
+                    using (RegistryKey publicIdHashKey = CreateDpapiKey(kvp.Key))
                     {
-                        if (serialNumberKey != null)
+                        if (publicIdHashKey != null)
                         {
-                            serialNumberKey.SetValue("Domain", domain);
-                            serialNumberKey.SetValue("Username", username);
-                            serialNumberKey.SetValue("Challenge", commonChallenge);
-                            serialNumberKey.SetValue("Response", kvp.Value);
+                            publicIdHashKey.SetValue("Domain", domain);
+                            publicIdHashKey.SetValue("Username", username);
+                            publicIdHashKey.SetValue("Challenge", commonChallenge);
+                            publicIdHashKey.SetValue("Response", kvp.Value);
                         }
                     }
                 }
