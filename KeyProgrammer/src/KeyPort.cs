@@ -209,10 +209,6 @@ namespace KeyProgrammer
         private ManualResetEvent stopped = new ManualResetEvent(false);
         private BackgroundWorker bw;
 
-        /// <summary>
-        /// Besides being a USB product ID, this value (16) is used below as the byte length of AES
-        /// and HMAC key material.
-        /// </summary>
         public const int YUBIKEY_PID = 0x0010;
         public const int NEO_OTP_PID = 0x0110;       /* OTP interface fixed */
         public const int NEO_OTP_CCID_PID = 0x0111;  /* OTP+CCID interface fixed */
@@ -589,9 +585,9 @@ namespace KeyProgrammer
                                             {
                                                 config.accCode = args.accessCodeNew;
                                             }
-                                            // 16 random bytes (YUBIKEY_PID) become the slot's AES
+                                            // 16 random bytes (KEY_SIZE) become the slot's AES
                                             // key; only the wrapped form is saved.
-                                            byte[] aesKeyPayload = Melvator.Security.CryptoUtil.GetRandomBytes(YUBIKEY_PID);
+                                            byte[] aesKeyPayload = Melvator.Security.CryptoUtil.GetRandomBytes(ykpersDLL.KEY_SIZE);
                                             config.key = aesKeyPayload;
                                             byte[] privateName;
                                             if (args.randomPublicId)
@@ -611,13 +607,13 @@ namespace KeyProgrammer
                                             // The wrapping key is the public ID resized to 16
                                             // bytes; the same resized bytes are hashed into
                                             // PublicId.
-                                            Melvator.Security.AesKey wrapWith = new Melvator.Security.AesKey(Melvator.Util.ByteUtil.CloneAndResize(privateName, YUBIKEY_PID));
+                                            Melvator.Security.AesKey wrapWith = new Melvator.Security.AesKey(Melvator.Util.ByteUtil.CloneAndResize(privateName, ykpersDLL.KEY_SIZE));
 
                                             entries[whichEntry].AesKey = Melvator.Util.ByteUtil.ToSafeHexString(
                                                 Melvator.Security.CryptoUtil.WrapAes128KeyWithAes128(aesKeyPayload, wrapWith));
                                             entries[whichEntry].PublicIdReadable = Melvator.Util.ByteUtil.ToSafeHexString(privateName);
                                             entries[whichEntry].PublicId = Melvator.Security.CryptoUtil.GetPublicIDHash(
-                                                Melvator.Util.ByteUtil.CloneAndResize(privateName, YUBIKEY_PID));
+                                                Melvator.Util.ByteUtil.CloneAndResize(privateName, ykpersDLL.KEY_SIZE));
                                             entries[whichEntry].SecretId = Melvator.Util.ByteUtil.ToSafeHexString(secretName);
                                             // A new entry starts with zero counter and timestamp.
                                             entries[whichEntry].Timestamp = 0;
@@ -635,11 +631,11 @@ namespace KeyProgrammer
                                             // All 20 are saved as ChallengeSecret.
                                             byte[] someRandom = Melvator.Security.CryptoUtil.GetRandomBytes(20);
                                             byte[] resvd = new byte[2];
-                                            byte[] hmacKey = new byte[YUBIKEY_PID];
-                                            Array.Copy(someRandom, hmacKey, YUBIKEY_PID);
+                                            byte[] hmacKey = new byte[ykpersDLL.KEY_SIZE];
+                                            Array.Copy(someRandom, hmacKey, ykpersDLL.KEY_SIZE);
                                             config.key = hmacKey;
                                             byte[] hmacChallengeName = new byte[6];
-                                            Array.Copy(someRandom, YUBIKEY_PID, hmacChallengeName, 0, 4);
+                                            Array.Copy(someRandom, ykpersDLL.KEY_SIZE, hmacChallengeName, 0, 4);
                                             Array.Copy(resvd, 0, hmacChallengeName, 4, 2);
                                             config.uid = hmacChallengeName;
                                             config.tktFlags = (byte)ykpersDLL.TKTFLAG_CHAL_RESP;
