@@ -481,25 +481,25 @@ namespace KeyProgrammer
             {
                 try
                 {
-                    StateAndStatus s1;
+                    StateAndStatus shown;
                     string msg = "";
 
                     // Check to see if we should notify the progress changed event because something has changed since the last time.
                     // This will cause the UI owner to get a callback with the state and message so it can update what the user sees.
                     lock (this)
                     {
-                        s1 = state;
+                        shown = state;
                         msg = message;
                     }
 
-                    StateAndStatus s2 = GetKeyState();
+                    StateAndStatus current = GetKeyState();
                     // Any change in key state, or in the message the loop wants shown, is
                     // published first. Programming waits for a pass where nothing changed.
-                    if ((s2.state != s1.state) || (lastMessage != msg))
+                    if ((current.state != shown.state) || (lastMessage != msg))
                     {
                         lock (this)
                         {
-                            state = s2;
+                            state = current;
                             // The shared message becomes the loop's own lastMessage. "DONE" or an
                             // error text is shown this way and later cleared when lastMessage is
                             // reset.
@@ -513,11 +513,11 @@ namespace KeyProgrammer
 
                     // We can program UNPROGRAMMED and PROGRAMMED keys, so if the key is in either of those states we program it;
                     // otherwise, we just either wait for a state change, or try again to get a good key state.
-                    if ((s2.state & till) != 0)
+                    if ((current.state & till) != 0)
                     {
                         // NO_KEY only matches after a key was finished or failed, when till is
                         // NO_KEY; this rearms the loop for the next key.
-                        if (s2.state == States.NO_KEY)
+                        if (current.state == States.NO_KEY)
                         {
                             // no key in the port, so go back to waiting for an unprogrammed key
                             till = States.KEY_UNPROGRAMMED | States.KEY_PROGRAMMED;
@@ -531,7 +531,7 @@ namespace KeyProgrammer
                             }
                             continue;
                         }
-                        else if (s2.state == States.KEY_UNPROGRAMMED || s2.state == States.KEY_PROGRAMMED)
+                        else if (current.state == States.KEY_UNPROGRAMMED || current.state == States.KEY_PROGRAMMED)
                         {
                             SWIGTYPE_p_yubikey_st key = ykpersDLL.yk_open_first_key();
                             if (key == null)
@@ -549,7 +549,7 @@ namespace KeyProgrammer
                                     null 
                                 };
 
-                                // howmany is the slot number, 1 then 2; it also indexes s2.slot.
+                                // howmany is the slot number, 1 then 2; it also indexes current.slot.
                                 for (uint howmany = 1; howmany <= 2; howmany++)
                                 {
                                     KeyOperation slotop = (howmany == 1) ? (args.slot1Operation) : (args.slot2Operation);
@@ -689,7 +689,7 @@ namespace KeyProgrammer
                                         {
                                             // For a null write, only a slot that was configured
                                             // must show a new pgmSeq afterwards.
-                                            if (s2.slot[howmany] != YKLIB_RC.YKLIB_NOT_CONFIGURED)
+                                            if (current.slot[howmany] != YKLIB_RC.YKLIB_NOT_CONFIGURED)
                                             {
                                                 wasConfigured = true;
                                             }
@@ -706,14 +706,14 @@ namespace KeyProgrammer
                                         continueUnlessError(slotRes);
 
                                         // check to make sure it did something
-                                        if (wasConfigured && (newSt.pgmSeq == s2.status.pgmSeq))
+                                        if (wasConfigured && (newSt.pgmSeq == current.status.pgmSeq))
                                         {
                                             throw new Exception("Programming failure");
                                         }
 
                                         // Stored so slot 2's check compares against the sequence
                                         // after slot 1's write.
-                                        s2.status = newSt;
+                                        current.status = newSt;
                                     }
                                 }
 
@@ -737,7 +737,7 @@ namespace KeyProgrammer
                                 {
                                     // Firmware below 5 takes a whole mode byte; 5 and later get an
                                     // edit of the current capability bytes.
-                                    if (s2.status.versionMajor < 5)
+                                    if (current.status.versionMajor < 5)
                                     {
                                         /* We don't know how to read current capabilities for these versions of keys so we just set defaults here: OTP only, unless u2fEnabled or scEnabled
                                          * are set, or are already in OTP/u2f or OTP/CCID modes. We can't set MODE_OTP_U2F/OTP_CCID and then unset u2f/CCID as reading that state may fail in some cases.
@@ -842,7 +842,7 @@ namespace KeyProgrammer
                                     continueUnlessError(slotRes);
 
                                     // check to make sure it did something
-                                    if (newSt.pgmSeq == s2.status.pgmSeq)
+                                    if (newSt.pgmSeq == current.status.pgmSeq)
                                     {
                                         throw new Exception("USB mode setting failure");
                                     }
