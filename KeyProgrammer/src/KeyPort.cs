@@ -549,11 +549,11 @@ namespace KeyProgrammer
                                     null 
                                 };
 
-                                // howmany is the slot number, 1 then 2; it also indexes current.slot.
-                                for (uint howmany = 1; howmany <= 2; howmany++)
+                                // slotNumber runs 1 then 2; it also indexes current.slot.
+                                for (uint slotNumber = 1; slotNumber <= 2; slotNumber++)
                                 {
-                                    KeyOperation slotop = (howmany == 1) ? (args.slot1Operation) : (args.slot2Operation);
-                                    ushort whichSlot = (ushort)howmany;
+                                    KeyOperation slotop = (slotNumber == 1) ? (args.slot1Operation) : (args.slot2Operation);
+                                    ushort whichSlot = (ushort)slotNumber;
 
                                     config_st config = null;
                                     bool needsProgram = true;
@@ -572,7 +572,7 @@ namespace KeyProgrammer
                                             // slot gets its own entry only if slot 1 was OTP too;
                                             // otherwise it also uses entries[0], which may already
                                             // hold slot 1's ChallengeSecret.
-                                            if (howmany == 1)
+                                            if (slotNumber == 1)
                                                 isOtpSlotProgrammed = true;
                                             else if (isOtpSlotProgrammed)
                                             {
@@ -679,27 +679,27 @@ namespace KeyProgrammer
                                             wasConfigured = true;
                                             if (args.accessCodeOld.Length == 6)
                                             {
-                                                continueUnlessError(ykpersDLL.yk_write_config(key, config, (int)whichSlot, args.accessCodeOld));
+                                                continueUnlessError(ykpersDLL.yk_write_config(key, config, whichSlot, args.accessCodeOld));
                                             }
                                             else {
-                                                continueUnlessError(ykpersDLL.yk_write_config(key, config, (int)whichSlot, null));
+                                                continueUnlessError(ykpersDLL.yk_write_config(key, config, whichSlot, null));
                                             }
                                         }
                                         else
                                         {
                                             // For a null write, only a slot that was configured
                                             // must show a new pgmSeq afterwards.
-                                            if (current.slot[howmany] != YKLIB_RC.YKLIB_NOT_CONFIGURED)
+                                            if (current.slot[slotNumber] != YKLIB_RC.YKLIB_NOT_CONFIGURED)
                                             {
                                                 wasConfigured = true;
                                             }
                                             if (args.accessCodeOld.Length == 6)
                                             {
-                                                continueUnlessError(ykpersDLL.yk_write_config(key, null, (int)whichSlot, args.accessCodeOld));
+                                                continueUnlessError(ykpersDLL.yk_write_config(key, null, whichSlot, args.accessCodeOld));
                                             }
                                             else
                                             {
-                                                continueUnlessError(ykpersDLL.yk_write_config(key, null, (int)whichSlot, null));
+                                                continueUnlessError(ykpersDLL.yk_write_config(key, null, whichSlot, null));
                                             }
                                         }
                                         status_st newSt = WaitForReady(key, out slotRes);
