@@ -589,16 +589,16 @@ namespace KeyProgrammer
                                             // key; only the wrapped form is saved.
                                             byte[] aesKeyPayload = Melvator.Security.CryptoUtil.GetRandomBytes(ykpersDLL.KEY_SIZE);
                                             config.key = aesKeyPayload;
-                                            byte[] privateName;
+                                            byte[] publicId;
                                             if (args.randomPublicId)
                                             {
-                                                privateName = Melvator.Security.CryptoUtil.GetRandomBytes((int)args.publicIdBytes);
+                                                publicId = Melvator.Security.CryptoUtil.GetRandomBytes((int)args.publicIdBytes);
                                             } else {
-                                                privateName = Melvator.Util.ByteUtil.CloneAndResize(
+                                                publicId = Melvator.Util.ByteUtil.CloneAndResize(
                                                     Melvator.Util.ByteUtil.GetBytes(args.getID()), (int)args.publicIdBytes);
                                             }
                                             config.fixedSize = (byte)args.publicIdBytes;
-                                            config.fixed_ = privateName;
+                                            config.fixed_ = publicId;
                                             byte[] secretName = Melvator.Security.CryptoUtil.GetRandomBytes(6);
                                             config.uid = secretName;
                                             config.tktFlags = (byte)args.postOTPAction;
@@ -607,13 +607,13 @@ namespace KeyProgrammer
                                             // The wrapping key is the public ID resized to 16
                                             // bytes; the same resized bytes are hashed into
                                             // PublicId.
-                                            Melvator.Security.AesKey wrapWith = new Melvator.Security.AesKey(Melvator.Util.ByteUtil.CloneAndResize(privateName, ykpersDLL.KEY_SIZE));
+                                            Melvator.Security.AesKey wrapWith = new Melvator.Security.AesKey(Melvator.Util.ByteUtil.CloneAndResize(publicId, ykpersDLL.KEY_SIZE));
 
                                             entries[whichEntry].AesKey = Melvator.Util.ByteUtil.ToSafeHexString(
                                                 Melvator.Security.CryptoUtil.WrapAes128KeyWithAes128(aesKeyPayload, wrapWith));
-                                            entries[whichEntry].PublicIdReadable = Melvator.Util.ByteUtil.ToSafeHexString(privateName);
+                                            entries[whichEntry].PublicIdReadable = Melvator.Util.ByteUtil.ToSafeHexString(publicId);
                                             entries[whichEntry].PublicId = Melvator.Security.CryptoUtil.GetPublicIDHash(
-                                                Melvator.Util.ByteUtil.CloneAndResize(privateName, ykpersDLL.KEY_SIZE));
+                                                Melvator.Util.ByteUtil.CloneAndResize(publicId, ykpersDLL.KEY_SIZE));
                                             entries[whichEntry].SecretId = Melvator.Util.ByteUtil.ToSafeHexString(secretName);
                                             // A new entry starts with zero counter and timestamp.
                                             entries[whichEntry].Timestamp = 0;
@@ -629,19 +629,19 @@ namespace KeyProgrammer
                                             // Takes 20 random bytes: the first 16 form config.key,
                                             // the last 4 fill uid[0..3], and uid[4..5] stay zero.
                                             // All 20 are saved as ChallengeSecret.
-                                            byte[] someRandom = Melvator.Security.CryptoUtil.GetRandomBytes(20);
+                                            byte[] challengeSecret = Melvator.Security.CryptoUtil.GetRandomBytes(20);
                                             byte[] resvd = new byte[2];
                                             byte[] hmacKey = new byte[ykpersDLL.KEY_SIZE];
-                                            Array.Copy(someRandom, hmacKey, ykpersDLL.KEY_SIZE);
+                                            Array.Copy(challengeSecret, hmacKey, ykpersDLL.KEY_SIZE);
                                             config.key = hmacKey;
                                             byte[] hmacChallengeName = new byte[6];
-                                            Array.Copy(someRandom, ykpersDLL.KEY_SIZE, hmacChallengeName, 0, 4);
+                                            Array.Copy(challengeSecret, ykpersDLL.KEY_SIZE, hmacChallengeName, 0, 4);
                                             Array.Copy(resvd, 0, hmacChallengeName, 4, 2);
                                             config.uid = hmacChallengeName;
                                             config.tktFlags = (byte)ykpersDLL.TKTFLAG_CHAL_RESP;
                                             config.cfgFlags = (byte)(ykpersDLL.CFGFLAG_CHAL_HMAC | ykpersDLL.CFGFLAG_HMAC_LT64);
                                             config.extFlags = (byte)(ykpersDLL.EXTFLAG_SERIAL_API_VISIBLE | ykpersDLL.EXTFLAG_SERIAL_BTN_VISIBLE);
-                                            entries[0].ChallengeSecret = Melvator.Util.ByteUtil.ToSafeHexString(someRandom);
+                                            entries[0].ChallengeSecret = Melvator.Util.ByteUtil.ToSafeHexString(challengeSecret);
                                             break;
 
                                         case KeyOperation.YubicoOtp:
