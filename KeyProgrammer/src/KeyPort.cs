@@ -440,21 +440,21 @@ namespace KeyProgrammer
             byte[] buffer = new byte[1024];
             // Passed by ref so the loop below stops at the returned length.
             uint buffer_size = (uint)buffer.Length;
-            continueUnlessError(ykpersDLL.yk_get_capabilities(key, (byte)0, 0, buffer, ref buffer_size));
-            byte version = 0;
-            // Walks entries starting at index 1. Each entry is a tag byte, a length byte (read
-            // into version) and that many data bytes. Example: 01 02 AA BB 03 01 CC from index 1
+            continueUnlessError(ykpersDLL.yk_get_capabilities(key, 0, 0, buffer, ref buffer_size));
+            byte length = 0;
+            // Walks entries starting at index 1. Each entry is a tag byte, a length byte and that
+            // many data bytes. Example: 01 02 AA BB 03 01 CC from index 1
             // skips the tag-1 entry and returns { CC }.
             for (int i = 1; i < buffer_size; )
             {
-                int what = buffer[i];
-                version = buffer[i + 1];
-                IEnumerable<byte> data = buffer.Skip(i+2).Take(version);
-                if (what == 3)
+                int tag = buffer[i];
+                length = buffer[i + 1];
+                IEnumerable<byte> data = buffer.Skip(i+2).Take(length);
+                if (tag == 3)
                 {
                     return data.ToArray();
                 }
-                i = i + 2 + version;
+                i = i + 2 + length;
             }
             // null when no tag-3 entry is present.
             return null;
