@@ -386,7 +386,7 @@ namespace KeyProgrammer
                 }
 
                 // if it had a configuration for any slot we consider the key programmed
-                if ((ret.slot[1] == 0) || (ret.slot[2] == 0))
+                if ((ret.slot[1] == YKLIB_RC.YKLIB_OK) || (ret.slot[2] == YKLIB_RC.YKLIB_OK))
                 {
                     ret.state = States.KEY_PROGRAMMED;
                     return ret;
