@@ -419,17 +419,17 @@ namespace KeyProgrammer
         /// </summary>
         private status_st WaitForReady(SWIGTYPE_p_yubikey_st key, out YKLIB_RC rc)
         {
-            status_st s1 = new status_st();
+            status_st status = new status_st();
             rc = YKLIB_RC.YKLIB_NOT_READY;
             // Polls every 50 ms until a status read succeeds, for at most 2 s: a key pulled right
             // after its write never answers again, and rc then stays YKLIB_NOT_READY.
-            for (int tries = 0; ykpersDLL.yk_get_status(key, s1) == 0; tries++)
+            for (int tries = 0; ykpersDLL.yk_get_status(key, status) == 0; tries++)
             {
-                if (tries == 40) return s1;
+                if (tries == 40) return status;
                 Thread.Sleep(50);
             }
             rc = YKLIB_RC.YKLIB_OK;
-            return s1;
+            return status;
         }
 
         /// <summary>
