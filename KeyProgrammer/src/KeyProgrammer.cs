@@ -109,12 +109,11 @@ namespace KeyProgrammer
         {
             lock (this)
             {
-                // Builds one row with text, index, message and port name. Line 174 reads
+                // Builds one row with text, index, message and port name. The KeyPort below reads
                 // SubItems[3] ("YubiKey") as the port name, so the order of these adds matters.
                 portList2.BeginUpdate();
                 portList2.Items.Clear();
                 ListViewItem li = new ListViewItem();
-                li = new ListViewItem();
                 li.Text = "";
                 li.ImageIndex = 1;
                 li.SubItems.Add(1.ToString());
