@@ -16,7 +16,7 @@ namespace KeyProgrammer
     {
         private List<DrasaVioKey> dataItems = new List<DrasaVioKey>();
         private TabPage previous;
-        private Arguments a;
+        private Arguments arguments;
         private ulong internalIDCounter;
         private Semaphore sem;
 
@@ -24,7 +24,7 @@ namespace KeyProgrammer
         {
             // Library init here is paired with yk_release in Dispose.
             ykpersDLL.yk_init();
-            a = new Arguments(args);
+            arguments = new Arguments(args);
             InitializeComponent();
             Steps.Selecting += Steps_Selecting;
             previous = chooseOperation;
