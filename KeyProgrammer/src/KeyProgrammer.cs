@@ -265,9 +265,9 @@ namespace KeyProgrammer
 
         private void importExportWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            var args = (ImportExportOperation)e.Argument;
-            e.Result = args;
-            args.RunOperation();
+            var operation = (ImportExportOperation)e.Argument;
+            e.Result = operation;
+            operation.RunOperation();
         }
 
         /// <summary>
