@@ -22,10 +22,10 @@ namespace log4net.Ext.ECFileStream
         private Int32 inputBlockSize;  // size of input stream blocks in bytes
         private Int32 outputBlockSize; // size of encrypted blocks in bytes
 
-        public SealedBoxTransform( Sodium.KeyPair keys, Direction Direction )
+        public SealedBoxTransform( Sodium.KeyPair keys, Direction direction )
         {
             this.keys = keys;
-            this.direction = Direction;
+            this.direction = direction;
             if ( direction == Direction.Encrypt )
             {
                 inputBlockSize = SealedBoxTransform.blocksize;
