@@ -209,10 +209,6 @@ namespace KeyProgrammer
         private ManualResetEvent stopped = new ManualResetEvent(false);
         private BackgroundWorker bw;
 
-        /// <summary>
-        /// Besides being a USB product ID, this value (16) is used below as the byte length of AES
-        /// and HMAC key material.
-        /// </summary>
         public const int YUBIKEY_PID = 0x0010;
         public const int NEO_OTP_PID = 0x0110;       /* OTP interface fixed */
         public const int NEO_OTP_CCID_PID = 0x0111;  /* OTP+CCID interface fixed */
@@ -390,7 +386,7 @@ namespace KeyProgrammer
                 }
 
                 // if it had a configuration for any slot we consider the key programmed
-                if ((ret.slot[1] == 0) || (ret.slot[2] == 0))
+                if ((ret.slot[1] == YKLIB_RC.YKLIB_OK) || (ret.slot[2] == YKLIB_RC.YKLIB_OK))
                 {
                     ret.state = States.KEY_PROGRAMMED;
                     return ret;
@@ -423,17 +419,17 @@ namespace KeyProgrammer
         /// </summary>
         private status_st WaitForReady(SWIGTYPE_p_yubikey_st key, out YKLIB_RC rc)
         {
-            status_st s1 = new status_st();
+            status_st status = new status_st();
             rc = YKLIB_RC.YKLIB_NOT_READY;
             // Polls every 50 ms until a status read succeeds, for at most 2 s: a key pulled right
             // after its write never answers again, and rc then stays YKLIB_NOT_READY.
-            for (int tries = 0; ykpersDLL.yk_get_status(key, s1) == 0; tries++)
+            for (int tries = 0; ykpersDLL.yk_get_status(key, status) == 0; tries++)
             {
-                if (tries == 40) return s1;
+                if (tries == 40) return status;
                 Thread.Sleep(50);
             }
             rc = YKLIB_RC.YKLIB_OK;
-            return s1;
+            return status;
         }
 
         /// <summary>
@@ -444,21 +440,21 @@ namespace KeyProgrammer
             byte[] buffer = new byte[1024];
             // Passed by ref so the loop below stops at the returned length.
             uint buffer_size = (uint)buffer.Length;
-            continueUnlessError(ykpersDLL.yk_get_capabilities(key, (byte)0, 0, buffer, ref buffer_size));
-            byte version = 0;
-            // Walks entries starting at index 1. Each entry is a tag byte, a length byte (read
-            // into version) and that many data bytes. Example: 01 02 AA BB 03 01 CC from index 1
+            continueUnlessError(ykpersDLL.yk_get_capabilities(key, 0, 0, buffer, ref buffer_size));
+            byte length = 0;
+            // Walks entries starting at index 1. Each entry is a tag byte, a length byte and that
+            // many data bytes. Example: 01 02 AA BB 03 01 CC from index 1
             // skips the tag-1 entry and returns { CC }.
             for (int i = 1; i < buffer_size; )
             {
-                int what = buffer[i];
-                version = buffer[i + 1];
-                IEnumerable<byte> data = buffer.Skip(i+2).Take(version);
-                if (what == 3)
+                int tag = buffer[i];
+                length = buffer[i + 1];
+                IEnumerable<byte> data = buffer.Skip(i+2).Take(length);
+                if (tag == 3)
                 {
                     return data.ToArray();
                 }
-                i = i + 2 + version;
+                i = i + 2 + length;
             }
             // null when no tag-3 entry is present.
             return null;
@@ -485,25 +481,25 @@ namespace KeyProgrammer
             {
                 try
                 {
-                    StateAndStatus s1;
+                    StateAndStatus shown;
                     string msg = "";
 
                     // Check to see if we should notify the progress changed event because something has changed since the last time.
                     // This will cause the UI owner to get a callback with the state and message so it can update what the user sees.
                     lock (this)
                     {
-                        s1 = state;
+                        shown = state;
                         msg = message;
                     }
 
-                    StateAndStatus s2 = GetKeyState();
+                    StateAndStatus current = GetKeyState();
                     // Any change in key state, or in the message the loop wants shown, is
                     // published first. Programming waits for a pass where nothing changed.
-                    if ((s2.state != s1.state) || (lastMessage != msg))
+                    if ((current.state != shown.state) || (lastMessage != msg))
                     {
                         lock (this)
                         {
-                            state = s2;
+                            state = current;
                             // The shared message becomes the loop's own lastMessage. "DONE" or an
                             // error text is shown this way and later cleared when lastMessage is
                             // reset.
@@ -517,11 +513,11 @@ namespace KeyProgrammer
 
                     // We can program UNPROGRAMMED and PROGRAMMED keys, so if the key is in either of those states we program it;
                     // otherwise, we just either wait for a state change, or try again to get a good key state.
-                    if ((s2.state & till) != 0)
+                    if ((current.state & till) != 0)
                     {
                         // NO_KEY only matches after a key was finished or failed, when till is
                         // NO_KEY; this rearms the loop for the next key.
-                        if (s2.state == States.NO_KEY)
+                        if (current.state == States.NO_KEY)
                         {
                             // no key in the port, so go back to waiting for an unprogrammed key
                             till = States.KEY_UNPROGRAMMED | States.KEY_PROGRAMMED;
@@ -535,7 +531,7 @@ namespace KeyProgrammer
                             }
                             continue;
                         }
-                        else if (s2.state == States.KEY_UNPROGRAMMED || s2.state == States.KEY_PROGRAMMED)
+                        else if (current.state == States.KEY_UNPROGRAMMED || current.state == States.KEY_PROGRAMMED)
                         {
                             SWIGTYPE_p_yubikey_st key = ykpersDLL.yk_open_first_key();
                             if (key == null)
@@ -553,11 +549,11 @@ namespace KeyProgrammer
                                     null 
                                 };
 
-                                // howmany is the slot number, 1 then 2; it also indexes s2.slot.
-                                for (uint howmany = 1; howmany <= 2; howmany++)
+                                // slotNumber runs 1 then 2; it also indexes current.slot.
+                                for (uint slotNumber = 1; slotNumber <= 2; slotNumber++)
                                 {
-                                    KeyOperation slotop = (howmany == 1) ? (args.slot1Operation) : (args.slot2Operation);
-                                    ushort whichSlot = (ushort)howmany;
+                                    KeyOperation slotop = (slotNumber == 1) ? (args.slot1Operation) : (args.slot2Operation);
+                                    ushort whichSlot = (ushort)slotNumber;
 
                                     config_st config = null;
                                     bool needsProgram = true;
@@ -576,7 +572,7 @@ namespace KeyProgrammer
                                             // slot gets its own entry only if slot 1 was OTP too;
                                             // otherwise it also uses entries[0], which may already
                                             // hold slot 1's ChallengeSecret.
-                                            if (howmany == 1)
+                                            if (slotNumber == 1)
                                                 isOtpSlotProgrammed = true;
                                             else if (isOtpSlotProgrammed)
                                             {
@@ -589,20 +585,20 @@ namespace KeyProgrammer
                                             {
                                                 config.accCode = args.accessCodeNew;
                                             }
-                                            // 16 random bytes (YUBIKEY_PID) become the slot's AES
+                                            // 16 random bytes (KEY_SIZE) become the slot's AES
                                             // key; only the wrapped form is saved.
-                                            byte[] aesKeyPayload = Melvator.Security.CryptoUtil.GetRandomBytes(YUBIKEY_PID);
+                                            byte[] aesKeyPayload = Melvator.Security.CryptoUtil.GetRandomBytes(ykpersDLL.KEY_SIZE);
                                             config.key = aesKeyPayload;
-                                            byte[] privateName;
+                                            byte[] publicId;
                                             if (args.randomPublicId)
                                             {
-                                                privateName = Melvator.Security.CryptoUtil.GetRandomBytes((int)args.publicIdBytes);
+                                                publicId = Melvator.Security.CryptoUtil.GetRandomBytes((int)args.publicIdBytes);
                                             } else {
-                                                privateName = Melvator.Util.ByteUtil.CloneAndResize(
+                                                publicId = Melvator.Util.ByteUtil.CloneAndResize(
                                                     Melvator.Util.ByteUtil.GetBytes(args.getID()), (int)args.publicIdBytes);
                                             }
                                             config.fixedSize = (byte)args.publicIdBytes;
-                                            config.fixed_ = privateName;
+                                            config.fixed_ = publicId;
                                             byte[] secretName = Melvator.Security.CryptoUtil.GetRandomBytes(6);
                                             config.uid = secretName;
                                             config.tktFlags = (byte)args.postOTPAction;
@@ -611,13 +607,13 @@ namespace KeyProgrammer
                                             // The wrapping key is the public ID resized to 16
                                             // bytes; the same resized bytes are hashed into
                                             // PublicId.
-                                            Melvator.Security.AesKey wrapWith = new Melvator.Security.AesKey(Melvator.Util.ByteUtil.CloneAndResize(privateName, YUBIKEY_PID));
+                                            Melvator.Security.AesKey wrapWith = new Melvator.Security.AesKey(Melvator.Util.ByteUtil.CloneAndResize(publicId, ykpersDLL.KEY_SIZE));
 
                                             entries[whichEntry].AesKey = Melvator.Util.ByteUtil.ToSafeHexString(
                                                 Melvator.Security.CryptoUtil.WrapAes128KeyWithAes128(aesKeyPayload, wrapWith));
-                                            entries[whichEntry].PublicIdReadable = Melvator.Util.ByteUtil.ToSafeHexString(privateName);
+                                            entries[whichEntry].PublicIdReadable = Melvator.Util.ByteUtil.ToSafeHexString(publicId);
                                             entries[whichEntry].PublicId = Melvator.Security.CryptoUtil.GetPublicIDHash(
-                                                Melvator.Util.ByteUtil.CloneAndResize(privateName, YUBIKEY_PID));
+                                                Melvator.Util.ByteUtil.CloneAndResize(publicId, ykpersDLL.KEY_SIZE));
                                             entries[whichEntry].SecretId = Melvator.Util.ByteUtil.ToSafeHexString(secretName);
                                             // A new entry starts with zero counter and timestamp.
                                             entries[whichEntry].Timestamp = 0;
@@ -633,19 +629,19 @@ namespace KeyProgrammer
                                             // Takes 20 random bytes: the first 16 form config.key,
                                             // the last 4 fill uid[0..3], and uid[4..5] stay zero.
                                             // All 20 are saved as ChallengeSecret.
-                                            byte[] someRandom = Melvator.Security.CryptoUtil.GetRandomBytes(20);
+                                            byte[] challengeSecret = Melvator.Security.CryptoUtil.GetRandomBytes(20);
                                             byte[] resvd = new byte[2];
-                                            byte[] hmacKey = new byte[YUBIKEY_PID];
-                                            Array.Copy(someRandom, hmacKey, YUBIKEY_PID);
+                                            byte[] hmacKey = new byte[ykpersDLL.KEY_SIZE];
+                                            Array.Copy(challengeSecret, hmacKey, ykpersDLL.KEY_SIZE);
                                             config.key = hmacKey;
                                             byte[] hmacChallengeName = new byte[6];
-                                            Array.Copy(someRandom, YUBIKEY_PID, hmacChallengeName, 0, 4);
+                                            Array.Copy(challengeSecret, ykpersDLL.KEY_SIZE, hmacChallengeName, 0, 4);
                                             Array.Copy(resvd, 0, hmacChallengeName, 4, 2);
                                             config.uid = hmacChallengeName;
                                             config.tktFlags = (byte)ykpersDLL.TKTFLAG_CHAL_RESP;
                                             config.cfgFlags = (byte)(ykpersDLL.CFGFLAG_CHAL_HMAC | ykpersDLL.CFGFLAG_HMAC_LT64);
                                             config.extFlags = (byte)(ykpersDLL.EXTFLAG_SERIAL_API_VISIBLE | ykpersDLL.EXTFLAG_SERIAL_BTN_VISIBLE);
-                                            entries[0].ChallengeSecret = Melvator.Util.ByteUtil.ToSafeHexString(someRandom);
+                                            entries[0].ChallengeSecret = Melvator.Util.ByteUtil.ToSafeHexString(challengeSecret);
                                             break;
 
                                         case KeyOperation.YubicoOtp:
@@ -683,41 +679,41 @@ namespace KeyProgrammer
                                             wasConfigured = true;
                                             if (args.accessCodeOld.Length == 6)
                                             {
-                                                continueUnlessError(ykpersDLL.yk_write_config(key, config, (int)whichSlot, args.accessCodeOld));
+                                                continueUnlessError(ykpersDLL.yk_write_config(key, config, whichSlot, args.accessCodeOld));
                                             }
                                             else {
-                                                continueUnlessError(ykpersDLL.yk_write_config(key, config, (int)whichSlot, null));
+                                                continueUnlessError(ykpersDLL.yk_write_config(key, config, whichSlot, null));
                                             }
                                         }
                                         else
                                         {
                                             // For a null write, only a slot that was configured
                                             // must show a new pgmSeq afterwards.
-                                            if (s2.slot[howmany] != YKLIB_RC.YKLIB_NOT_CONFIGURED)
+                                            if (current.slot[slotNumber] != YKLIB_RC.YKLIB_NOT_CONFIGURED)
                                             {
                                                 wasConfigured = true;
                                             }
                                             if (args.accessCodeOld.Length == 6)
                                             {
-                                                continueUnlessError(ykpersDLL.yk_write_config(key, null, (int)whichSlot, args.accessCodeOld));
+                                                continueUnlessError(ykpersDLL.yk_write_config(key, null, whichSlot, args.accessCodeOld));
                                             }
                                             else
                                             {
-                                                continueUnlessError(ykpersDLL.yk_write_config(key, null, (int)whichSlot, null));
+                                                continueUnlessError(ykpersDLL.yk_write_config(key, null, whichSlot, null));
                                             }
                                         }
                                         status_st newSt = WaitForReady(key, out slotRes);
                                         continueUnlessError(slotRes);
 
                                         // check to make sure it did something
-                                        if (wasConfigured && (newSt.pgmSeq == s2.status.pgmSeq))
+                                        if (wasConfigured && (newSt.pgmSeq == current.status.pgmSeq))
                                         {
                                             throw new Exception("Programming failure");
                                         }
 
                                         // Stored so slot 2's check compares against the sequence
                                         // after slot 1's write.
-                                        s2.status = newSt;
+                                        current.status = newSt;
                                     }
                                 }
 
@@ -741,7 +737,7 @@ namespace KeyProgrammer
                                 {
                                     // Firmware below 5 takes a whole mode byte; 5 and later get an
                                     // edit of the current capability bytes.
-                                    if (s2.status.versionMajor < 5)
+                                    if (current.status.versionMajor < 5)
                                     {
                                         /* We don't know how to read current capabilities for these versions of keys so we just set defaults here: OTP only, unless u2fEnabled or scEnabled
                                          * are set, or are already in OTP/u2f or OTP/CCID modes. We can't set MODE_OTP_U2F/OTP_CCID and then unset u2f/CCID as reading that state may fail in some cases.
@@ -846,7 +842,7 @@ namespace KeyProgrammer
                                     continueUnlessError(slotRes);
 
                                     // check to make sure it did something
-                                    if (newSt.pgmSeq == s2.status.pgmSeq)
+                                    if (newSt.pgmSeq == current.status.pgmSeq)
                                     {
                                         throw new Exception("USB mode setting failure");
                                     }

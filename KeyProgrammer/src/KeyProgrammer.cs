@@ -16,7 +16,7 @@ namespace KeyProgrammer
     {
         private List<DrasaVioKey> dataItems = new List<DrasaVioKey>();
         private TabPage previous;
-        private Arguments a;
+        private Arguments arguments;
         private ulong internalIDCounter;
         private Semaphore sem;
 
@@ -24,7 +24,7 @@ namespace KeyProgrammer
         {
             // Library init here is paired with yk_release in Dispose.
             ykpersDLL.yk_init();
-            a = new Arguments(args);
+            arguments = new Arguments(args);
             InitializeComponent();
             Steps.Selecting += Steps_Selecting;
             previous = chooseOperation;
@@ -109,12 +109,11 @@ namespace KeyProgrammer
         {
             lock (this)
             {
-                // Builds one row with text, index, message and port name. Line 174 reads
+                // Builds one row with text, index, message and port name. The KeyPort below reads
                 // SubItems[3] ("YubiKey") as the port name, so the order of these adds matters.
                 portList2.BeginUpdate();
                 portList2.Items.Clear();
                 ListViewItem li = new ListViewItem();
-                li = new ListViewItem();
                 li.Text = "";
                 li.ImageIndex = 1;
                 li.SubItems.Add(1.ToString());
@@ -266,9 +265,9 @@ namespace KeyProgrammer
 
         private void importExportWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            var args = (ImportExportOperation)e.Argument;
-            e.Result = args;
-            args.RunOperation();
+            var operation = (ImportExportOperation)e.Argument;
+            e.Result = operation;
+            operation.RunOperation();
         }
 
         /// <summary>
