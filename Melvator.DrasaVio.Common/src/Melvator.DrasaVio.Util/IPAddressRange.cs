@@ -52,7 +52,7 @@ namespace Melvator.DrasaVio.Util
         /// <summary>
         /// Parses a list of ranges separated by ';', ',' or white space.
         /// </summary>
-        public static List<IPAddressRange> Serialize(string list)
+        public static List<IPAddressRange> ParseList(string list)
         {
             var ranges = new List<IPAddressRange>();
             foreach (string part in list.Split(new[] { ';', ',', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))

@@ -1318,7 +1318,7 @@ namespace Melvator.DrasaVio.Service.Settings
           string ranges = this.GetString(settingName, "");
 
           if (ranges != null && ranges.Length > 0)  {
-            List<IPAddressRange> lr = IPAddressRange.Serialize(ranges);
+            List<IPAddressRange> lr = IPAddressRange.ParseList(ranges);
             // Locker gives the read lock held here up for the write lock.
             using (Locker.WriteLock (this.settingsLock)) {
               this.ipRangeLists[settingName] = lr;

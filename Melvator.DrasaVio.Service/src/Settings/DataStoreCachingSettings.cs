@@ -347,7 +347,7 @@ namespace Melvator.DrasaVio.Service.Settings
                 // on every call.
                 if (ipRangeListSetting != null && ipRangeListSetting.Length > 0)
                 {
-                    var newListNeeded = IPAddressRange.Serialize(ipRangeListSetting);
+                    var newListNeeded = IPAddressRange.ParseList(ipRangeListSetting);
                     using (var wl = Locker.WriteLock(settingsLock))
                     {
                         ipRangeLists[settingName] = newListNeeded;
