@@ -879,7 +879,7 @@ namespace DrasaVioManagementUI
 			{
 				// The first element of the serialized class is used as the class argument for both
 				// normalizing and decoding the id.
-				var firstClass = ModHex.Serialize(ModHex.Classify(quickSearchTextBox.Text))[0];
+				var firstClass = ModHex.SingleClasses(ModHex.Classify(quickSearchTextBox.Text))[0];
 				string id, raw;
 				YubiTokenDecoder.SplitYubiString(quickSearchTextBox.Text, out id, out raw);
 

@@ -53,7 +53,7 @@ namespace Melvator.YubiAuth
         /// <summary>
         /// The single classes of a combination, lowest flag first.
         /// </summary>
-        public static ModHexClass[] Serialize(ModHexClass classes)
+        public static ModHexClass[] SingleClasses(ModHexClass classes)
         {
             List<ModHexClass> single = new List<ModHexClass>();
             foreach (ModHexClass c in Enum.GetValues(typeof(ModHexClass)))
@@ -76,12 +76,12 @@ namespace Melvator.YubiAuth
         }
 
         /// <summary>
-        /// The text's bytes read in each class it fits, in the order of Serialize. Throws
+        /// The text's bytes read in each class it fits, in the order of SingleClasses. Throws
         /// YubiDecodeException when it fits none.
         /// </summary>
         public static byte[][] Decode(string text)
         {
-            ModHexClass[] classes = Serialize(Classify(text));
+            ModHexClass[] classes = SingleClasses(Classify(text));
             if (classes.Length == 0)
                 throw new YubiDecodeException("Not a modhex string: " + text);
             byte[][] decoded = new byte[classes.Length][];

@@ -107,7 +107,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
         {
             log.DebugFormat("Splitting OTP string.");
 
-            ModHexClass hexclass = ModHex.Serialize(ModHex.Classify(otp))[0];
+            ModHexClass hexclass = ModHex.SingleClasses(ModHex.Classify(otp))[0];
             string tokenId, code;
             YubiTokenDecoder.SplitYubiString(otp, out tokenId, out code);
             return CryptoUtil.GetPublicIDHash(ModHex.Decode(YubiTokenDecoder.NormalizePublicId(tokenId, hexclass), hexclass));

@@ -408,7 +408,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
 
             // The public ID is the first chunk and the encrypted OTP is the second.
             
-            ModHexClass charClass = ModHex.Serialize(ModHex.Classify(otp))[0];
+            ModHexClass charClass = ModHex.SingleClasses(ModHex.Classify(otp))[0];
 
             string publicIdString, encryptedOtpString;
             YubiTokenDecoder.SplitYubiString(otp, out publicIdString, out encryptedOtpString);
