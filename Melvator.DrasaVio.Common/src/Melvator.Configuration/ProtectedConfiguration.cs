@@ -43,7 +43,7 @@ namespace Melvator.Configuration
 
         public IEnumerable<IConfiguration> Children
         {
-            get { return inner.Children.Select(c => (IConfiguration)new ProtectedConfiguration(c)); }
+            get { return inner.Children.Select(c => new ProtectedConfiguration(c)); }
         }
 
         public IConfiguration GetChild(string name)

@@ -63,7 +63,7 @@ namespace Melvator.DrasaVio.Protocol
         {
             get
             {
-                object request = SettingsRequestMessage ?? (object)NLCacheLookupRequest
+                object request = SettingsRequestMessage ?? NLCacheLookupRequest
                     ?? CacheKeyMappingRequestMessage ?? DisableTokenRequestMessage ?? GetComputersRequestMessage
                     ?? GetOtpRequestMessage ?? GetUPNMapRequest ?? SetUPNMapRequest ?? GetUserPinRequestMessage
                     ?? SetUserPinRequestMessage ?? KeyRequestMessage ?? ListTokensRequestMessage
