@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Melvator.DrasaVio.ActiveDirectoryDataStore;
+using Melvator.DrasaVio.DataStore.ActiveDirectory;
 using Melvator.Util;
 using Melvator.DrasaVio.Common.UI;
 using System.DirectoryServices;
@@ -15,7 +15,7 @@ using System.Security.Principal;
 using ActiveDs;
 using Melvator.YubiAuth;
 using Melvator.DrasaVio.Common;
-using Melvator.DrasaVio.RegistryDataStore;
+using Melvator.DrasaVio.DataStore.WindowsRegistry;
 
 namespace DrasaVioManagementUI
 {
