@@ -100,7 +100,7 @@ namespace DrasaVioManagementUI
 		private DrasaVioKeyListViewItem GetItem(String pid)
 		{
 			return new DrasaVioKeyListViewItem(
-				this.dataStore.RetrieveDrasaVioKey(pid, ~(DrasaVioKey.Fields)0xC0, ref this._keyRetrievingHandle)
+				this.dataStore.RetrieveDrasaVioKey(pid, ~(DrasaVioKey.Fields.SystemSecret | DrasaVioKey.Fields.PublicIdReadable), ref this._keyRetrievingHandle)
 			);
 		}
 
