@@ -282,7 +282,7 @@ namespace DrasaVioManagementUI
 								t.Init((int)ADS_NAME_INITTYPE_ENUM.ADS_NAME_INITTYPE_GC, "");
 								t.Set((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_NT4, String.Format("{0}\\{1}", targetDomain, targetUsername));
 
-								String userDN = StringUtil.FixDNForADSI(t.Get(1));
+								String userDN = StringUtil.FixDNForADSI(t.Get((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_1779));
 
 								group.Properties["member"].Add(userDN);
 
@@ -427,7 +427,7 @@ namespace DrasaVioManagementUI
 						t.Init((int)ADS_NAME_INITTYPE_ENUM.ADS_NAME_INITTYPE_GC, "");
 						t.Set((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_NT4, String.Format("{0}\\{1}", domainName, this.targetUserTextBox.Text));
 
-						String userDN = StringUtil.FixDNForADSI(t.Get(1));
+						String userDN = StringUtil.FixDNForADSI(t.Get((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_1779));
 					}
 					catch (System.Exception)
 					{
