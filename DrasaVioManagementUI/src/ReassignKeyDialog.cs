@@ -28,7 +28,7 @@ namespace DrasaVioManagementUI
 
 		private bool isReassigningIntegratedKeys;
 		private IList<String> ids;
-		private ReassignKeyDialog.WizardPage currentPage;
+		private WizardPage currentPage;
 		private String bootstrapSid = null;
 		private IDataStore dataStore;
 		private IDisposable _keyRetrievingHandle;
@@ -50,20 +50,20 @@ namespace DrasaVioManagementUI
 			}
 		}
 
-		private void SwitchPage(ReassignKeyDialog.WizardPage page)
+		private void SwitchPage(WizardPage page)
 		{
-			this.PanelVisible(this.warningPanel, page == ReassignKeyDialog.WizardPage.Warning);
-			this.PanelVisible(this.reassignmentPanel, page == ReassignKeyDialog.WizardPage.Reassign);
-			this.PanelVisible(this.processingPanel, page == ReassignKeyDialog.WizardPage.Processing);
+			this.PanelVisible(this.warningPanel, page == WizardPage.Warning);
+			this.PanelVisible(this.reassignmentPanel, page == WizardPage.Reassign);
+			this.PanelVisible(this.processingPanel, page == WizardPage.Processing);
 			switch (page)
 			{
-				case ReassignKeyDialog.WizardPage.Warning:
+				case WizardPage.Warning:
 					this.cancelButton.Enabled = true;
 					this.backButton.Enabled = false;
 					this.forwardButton.Enabled = this.confirmationCheckBox.Checked;
 					this.forwardButton.Text = "&Next >>";
 					break;
-				case ReassignKeyDialog.WizardPage.Reassign:
+				case WizardPage.Reassign:
 					this.cancelButton.Enabled = true;
 					// Back leads only to the warning page, which is shown only for integrated
 					// keys.
@@ -73,7 +73,7 @@ namespace DrasaVioManagementUI
 					break;
 				// While processing, Cancel and the control box are off so the dialog cannot close
 				// mid-run. Back becomes Stop, and Done stays disabled until the worker completes.
-				case ReassignKeyDialog.WizardPage.Processing:
+				case WizardPage.Processing:
 					this.cancelButton.Enabled = false;
 					this.backButton.Enabled = true;
 					this.forwardButton.Enabled = false;
@@ -148,11 +148,11 @@ namespace DrasaVioManagementUI
 
 			if (this.isReassigningIntegratedKeys)
 			{
-				this.SwitchPage(ReassignKeyDialog.WizardPage.Warning);
+				this.SwitchPage(WizardPage.Warning);
 			}
 			else
 			{
-				this.SwitchPage(ReassignKeyDialog.WizardPage.Reassign);
+				this.SwitchPage(WizardPage.Reassign);
 			}
 		}
 
@@ -160,17 +160,17 @@ namespace DrasaVioManagementUI
 		{
 			switch (this.currentPage)
 			{
-				case ReassignKeyDialog.WizardPage.Warning:
-					this.SwitchPage(ReassignKeyDialog.WizardPage.Reassign);
+				case WizardPage.Warning:
+					this.SwitchPage(WizardPage.Reassign);
 					break;
-				case ReassignKeyDialog.WizardPage.Reassign:
+				case WizardPage.Reassign:
 					if (IsValid())
 					{
-						this.SwitchPage(ReassignKeyDialog.WizardPage.Processing);
+						this.SwitchPage(WizardPage.Processing);
 						this.StartProcessing();
 					}
 					break;
-				case ReassignKeyDialog.WizardPage.Processing:
+				case WizardPage.Processing:
 					this.DialogResult = DialogResult.OK;
 					this.Close();
 					break;
@@ -181,16 +181,16 @@ namespace DrasaVioManagementUI
 		{
 			switch (this.currentPage)
 			{
-				case ReassignKeyDialog.WizardPage.Reassign:
+				case WizardPage.Reassign:
 					if (this.isReassigningIntegratedKeys)
 					{
-						this.SwitchPage(ReassignKeyDialog.WizardPage.Warning);
+						this.SwitchPage(WizardPage.Warning);
 					}
 					break;
-				case ReassignKeyDialog.WizardPage.Processing:
+				case WizardPage.Processing:
 					this.reassignKeysWorker.CancelAsync();
 					break;
-				case ReassignKeyDialog.WizardPage.Warning:
+				case WizardPage.Warning:
 					break;
 			}
 		}
