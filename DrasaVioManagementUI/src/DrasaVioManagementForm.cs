@@ -640,14 +640,14 @@ namespace DrasaVioManagementUI
 		private void ConfirmAndDelete(ICollection<string> ids)
 		{
 			// confirm delete
-			string downloadMessage = null;
+			string confirmMessage = null;
 			if (ids.Count == 1)
-				downloadMessage = string.Format("If you delete this key, the user in possession of it will no longer be able to log into their account.  Are you sure you wish to continue?");
+				confirmMessage = string.Format("If you delete this key, the user in possession of it will no longer be able to log into their account.  Are you sure you wish to continue?");
 			else if (ids.Count > 1)
-				downloadMessage = string.Format("If you delete these keys, the users in possession of them will no longer be able to log into their accounts.  Are you sure you wish to continue?");
+				confirmMessage = string.Format("If you delete these keys, the users in possession of them will no longer be able to log into their accounts.  Are you sure you wish to continue?");
 
-			if (downloadMessage != null &&
-				MessageBox.Show(this, downloadMessage, "Confirm Key Deletion", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.OK)
+			if (confirmMessage != null &&
+				MessageBox.Show(this, confirmMessage, "Confirm Key Deletion", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.OK)
 				DeleteSelectedIDs(ids);
 		}
 
