@@ -955,9 +955,9 @@ namespace DrasaVioManagementUI
 				List<string> publicIds = new List<string>();
 				foreach (int i in usersListView.SelectedIndices)
 					publicIds.Add(sparseKeys[i].PublicId);
-				var rdwr = ShowReassignmentWizard(publicIds);
+				var result = ShowReassignmentWizard(publicIds);
 				// On OK the wizard's reload has started, and it re-enables the window when it ends.
-				if (rdwr != DialogResult.OK)
+				if (result != DialogResult.OK)
 					EnableEverything(true);
 			}
 		}
@@ -965,7 +965,7 @@ namespace DrasaVioManagementUI
 		private void usersListView_MouseClick(object sender, MouseEventArgs e)
 		{
 			// test for click on list item
-			if (e.Button == MouseButtons.Right && usersListView.GetItemAt(e.X, e.Y) is DrasaVioKeyListViewItem aklvi)
+			if (e.Button == MouseButtons.Right && usersListView.GetItemAt(e.X, e.Y) is DrasaVioKeyListViewItem)
 			{
 				List<string> publicIds = new List<string>();
 				foreach (int i in usersListView.SelectedIndices)
@@ -986,11 +986,11 @@ namespace DrasaVioManagementUI
 			{
 				// GetItem fetches the key if this row is not cached yet.
 				var item = GetItem((uint)usersListView.SelectedIndices[0]);
-				using (var d = new KeyPropertyDialog(item,
+				using (var dialog = new KeyPropertyDialog(item,
 					largeUserImages.Images[item.ImageIndex], largeUserImages.Images[item.ImageIndex]))
 				{
-					d.Owner = this;
-					d.ShowDialog();
+					dialog.Owner = this;
+					dialog.ShowDialog();
 				}
 			}
 		}
@@ -1058,14 +1058,14 @@ namespace DrasaVioManagementUI
 
 		internal DialogResult ShowReassignmentWizard(IList<string> ids)
 		{
-			var rslt = DialogResult.None;
-			using (ReassignKeyDialog rkp = new ReassignKeyDialog(dataStore, ids))
+			var result = DialogResult.None;
+			using (ReassignKeyDialog dialog = new ReassignKeyDialog(dataStore, ids))
 			{
-				rslt = rkp.ShowDialog();
-				if (rslt == DialogResult.OK)
+				result = dialog.ShowDialog();
+				if (result == DialogResult.OK)
 					RefreshData();
 			}
-			return rslt;
+			return result;
 		}
 
 		private void keyContextMenu_Opening(object sender, System.ComponentModel.CancelEventArgs e)
@@ -1100,8 +1100,8 @@ namespace DrasaVioManagementUI
 				EnableEverything(false);
 				try
 				{
-					var rd = FindRealListViewItemsForSparseItems(publicIds.ToArray());
-					PickFileAndExportKeys(rd);
+					var items = FindRealListViewItemsForSparseItems(publicIds.ToArray());
+					PickFileAndExportKeys(items);
 				}
 				catch (OperationCanceledException)
 				{
