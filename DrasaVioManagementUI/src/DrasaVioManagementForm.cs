@@ -134,7 +134,7 @@ namespace DrasaVioManagementUI
 		/// Assigned and Unassigned filter on Username. Created sorts by SerialNumber. All is the
 		/// complement of None, which requests every flag. Unknown columns fall through to None.
 		/// </summary>
-		Melvator.DrasaVio.DataStore.DrasaVioKey.Fields FieldForColumn(DrasaVioColumns c)
+		DrasaVioKey.Fields FieldForColumn(DrasaVioColumns c)
 		{
 			switch (c)
 			{
