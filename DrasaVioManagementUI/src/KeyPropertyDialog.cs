@@ -103,21 +103,21 @@ namespace DrasaVioManagementUI
 
         private void recoveryOathShowCurrentCodeLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            using (Client c = new Client())
+            using (Client client = new Client())
             {
-                DrasaVioGetOtpRequest r = new DrasaVioGetOtpRequest();
-                r.Domain = data.Data.Domain;
-                r.Username = data.Data.Username;
+                DrasaVioGetOtpRequest getOtpReq = new DrasaVioGetOtpRequest();
+                getOtpReq.Domain = data.Data.Domain;
+                getOtpReq.Username = data.Data.Username;
                 // PublicId must be a valid hex string, or Decode fails before the request is sent.
-                r.PublicIdHash = Hex.Decode(data.Data.PublicId);
+                getOtpReq.PublicIdHash = Hex.Decode(data.Data.PublicId);
                 DrasaVioInfrastructureRequest req = new DrasaVioInfrastructureRequest();
-                req.GetOtpRequest = r;
+                req.GetOtpRequest = getOtpReq;
                 // The domain is set on both the inner and the outer request.
                 req.Domain = data.Data.Domain;
 
                 try
                 {
-                    DrasaVioInfrastructureResponse resp = c.ProcessRequest(req);
+                    DrasaVioInfrastructureResponse resp = client.ProcessRequest(req);
                     DrasaVioGetOtpResponse getOtpResp = resp.GetOtpResponse;
                     if (getOtpResp != null)
                     {
