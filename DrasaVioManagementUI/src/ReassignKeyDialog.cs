@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Melvator.DrasaVio.ActiveDirectoryDataStore;
+using Melvator.DrasaVio.DataStore.ActiveDirectory;
 using Melvator.Util;
 using Melvator.DrasaVio.Common.UI;
 using System.DirectoryServices;
@@ -15,7 +15,7 @@ using System.Security.Principal;
 using ActiveDs;
 using Melvator.YubiAuth;
 using Melvator.DrasaVio.Common;
-using Melvator.DrasaVio.RegistryDataStore;
+using Melvator.DrasaVio.DataStore.WindowsRegistry;
 
 namespace DrasaVioManagementUI
 {
@@ -28,7 +28,7 @@ namespace DrasaVioManagementUI
 
 		private bool isReassigningIntegratedKeys;
 		private IList<String> ids;
-		private ReassignKeyDialog.WizardPage currentPage;
+		private WizardPage currentPage;
 		private String bootstrapSid = null;
 		private IDataStore dataStore;
 		private IDisposable _keyRetrievingHandle;
@@ -50,20 +50,20 @@ namespace DrasaVioManagementUI
 			}
 		}
 
-		private void SwitchPage(ReassignKeyDialog.WizardPage page)
+		private void SwitchPage(WizardPage page)
 		{
-			this.PanelVisible(this.warningPanel, page == ReassignKeyDialog.WizardPage.Warning);
-			this.PanelVisible(this.reassignmentPanel, page == ReassignKeyDialog.WizardPage.Reassign);
-			this.PanelVisible(this.processingPanel, page == ReassignKeyDialog.WizardPage.Processing);
+			this.PanelVisible(this.warningPanel, page == WizardPage.Warning);
+			this.PanelVisible(this.reassignmentPanel, page == WizardPage.Reassign);
+			this.PanelVisible(this.processingPanel, page == WizardPage.Processing);
 			switch (page)
 			{
-				case ReassignKeyDialog.WizardPage.Warning:
+				case WizardPage.Warning:
 					this.cancelButton.Enabled = true;
 					this.backButton.Enabled = false;
 					this.forwardButton.Enabled = this.confirmationCheckBox.Checked;
 					this.forwardButton.Text = "&Next >>";
 					break;
-				case ReassignKeyDialog.WizardPage.Reassign:
+				case WizardPage.Reassign:
 					this.cancelButton.Enabled = true;
 					// Back leads only to the warning page, which is shown only for integrated
 					// keys.
@@ -73,7 +73,7 @@ namespace DrasaVioManagementUI
 					break;
 				// While processing, Cancel and the control box are off so the dialog cannot close
 				// mid-run. Back becomes Stop, and Done stays disabled until the worker completes.
-				case ReassignKeyDialog.WizardPage.Processing:
+				case WizardPage.Processing:
 					this.cancelButton.Enabled = false;
 					this.backButton.Enabled = true;
 					this.forwardButton.Enabled = false;
@@ -100,7 +100,7 @@ namespace DrasaVioManagementUI
 		private DrasaVioKeyListViewItem GetItem(String pid)
 		{
 			return new DrasaVioKeyListViewItem(
-				this.dataStore.RetrieveDrasaVioKey(pid, ~(DrasaVioKey.Fields)0xC0, ref this._keyRetrievingHandle)
+				this.dataStore.RetrieveDrasaVioKey(pid, ~(DrasaVioKey.Fields.SystemSecret | DrasaVioKey.Fields.PublicIdReadable), ref this._keyRetrievingHandle)
 			);
 		}
 
@@ -148,11 +148,11 @@ namespace DrasaVioManagementUI
 
 			if (this.isReassigningIntegratedKeys)
 			{
-				this.SwitchPage(ReassignKeyDialog.WizardPage.Warning);
+				this.SwitchPage(WizardPage.Warning);
 			}
 			else
 			{
-				this.SwitchPage(ReassignKeyDialog.WizardPage.Reassign);
+				this.SwitchPage(WizardPage.Reassign);
 			}
 		}
 
@@ -160,17 +160,17 @@ namespace DrasaVioManagementUI
 		{
 			switch (this.currentPage)
 			{
-				case ReassignKeyDialog.WizardPage.Warning:
-					this.SwitchPage(ReassignKeyDialog.WizardPage.Reassign);
+				case WizardPage.Warning:
+					this.SwitchPage(WizardPage.Reassign);
 					break;
-				case ReassignKeyDialog.WizardPage.Reassign:
+				case WizardPage.Reassign:
 					if (IsValid())
 					{
-						this.SwitchPage(ReassignKeyDialog.WizardPage.Processing);
+						this.SwitchPage(WizardPage.Processing);
 						this.StartProcessing();
 					}
 					break;
-				case ReassignKeyDialog.WizardPage.Processing:
+				case WizardPage.Processing:
 					this.DialogResult = DialogResult.OK;
 					this.Close();
 					break;
@@ -181,16 +181,16 @@ namespace DrasaVioManagementUI
 		{
 			switch (this.currentPage)
 			{
-				case ReassignKeyDialog.WizardPage.Reassign:
+				case WizardPage.Reassign:
 					if (this.isReassigningIntegratedKeys)
 					{
-						this.SwitchPage(ReassignKeyDialog.WizardPage.Warning);
+						this.SwitchPage(WizardPage.Warning);
 					}
 					break;
-				case ReassignKeyDialog.WizardPage.Processing:
+				case WizardPage.Processing:
 					this.reassignKeysWorker.CancelAsync();
 					break;
-				case ReassignKeyDialog.WizardPage.Warning:
+				case WizardPage.Warning:
 					break;
 			}
 		}
@@ -282,7 +282,7 @@ namespace DrasaVioManagementUI
 								t.Init((int)ADS_NAME_INITTYPE_ENUM.ADS_NAME_INITTYPE_GC, "");
 								t.Set((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_NT4, String.Format("{0}\\{1}", targetDomain, targetUsername));
 
-								String userDN = StringUtil.FixDNForADSI(t.Get(1));
+								String userDN = StringUtil.FixDNForADSI(t.Get((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_1779));
 
 								group.Properties["member"].Add(userDN);
 
@@ -427,7 +427,7 @@ namespace DrasaVioManagementUI
 						t.Init((int)ADS_NAME_INITTYPE_ENUM.ADS_NAME_INITTYPE_GC, "");
 						t.Set((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_NT4, String.Format("{0}\\{1}", domainName, this.targetUserTextBox.Text));
 
-						String userDN = StringUtil.FixDNForADSI(t.Get(1));
+						String userDN = StringUtil.FixDNForADSI(t.Get((int)ADS_NAME_TYPE_ENUM.ADS_NAME_TYPE_1779));
 					}
 					catch (System.Exception)
 					{
