@@ -1119,7 +1119,7 @@ namespace SelfProvisionUI
         }
         async void YubiKey_Click(object sender, RoutedEventArgs e)
         {
-            if (await PlexYubiKey())
+            if (await SetUpYubiKey())
             {
                 await ShowAndClearMessage("Your YubiKey token has been set up.");
             }
@@ -1204,7 +1204,7 @@ namespace SelfProvisionUI
             return res;
         }
 
-        async Task<bool> PlexYubiKey()
+        async Task<bool> SetUpYubiKey()
         {
             await StartOperation();
             await Log("YubiKey operation.");
@@ -1233,9 +1233,9 @@ namespace SelfProvisionUI
                         {
                             return false;
                         }
-                        // Retries call PlexYubiKey again from the top. Detection is repeated, and
+                        // Retries call SetUpYubiKey again from the top. Detection is repeated, and
                         // the existing session is reused without a prompt.
-                        return await PlexYubiKey();
+                        return await SetUpYubiKey();
                     case Client.KeyState.InsertedPresent:
                         var serial = Client.GetYubiKeySerial();
                         // A serial of 0 skips the duplicate test. A key whose serial matches the
@@ -1252,7 +1252,7 @@ namespace SelfProvisionUI
                                 {
                                     return false;
                                 }
-                                return await PlexYubiKey();
+                                return await SetUpYubiKey();
                             }
                         }
                         var getOTP = await GetTextEntry("Please press YubiKey button to enter an OTP here");
@@ -1347,7 +1347,7 @@ namespace SelfProvisionUI
                                             {
                                                 return false;
                                             }
-                                            return await PlexYubiKey();
+                                            return await SetUpYubiKey();
                                         }
                                         var programmedOTP = await GetTextEntry("Please press YubiKey button to enter an OTP here");
                                         if (!programmedOTP.Item1)
@@ -1404,11 +1404,11 @@ namespace SelfProvisionUI
                                                         {
                                                             return false;
                                                         }
-                                                        return await PlexYubiKey();
+                                                        return await SetUpYubiKey();
                                                     }
                                                     else
                                                     {
-                                                        return await PlexYubiKey();
+                                                        return await SetUpYubiKey();
                                                     }
                                                 }
                                                 return false;
@@ -1455,7 +1455,7 @@ namespace SelfProvisionUI
                             {
                                 return false;
                             }
-                            return await PlexYubiKey();
+                            return await SetUpYubiKey();
                         }
                         else
                         {
