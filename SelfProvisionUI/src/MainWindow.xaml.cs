@@ -1319,7 +1319,7 @@ namespace SelfProvisionUI
                         string failed = null;
                         try
                         {
-                            using (var oobepage = StringUtil.ToZeroingString(Password, null))
+                            using (var pass = StringUtil.ToZeroingString(Password, null))
                             {
                                 // existing = false covers the 44-character case, keys set up for
                                 // another identity, and keys too old to tell. All of these are
@@ -1371,7 +1371,7 @@ namespace SelfProvisionUI
                                             // This needs to actually happen inside impersonated user context!
                                             DrasaVioOperations.Instance.ProvisionYubiKey(
                                                 Environment.UserDomainName, Environment.UserName,
-                                                oobepage.value, serialOut, pidpre, aes, secret, true);
+                                                pass.value, serialOut, pidpre, aes, secret, true);
                                         }
                                     }
                                 }
@@ -1384,7 +1384,7 @@ namespace SelfProvisionUI
                                         try
                                         {
                                             DrasaVioOperations.Instance.ProvisionYubiKey(Environment.UserDomainName, Environment.UserName,
-                                                    oobepage.value, OTP, true);
+                                                    pass.value, OTP, true);
                                         }
                                         catch (ProvisionTokenException x)
                                         {
