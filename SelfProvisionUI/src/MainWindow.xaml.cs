@@ -1783,9 +1783,9 @@ namespace SelfProvisionUI
             // 90 seconds of clock difference between this PC and the phone.
             for (int i = -3; i <= 3; i++)
             {
-                var now1 = now + new TimeSpan(0, 0, i * 30);
+                var stepTime = now + new TimeSpan(0, 0, i * 30);
                 long index = 0;
-                res.Add(totp.GenerateTOTP(secret, now1, out index, digits));
+                res.Add(totp.GenerateTOTP(secret, stepTime, out index, digits));
             }
             return res;
         }
