@@ -1849,10 +1849,10 @@ namespace SelfProvisionUI
             var source = PresentationSource.FromVisual(Application.Current.MainWindow);
             var wpfUnitsX = (source?.CompositionTarget?.TransformFromDevice.M11) ?? 1;
             var workingArea = currentScreen.WorkingArea;
-            int centreX = (int)Math.Floor((workingArea.Width * wpfUnitsX));
-            int centreY = (int)Math.Floor((workingArea.Height * wpfUnitsX));
-            Application.Current.MainWindow.Left = (centreX - e.NewSize.Width) / 2 + workingArea.Left * wpfUnitsX;
-            Application.Current.MainWindow.Top = (centreY - e.NewSize.Height) / 2 + workingArea.Top * wpfUnitsX;
+            int areaWidth = (int)Math.Floor((workingArea.Width * wpfUnitsX));
+            int areaHeight = (int)Math.Floor((workingArea.Height * wpfUnitsX));
+            Application.Current.MainWindow.Left = (areaWidth - e.NewSize.Width) / 2 + workingArea.Left * wpfUnitsX;
+            Application.Current.MainWindow.Top = (areaHeight - e.NewSize.Height) / 2 + workingArea.Top * wpfUnitsX;
         }
 
         /*
