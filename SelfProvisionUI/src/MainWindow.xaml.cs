@@ -1650,7 +1650,7 @@ namespace SelfProvisionUI
                                                 // This needs to actually happen inside impersonated user context!
                                                 DrasaVioOperations.Instance.ProvisionOATH(Environment.UserDomainName, Environment.UserName,
                                                         pass.value, desc, secret,
-                                                        (ushort)30, online, online, algorithm);
+                                                        30, online, online, algorithm);
                                             }
                                         }
                                         catch (ProvisionTokenException x)
