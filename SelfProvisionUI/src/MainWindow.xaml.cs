@@ -1119,7 +1119,7 @@ namespace SelfProvisionUI
         }
         async void YubiKey_Click(object sender, RoutedEventArgs e)
         {
-            if (await PlexYubiKey())
+            if (await SetUpYubiKey())
             {
                 await ShowAndClearMessage("Your YubiKey token has been set up.");
             }
@@ -1204,7 +1204,7 @@ namespace SelfProvisionUI
             return res;
         }
 
-        async Task<bool> PlexYubiKey()
+        async Task<bool> SetUpYubiKey()
         {
             await StartOperation();
             await Log("YubiKey operation.");
@@ -1233,9 +1233,9 @@ namespace SelfProvisionUI
                         {
                             return false;
                         }
-                        // Retries call PlexYubiKey again from the top. Detection is repeated, and
+                        // Retries call SetUpYubiKey again from the top. Detection is repeated, and
                         // the existing session is reused without a prompt.
-                        return await PlexYubiKey();
+                        return await SetUpYubiKey();
                     case Client.KeyState.InsertedPresent:
                         var serial = Client.GetYubiKeySerial();
                         // A serial of 0 skips the duplicate test. A key whose serial matches the
@@ -1252,7 +1252,7 @@ namespace SelfProvisionUI
                                 {
                                     return false;
                                 }
-                                return await PlexYubiKey();
+                                return await SetUpYubiKey();
                             }
                         }
                         var getOTP = await GetTextEntry("Please press YubiKey button to enter an OTP here");
@@ -1319,7 +1319,7 @@ namespace SelfProvisionUI
                         string failed = null;
                         try
                         {
-                            using (var oobepage = StringUtil.ToZeroingString(Password, null))
+                            using (var pass = StringUtil.ToZeroingString(Password, null))
                             {
                                 // existing = false covers the 44-character case, keys set up for
                                 // another identity, and keys too old to tell. All of these are
@@ -1347,7 +1347,7 @@ namespace SelfProvisionUI
                                             {
                                                 return false;
                                             }
-                                            return await PlexYubiKey();
+                                            return await SetUpYubiKey();
                                         }
                                         var programmedOTP = await GetTextEntry("Please press YubiKey button to enter an OTP here");
                                         if (!programmedOTP.Item1)
@@ -1371,7 +1371,7 @@ namespace SelfProvisionUI
                                             // This needs to actually happen inside impersonated user context!
                                             DrasaVioOperations.Instance.ProvisionYubiKey(
                                                 Environment.UserDomainName, Environment.UserName,
-                                                oobepage.value, serialOut, pidpre, aes, secret, true);
+                                                pass.value, serialOut, pidpre, aes, secret, true);
                                         }
                                     }
                                 }
@@ -1384,7 +1384,7 @@ namespace SelfProvisionUI
                                         try
                                         {
                                             DrasaVioOperations.Instance.ProvisionYubiKey(Environment.UserDomainName, Environment.UserName,
-                                                    oobepage.value, OTP, true);
+                                                    pass.value, OTP, true);
                                         }
                                         catch (ProvisionTokenException x)
                                         {
@@ -1404,11 +1404,11 @@ namespace SelfProvisionUI
                                                         {
                                                             return false;
                                                         }
-                                                        return await PlexYubiKey();
+                                                        return await SetUpYubiKey();
                                                     }
                                                     else
                                                     {
-                                                        return await PlexYubiKey();
+                                                        return await SetUpYubiKey();
                                                     }
                                                 }
                                                 return false;
@@ -1455,7 +1455,7 @@ namespace SelfProvisionUI
                             {
                                 return false;
                             }
-                            return await PlexYubiKey();
+                            return await SetUpYubiKey();
                         }
                         else
                         {
@@ -1650,7 +1650,7 @@ namespace SelfProvisionUI
                                                 // This needs to actually happen inside impersonated user context!
                                                 DrasaVioOperations.Instance.ProvisionOATH(Environment.UserDomainName, Environment.UserName,
                                                         pass.value, desc, secret,
-                                                        (ushort)30, online, online, algorithm);
+                                                        30, online, online, algorithm);
                                             }
                                         }
                                         catch (ProvisionTokenException x)
@@ -1783,9 +1783,9 @@ namespace SelfProvisionUI
             // 90 seconds of clock difference between this PC and the phone.
             for (int i = -3; i <= 3; i++)
             {
-                var now1 = now + new TimeSpan(0, 0, i * 30);
+                var stepTime = now + new TimeSpan(0, 0, i * 30);
                 long index = 0;
-                res.Add(totp.GenerateTOTP(secret, now1, out index, digits));
+                res.Add(totp.GenerateTOTP(secret, stepTime, out index, digits));
             }
             return res;
         }
@@ -1849,10 +1849,10 @@ namespace SelfProvisionUI
             var source = PresentationSource.FromVisual(Application.Current.MainWindow);
             var wpfUnitsX = (source?.CompositionTarget?.TransformFromDevice.M11) ?? 1;
             var workingArea = currentScreen.WorkingArea;
-            int centreX = (int)Math.Floor((workingArea.Width * wpfUnitsX));
-            int centreY = (int)Math.Floor((workingArea.Height * wpfUnitsX));
-            Application.Current.MainWindow.Left = (centreX - e.NewSize.Width) / 2 + workingArea.Left * wpfUnitsX;
-            Application.Current.MainWindow.Top = (centreY - e.NewSize.Height) / 2 + workingArea.Top * wpfUnitsX;
+            int areaWidth = (int)Math.Floor((workingArea.Width * wpfUnitsX));
+            int areaHeight = (int)Math.Floor((workingArea.Height * wpfUnitsX));
+            Application.Current.MainWindow.Left = (areaWidth - e.NewSize.Width) / 2 + workingArea.Left * wpfUnitsX;
+            Application.Current.MainWindow.Top = (areaHeight - e.NewSize.Height) / 2 + workingArea.Top * wpfUnitsX;
         }
 
         /*
