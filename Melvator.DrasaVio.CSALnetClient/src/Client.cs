@@ -92,7 +92,7 @@ namespace Melvator.DrasaVio.CSALnetClient {
             // without a terminator, so "DrasaVioAP" gives Length 10 and MaximumLength 10.
             authPackageName.Buffer = Marshal.StringToHGlobalAnsi(DRASAVIOAP_PKG_NAME);
             authPackageName.Length = (UInt16)(DRASAVIOAP_PKG_NAME.Length);
-            authPackageName.MaximumLength = (UInt16)(authPackageName.Length);
+            authPackageName.MaximumLength = authPackageName.Length;
         }
 
         private bool _initialized = false;
@@ -220,7 +220,7 @@ namespace Melvator.DrasaVio.CSALnetClient {
                     Marshal.Copy(bufferR, bufferArr, 0, (int)bufferLengthR);
                     // The stream reads a managed copy of the reply, so parsing does not touch LSA
                     // memory.
-                    using (MemoryStream ms = new MemoryStream(bufferArr, 0, Convert.ToInt32(bufferArr.Length), false, true)) {
+                    using (MemoryStream ms = new MemoryStream(bufferArr, 0, bufferArr.Length, false, true)) {
                         response = responseProtocol.ReadMessage(ms);
                         if (response.OperationId != null) {
                             log.DebugFormat("Returned infra operation ID for this request: {0}:{1}", response.OperationId.ConnectionId, response.OperationId.OperationId);
