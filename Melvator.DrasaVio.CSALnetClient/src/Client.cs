@@ -249,19 +249,13 @@ namespace Melvator.DrasaVio.CSALnetClient {
 
         /// <summary>
         /// These values must match the integers the native library returns, since the result is
-        /// marshalled as a 4-byte int. The self-provisioning window reads them under the second
-        /// names: no key (insert one), a blank key (program it), a key with an identity (press
-        /// it), a key too old to tell.
+        /// marshalled as a 4-byte int.
         /// </summary>
         public enum KeyState {
             KEY_NOT_FOUND = 0,
             KEY_UNCONFIGURED = 1,
             KEY_CONFIGURED = 2,
             KEY_CANTTELL = 3,
-            RemovedPresent = 0,
-            Programmed = 1,
-            InsertedPresent = 2,
-            Mystery = 3,
         }
 
         [DllImport("CSALcClient.dll")]

@@ -1228,7 +1228,7 @@ namespace SelfProvisionUI
                 var state = _client.GetYubiKeyStateInst();
                 switch (state)
                 {
-                    case Client.KeyState.RemovedPresent:
+                    case Client.KeyState.KEY_NOT_FOUND:
                         if (!await ShowRetryCancel("Please insert a YubiKey and click 'Set up YubiKey' again"))
                         {
                             return false;
@@ -1236,7 +1236,7 @@ namespace SelfProvisionUI
                         // Retries call PlexYubiKey again from the top. Detection is repeated, and
                         // the existing session is reused without a prompt.
                         return await PlexYubiKey();
-                    case Client.KeyState.InsertedPresent:
+                    case Client.KeyState.KEY_CONFIGURED:
                         var serial = Client.GetYubiKeySerial();
                         // A serial of 0 skips the duplicate test. A key whose serial matches the
                         // Description of one of the user's YubKOTP tokens is refused.
@@ -1283,14 +1283,14 @@ namespace SelfProvisionUI
                             // existing = true selects the branch that associates the key's current
                             // identity instead of writing a new one. The value of existing also
                             // decides the GeneralError recovery below.
-                            goto case Client.KeyState.Programmed;
+                            goto case Client.KeyState.KEY_UNCONFIGURED;
                         }
                         else if (OTP.Length == 44)
                         {
                             if (await ShowYesNoPrompt("This key has a YubiCloud OTP on it.\r\n" +
                                                       "Should I DELETE the identity on the key and set it up with your account?"))
                             {
-                                goto case Client.KeyState.Programmed;
+                                goto case Client.KeyState.KEY_UNCONFIGURED;
                             }
                             return false;
                         }
@@ -1299,15 +1299,15 @@ namespace SelfProvisionUI
                             if (await ShowYesNoPrompt("This key is already set up for some other identity.\r\n" +
                                 "Should I DELETE the identity on the key and set it up with your account?"))
                             {
-                                goto case Client.KeyState.Programmed;
+                                goto case Client.KeyState.KEY_UNCONFIGURED;
                             }
                             return false;
                         }
-                    case Client.KeyState.Mystery:
+                    case Client.KeyState.KEY_CANTTELL:
                         if (await ShowYesNoPrompt("This key may already be set up (too old to tell).\r\n" +
                                                   "Should I risk DELETING an existing identity on the key and set it up with your account?"))
                         {
-                            goto case Client.KeyState.Programmed;
+                            goto case Client.KeyState.KEY_UNCONFIGURED;
                         }
                         return false;
                     default:
@@ -1315,7 +1315,7 @@ namespace SelfProvisionUI
                     // Reached directly, or through goto case from the detection branches above.
                     // The switch's default comes before this label, and the order of labels does
                     // not affect matching.
-                    case Client.KeyState.Programmed:
+                    case Client.KeyState.KEY_UNCONFIGURED:
                         string failed = null;
                         try
                         {

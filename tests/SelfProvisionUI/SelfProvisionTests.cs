@@ -63,7 +63,7 @@ namespace Security.Tests.SelfProvisionUI
     public class EmulatedYubiKeyTests
     {
         /// <summary>
-        /// A blank key reads Programmed (the window programs it), a programmed one InsertedPresent
+        /// A blank key reads KEY_UNCONFIGURED (the window programs it), a programmed one KEY_CONFIGURED
         /// (the window asks for a press) and its OTP has the length the window takes for a key
         /// set up for DrasaVio: (PublicIDLength 32 / 2 + 16) * 2.
         /// </summary>
@@ -73,17 +73,17 @@ namespace Security.Tests.SelfProvisionUI
             using (var key = new EmulatedKey())
             using (var client = new Client())
             {
-                Assert.Equal(Client.KeyState.RemovedPresent, client.GetYubiKeyStateInst());
+                Assert.Equal(Client.KeyState.KEY_NOT_FOUND, client.GetYubiKeyStateInst());
                 File.WriteAllText(key.File, "4711\n");
-                Assert.Equal(Client.KeyState.Programmed, client.GetYubiKeyStateInst());
+                Assert.Equal(Client.KeyState.KEY_UNCONFIGURED, client.GetYubiKeyStateInst());
                 Assert.Equal(4711u, Client.GetYubiKeySerial());
                 Assert.Equal(4711u, key.Program(client));
-                Assert.Equal(Client.KeyState.InsertedPresent, client.GetYubiKeyStateInst());
+                Assert.Equal(Client.KeyState.KEY_CONFIGURED, client.GetYubiKeyStateInst());
                 Assert.Equal((32 / 2 + 16) * 2, key.Press(1).Length);
                 Assert.Equal(Client.YKLIB_RC.YKLIB_OK, client.UnprogramYubiKeyInst());
-                Assert.Equal(Client.KeyState.Programmed, client.GetYubiKeyStateInst());
+                Assert.Equal(Client.KeyState.KEY_UNCONFIGURED, client.GetYubiKeyStateInst());
                 File.WriteAllText(key.File, "unreadable\n");
-                Assert.Equal(Client.KeyState.Mystery, client.GetYubiKeyStateInst());
+                Assert.Equal(Client.KeyState.KEY_CANTTELL, client.GetYubiKeyStateInst());
             }
         }
     }
