@@ -61,15 +61,13 @@ namespace Melvator.DrasaVio.OktaApi
             request.RequestFormat = RestSharp.DataFormat.Json;
 
             //Call builder to generate the RestClient.
-            RestSharp.RestClient client = new RestSharp.RestClient
+            return new RestSharp.RestClient
             {
                 BaseUrl = new System.Uri(_baseUrl),
                 Authenticator = new OktaApiAuthenticator(_apiKey),
                 Timeout = _timeoutMS,
                 ReadWriteTimeout = _timeoutMS            
             };
-
-            return client;
         }
 
         /// <summary>
@@ -249,9 +247,7 @@ namespace Melvator.DrasaVio.OktaApi
             // A rejected passcode usually comes back as an HTTP error with errorCode and
             // errorSummary filled and no exception, so callers should check statusCode as well as
             // factorResult.
-            FactorResult result = Execute<FactorResult>(request);
-
-            return result;
+            return Execute<FactorResult>(request);
         }
 
         /// <summary>
