@@ -92,7 +92,7 @@ namespace Melvator.DrasaVio.CSALnetClient {
             // without a terminator, so "DrasaVioAP" gives Length 10 and MaximumLength 10.
             authPackageName.Buffer = Marshal.StringToHGlobalAnsi(DRASAVIOAP_PKG_NAME);
             authPackageName.Length = (UInt16)(DRASAVIOAP_PKG_NAME.Length);
-            authPackageName.MaximumLength = (UInt16)(authPackageName.Length);
+            authPackageName.MaximumLength = authPackageName.Length;
         }
 
         private bool _initialized = false;
@@ -220,7 +220,7 @@ namespace Melvator.DrasaVio.CSALnetClient {
                     Marshal.Copy(bufferR, bufferArr, 0, (int)bufferLengthR);
                     // The stream reads a managed copy of the reply, so parsing does not touch LSA
                     // memory.
-                    using (MemoryStream ms = new MemoryStream(bufferArr, 0, Convert.ToInt32(bufferArr.Length), false, true)) {
+                    using (MemoryStream ms = new MemoryStream(bufferArr, 0, bufferArr.Length, false, true)) {
                         response = responseProtocol.ReadMessage(ms);
                         if (response.OperationId != null) {
                             log.DebugFormat("Returned infra operation ID for this request: {0}:{1}", response.OperationId.ConnectionId, response.OperationId.OperationId);
@@ -249,19 +249,13 @@ namespace Melvator.DrasaVio.CSALnetClient {
 
         /// <summary>
         /// These values must match the integers the native library returns, since the result is
-        /// marshalled as a 4-byte int. The self-provisioning window reads them under the second
-        /// names: no key (insert one), a blank key (program it), a key with an identity (press
-        /// it), a key too old to tell.
+        /// marshalled as a 4-byte int.
         /// </summary>
         public enum KeyState {
             KEY_NOT_FOUND = 0,
             KEY_UNCONFIGURED = 1,
             KEY_CONFIGURED = 2,
             KEY_CANTTELL = 3,
-            RemovedPresent = 0,
-            Programmed = 1,
-            InsertedPresent = 2,
-            Mystery = 3,
         }
 
         [DllImport("CSALcClient.dll")]
