@@ -39,25 +39,63 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
         private const string AUDIT_SUBSYSTEM = "OtpValidation";
 
         // Description of attributes that will be retrieved when checking a Yubikey OTP.
-        private static DrasaVioKey.Fields RETRIEVE_FIELDS_YUBIKEY = (DrasaVioKey.Fields)1622047;
+        private static DrasaVioKey.Fields RETRIEVE_FIELDS_YUBIKEY = DrasaVioKey.Fields.AesKey |
+            DrasaVioKey.Fields.OtpCounter |
+            DrasaVioKey.Fields.Username |
+            DrasaVioKey.Fields.Domain |
+            DrasaVioKey.Fields.Timestamp |
+            DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         // Description of attributes that will be retrieved when checking a OATH OTP.
-        private static DrasaVioKey.Fields RETRIEVE_FIELDS_OATH = (DrasaVioKey.Fields)1965102;
+        private static DrasaVioKey.Fields RETRIEVE_FIELDS_OATH = DrasaVioKey.Fields.OtpCounter |
+            DrasaVioKey.Fields.Username |
+            DrasaVioKey.Fields.Domain |
+            DrasaVioKey.Fields.PublicId |
+            DrasaVioKey.Fields.OathSecret |
+            DrasaVioKey.Fields.OathInterval |
+            DrasaVioKey.Fields.OathDrift |
+            DrasaVioKey.Fields.DescriptiveID |
+            DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastValidOtp |
+            DrasaVioKey.Fields.TokenAlgorithm |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         // Description of attributes to update after a Yubikey OTP is validated.
-        private static DrasaVioKey.Fields STORE_FIELDS_YUBIKEY = (DrasaVioKey.Fields)1622018;
+        private static DrasaVioKey.Fields STORE_FIELDS_YUBIKEY = DrasaVioKey.Fields.OtpCounter |
+            DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         // Description of attributes to update after a local OATH OTP is validated.
         // For local tokens, we track the token counter.
-        private static DrasaVioKey.Fields STORE_FIELDS_LOCALOATH = (DrasaVioKey.Fields)1691650;
+        private static DrasaVioKey.Fields STORE_FIELDS_LOCALOATH = DrasaVioKey.Fields.OtpCounter |
+            DrasaVioKey.Fields.OathDrift |
+            DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastValidOtp |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         // Description of attributes to store after a OATH token is discovered
         // during Okta validation; it is added to the DrasaVio data store
-        private static DrasaVioKey.Fields PROVISION_FIELDS_OKTA = (DrasaVioKey.Fields)40972;
+        private static DrasaVioKey.Fields PROVISION_FIELDS_OKTA = DrasaVioKey.Fields.Username |
+            DrasaVioKey.Fields.Domain |
+            DrasaVioKey.Fields.DescriptiveID |
+            DrasaVioKey.Fields.TokenType;
 
         // Description of attributes to update after a OKTA OTP is validated.
         // for okta tokens we track the last valid OTP
-        private static DrasaVioKey.Fields STORE_FIELDS_OKTA = (DrasaVioKey.Fields)1687552;
+        private static DrasaVioKey.Fields STORE_FIELDS_OKTA = DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastValidOtp |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         /// <summary>
         /// This dictionary maps DrasaVio key ID (handle) to a list of one or more
