@@ -1395,7 +1395,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                     bool matched;
                     // TokenAlgorithm value 2 selects HMAC-SHA256; everything else, including no
                     // value, uses HMAC-SHA1.
-                    if (2 == (int)candidate.TokenAlgorithm.GetValueOrDefault())
+                    if (DrasaVioKey.TokenAlgorithmType.OATHSHA256 == candidate.TokenAlgorithm.GetValueOrDefault())
                     {
                         Melvator.Oath.TOTP<HMACSHA256> oathCalculator = new Melvator.Oath.TOTP<System.Security.Cryptography.HMACSHA256>(0, interval, log);
                         matched = oathCalculator.ValidateTOTP(Hex.Decode(candidate.OathSecret), now, this.parsed.otp_string_short, window, ref drift, out newcounter);
