@@ -1301,10 +1301,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 {
                     // LastValidOtp is compared with the lowercased OTP, so it must be stored in
                     // the same case to match.
-                    string compareOth = this.parsed.otp_string_short.ToLower();
+                    string compareOtp = this.parsed.otp_string_short.ToLower();
                     foreach (DrasaVioKey key in this.userDatas)
                     {
-                        if (compareOth == key.LastValidOtp)
+                        if (compareOtp == key.LastValidOtp)
                         {
                             if (this.OpenReplayWindows(key.LastReplayOpenSourceSymbolic, key.LastReplayOpenSourceIP, key.CounterUpdateTimestamp.ToLocalTime(), false) > 0)
                             {
@@ -1328,13 +1328,13 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
             }
             
             bool tryAgain = false;
-            bool lceUnavailable = false;
+            bool oktaUnavailable = false;
             do
             {
                 foreach (DrasaVioKey candidate in userDatas)
                 {
                     // Okta tokens are checked by asking Okta.
-                    if (!lceUnavailable && candidate.TokenType.HasValue && candidate.TokenType.Value == DrasaVioKey.TokenTypes.Okta)
+                    if (!oktaUnavailable && candidate.TokenType.HasValue && candidate.TokenType.Value == DrasaVioKey.TokenTypes.Okta)
                     {
                         DrasaVioValidationStatus result = CheckSingleOktaToken(candidate);
                         if (DrasaVioValidationStatus.Success == result)
@@ -1361,7 +1361,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                         else if(DrasaVioValidationStatus.GeneralError == result)
                         {
                             log.Debug("Because Okta returned a general error, suppressing more okta operations for this validation cycle");
-                            lceUnavailable = true;
+                            oktaUnavailable = true;
                             continue;
                         }
                         else
@@ -1381,11 +1381,11 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 
                     // OathDrift equal to int.MaxValue marks a token that has not been used yet. It
                     // gets the wider newTokenWindow and a starting drift of 0.
-                    bool hotp = candidate.OathDrift.HasValue && candidate.OathDrift.Value == int.MaxValue;
-                    int window = hotp ? newTokenWindow : oathWindow;
+                    bool newToken = candidate.OathDrift.HasValue && candidate.OathDrift.Value == int.MaxValue;
+                    int window = newToken ? newTokenWindow : oathWindow;
                     int interval = candidate.OathInterval.HasValue ? candidate.OathInterval.Value : defaultTotpInterval;
-                    int drift = candidate.OathDrift.HasValue && !hotp ? candidate.OathDrift.Value : 0;
-                    int originalDevice = drift;
+                    int drift = candidate.OathDrift.HasValue && !newToken ? candidate.OathDrift.Value : 0;
+                    int originalDrift = drift;
                     int otpCounter = candidate.OtpCounter.HasValue ? candidate.OtpCounter.Value : 0;
 
                     long newcounter = 0;
@@ -1439,19 +1439,19 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                             {
                                 // A new token takes the computed drift; otherwise the stored drift moves one step
                                 // toward the computed drift.
-                                if (hotp)
+                                if (newToken)
                                 {
                                     log.DebugFormat("Init new HW token with dev {0}", drift);
                                 }
-                                else if (drift < originalDevice)
+                                else if (drift < originalDrift)
                                 {
-                                    log.DebugFormat("Token deviation is moving toward the past {0}->{1}, stepping by -1", originalDevice, drift);
-                                    drift = originalDevice - 1;
+                                    log.DebugFormat("Token deviation is moving toward the past {0}->{1}, stepping by -1", originalDrift, drift);
+                                    drift = originalDrift - 1;
                                 }
-                                else if (drift > originalDevice)
+                                else if (drift > originalDrift)
                                 {
-                                    log.DebugFormat("Token deviation is moving toward the future {0}->{1}, stepping by +1", originalDevice, drift);
-                                    drift = originalDevice + 1;
+                                    log.DebugFormat("Token deviation is moving toward the future {0}->{1}, stepping by +1", originalDrift, drift);
+                                    drift = originalDrift + 1;
                                 }
                                 else // unchanged
                                 {
@@ -1494,7 +1494,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 }
 
                 // End of loop. Try to do JIT.
-                if (!tryAgain && !lceUnavailable)
+                if (!tryAgain && !oktaUnavailable)
                 {
                     // try again after provisioning
                     tryAgain = true;
