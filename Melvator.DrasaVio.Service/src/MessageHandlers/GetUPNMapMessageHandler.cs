@@ -61,8 +61,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 				// Try windows cache
 				
 				// Normalize the UPN, to get a windows username
-				string rMachine; string rReason;
-				Context.Settings.NormalizeUsername(null, request.Find.UPN, out domain, out username, out rMachine, out rReason);
+				string upn; string fqdnDomain;
+				Context.Settings.NormalizeUsername(null, request.Find.UPN, out domain, out username, out upn, out fqdnDomain);
 				
 				// Success, if the normalized username differs from the UPN.
 				// Need to check domain here too, because normalization always returns a domain,

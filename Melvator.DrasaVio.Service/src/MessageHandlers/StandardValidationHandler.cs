@@ -348,8 +348,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                         request.Otp = ModHex.Decode(parsed.otp_string_short)[0];
                         if (!string.IsNullOrEmpty(parsed.username))
                         {
-                            string normalizedDomain, normalizedUsername, normalizedUPN, normalizedSamAccountName;
-                            Context.Settings.NormalizeUsername(Context.PrimaryDomainName, parsed.username, out normalizedDomain, out normalizedUsername, out normalizedUPN, out normalizedSamAccountName);
+                            string normalizedDomain, normalizedUsername, normalizedUPN, normalizedFqdnDomain;
+                            Context.Settings.NormalizeUsername(Context.PrimaryDomainName, parsed.username, out normalizedDomain, out normalizedUsername, out normalizedUPN, out normalizedFqdnDomain);
                             // The username is rewritten so that later lookups and the logged
                             // otp_string use the normalized form.
                             if (normalizedUsername != parsed.username)
@@ -362,8 +362,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                     }
                     else if (parsed.otp_type == AuthUtil.OTPType.OTPTYPE_OATH)
                     {
-                        string normalizedDomain, normalizedUsername, normalizedUPN, normalizedSamAccountName;
-                        Context.Settings.NormalizeUsername(Context.PrimaryDomainName, parsed.username, out normalizedDomain, out normalizedUsername, out normalizedUPN, out normalizedSamAccountName);
+                        string normalizedDomain, normalizedUsername, normalizedUPN, normalizedFqdnDomain;
+                        Context.Settings.NormalizeUsername(Context.PrimaryDomainName, parsed.username, out normalizedDomain, out normalizedUsername, out normalizedUPN, out normalizedFqdnDomain);
                         if (normalizedUsername != parsed.username)
                         {
                             log.DebugFormat("Rewriting otp_string to {0}", parsed.otp_string);
@@ -439,8 +439,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 }
 
                 // normalize safely if possible
-                string newDomain, newUsername, UPN, SamAccountName;
-                Context.Settings.NormalizeUsername(response.Domain, response.Username, out newDomain, out newUsername, out UPN, out SamAccountName);
+                string newDomain, newUsername, UPN, fqdnDomain;
+                Context.Settings.NormalizeUsername(response.Domain, response.Username, out newDomain, out newUsername, out UPN, out fqdnDomain);
                 response.Domain = newDomain;
                 response.Username = newUsername;
                 response.UPN = UPN;
