@@ -322,7 +322,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 restrictToTokenTypes = new List<DrasaVioTokenType>();
                 restrictToTokenTypes.Add(DrasaVioTokenType.Local);
                 restrictToTokenTypes.Add(DrasaVioTokenType.Yubi);
-                restrictToTokenTypes.Add(DrasaVioTokenType.Sms);
+                restrictToTokenTypes.Add(DrasaVioTokenType.Oath);
                 restrictToTokenTypes.Add(DrasaVioTokenType.Okta);
             }
 
@@ -1424,16 +1424,16 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                                 userData = candidate;
                                 // Typing the key here lets StoreUserData select
                                 // STORE_FIELDS_LOCALOATH; a null type makes the store throw.
-                                candidate.TokenType = DrasaVioKey.TokenTypes.Sms; // SMS token type denotes a local OATH token
+                                candidate.TokenType = DrasaVioKey.TokenTypes.Oath;
                                 userDataUpdated = true;
                             }
 
                             // Drift is not tracked for these token types.
                             bool trackDrift = oathTrackDrift
                                 && !(candidate.TokenType.HasValue
-                                    && (candidate.TokenType.Value == DrasaVioKey.TokenTypes.Webauthn
-                                        || candidate.TokenType.Value == DrasaVioKey.TokenTypes.Phone
-                                        || candidate.TokenType.Value == DrasaVioKey.TokenTypes.Email));
+                                    && (candidate.TokenType.Value == DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_RESET_TOKEN
+                                        || candidate.TokenType.Value == DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_GLOBAL_OFFLINE_TOKEN
+                                        || candidate.TokenType.Value == DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_OFFLINE_TOKEN));
 
                             if (trackDrift)
                             {
@@ -1533,10 +1533,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                             this.Context.DataStore.StoreDrasaVioKey(this.otpLookupID, this.userData, STORE_FIELDS_YUBIKEY);
                             break;
 
-                        case DrasaVioKey.TokenTypes.Sms:
-                        case DrasaVioKey.TokenTypes.Webauthn:
-                        case DrasaVioKey.TokenTypes.Phone:
-                        case DrasaVioKey.TokenTypes.Email: // refers to local OATH tokens
+                        case DrasaVioKey.TokenTypes.Oath:
+                        case DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_RESET_TOKEN:
+                        case DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_GLOBAL_OFFLINE_TOKEN:
+                        case DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_OFFLINE_TOKEN: // refers to local OATH tokens
                             log.DebugFormat("Storing user data for key with public ID: {0}, username {1}", 
                                 this.userData.PublicId, this.otpLookupID);
                             this.Context.DataStore.StoreDrasaVioKey(this.userData.PublicId, this.userData, STORE_FIELDS_LOCALOATH);
