@@ -109,7 +109,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 			if (key == null) throw new UnknownPublicIdException("Unknown public ID hash: " + otpLookupId);
 			// A disabled token keeps its record under the domain "{domain}-Disabled" (DisableToken).
 			if (key.Domain != null && key.Domain.EndsWith("-Disabled")) throw new UnknownPublicIdException("Disabled public ID hash: " + otpLookupId);
-			if (key.TokenType != DrasaVioKey.TokenTypes.OathTotp) throw new WrongTokenTypeException();
+			if (key.TokenType != DrasaVioKey.TokenTypes.TOTP_RECOVERY) throw new WrongTokenTypeException();
 
 			log.Debug("Retrieved key data");
 		}
