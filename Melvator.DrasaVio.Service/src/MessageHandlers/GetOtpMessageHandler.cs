@@ -73,7 +73,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 				int otpLength = int.Parse(Context.Settings.GetString("OathOTPLength", "6"));
 				long nextOtpValue;
 
-				response.Otp = new Oath.TOTP(0, (key.OathInterval.HasValue ? key.OathInterval.Value : int.Parse("30")), log).GenerateTOTP(YubiAuth.Hex.Decode(key.OathSecret), DateTime.UtcNow, out nextOtpValue, otpLength);
+				response.Otp = new Oath.TOTP(0, (key.OathInterval.HasValue ? key.OathInterval.Value : 30), log).GenerateTOTP(YubiAuth.Hex.Decode(key.OathSecret), DateTime.UtcNow, out nextOtpValue, otpLength);
 
 				// Audit
 				AuditLog.Success(Context, AUDIT_SUBSYSTEM, otpLookupId, "", "Successfully returned current OTP.");
