@@ -111,7 +111,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 							k.TokenType = DrasaVioKey.TokenTypes.Oath;
 						}
 					}
-					if (request.RestrictToTokenTypes.Exists(tt => (int)tt == (int)k.TokenType.Value))
+					if (request.RestrictToTokenTypes.Exists(tt => tt == k.TokenType.Value))
 					{
 						foundTokens = true;
 						DrasaVioToken t = KeyToToken(k);
@@ -138,7 +138,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 						}
 					}
 
-					if (request.RestrictToTokenTypes.Exists(tt => (int)tt == (int)k.TokenType.Value))
+					if (request.RestrictToTokenTypes.Exists(tt => tt == k.TokenType.Value))
 					{
 						foundTokens = true;
 						DrasaVioToken t = KeyToToken(k);

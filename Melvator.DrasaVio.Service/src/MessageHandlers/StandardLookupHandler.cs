@@ -471,10 +471,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                             }
                         }
                         
-                        // Relies on DrasaVioTokenType and DrasaVioKey.TokenTypes having the same
-                        // numeric values; the result is accepted only for OATH or plain username
-                        // lookups.
-                        if ((int)tokenType == (int)acceptableTokenType)
+                        // The result is accepted only for OATH or plain username lookups.
+                        if (tokenType == acceptableTokenType)
                         {
                             if (parsed.otp_type == AuthUtil.OTPType.OATH || parsed.otp_type == AuthUtil.OTPType.Unknown)
                             {

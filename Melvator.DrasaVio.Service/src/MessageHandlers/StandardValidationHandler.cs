@@ -1024,10 +1024,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                             {
                                 if (key.TokenType.HasValue)
                                 {
-                                    // Non-local classes are compared by numeric enum value, so
-                                    // DrasaVioTokenType and DrasaVioKey.TokenTypes must keep
-                                    // matching numbers.
-                                    if ((int)key.TokenType.Value == (int)type)
+                                    if (key.TokenType.Value == type)
                                     {
                                         fresults.Add(key);
                                         included = true;
