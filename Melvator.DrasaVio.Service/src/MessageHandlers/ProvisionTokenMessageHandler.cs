@@ -299,10 +299,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 				userData.OathSecret = Hex.Encode(request.OathSecret);
 				userData.OathDrift = request.OathDrift;
 
-				userData.TokenType = (DrasaVioKey.TokenTypes)request.TokenType;
-				userData.TokenAlgorithm = (DrasaVioKey.TokenAlgorithmType)request.TokenAlgorithm;
+				userData.TokenType = request.TokenType;
+				userData.TokenAlgorithm = request.TokenAlgorithm;
 
-				DrasaVioKey.Fields fieldsToStore = (DrasaVioKey.Fields)unchecked (
+				DrasaVioKey.Fields fieldsToStore = (
 					DrasaVioKey.Fields.AesKey |
 					DrasaVioKey.Fields.Domain |
 					DrasaVioKey.Fields.OathDrift |
