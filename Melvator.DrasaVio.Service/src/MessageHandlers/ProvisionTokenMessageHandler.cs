@@ -243,10 +243,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 
 			// First check if we already have an association for this token - that means
 			// we cannot create a new one.
-			DrasaVioKey tmpData = Context.DataStore.RetrieveDrasaVioKey (publicIdHash,
+			DrasaVioKey userDataExisting = Context.DataStore.RetrieveDrasaVioKey (publicIdHash,
 				DrasaVioKey.Fields.Username|DrasaVioKey.Fields.Domain);
 
-			if (tmpData == null && request.TokenType == DrasaVioTokenType.TOTP_RECOVERY) {
+			if (userDataExisting == null && request.TokenType == DrasaVioTokenType.TOTP_RECOVERY) {
 				// Check for old recovery tokens, after users have used a token to recover their password, or recovered
 				// their ADSI, their old token should be removed from the DrasaVio database.
 				// This implementation is to support the old offline recovery protocol, when removal did not happen like this.
@@ -265,17 +265,17 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 				}
 			}
 
-			if (tmpData != null) {
-				log.InfoFormat ("Oath token already exists {0}\\{1}", tmpData.Domain, tmpData.Username);
+			if (userDataExisting != null) {
+				log.InfoFormat ("Oath token already exists {0}\\{1}", userDataExisting.Domain, userDataExisting.Username);
 
 				if (request.TokenType == DrasaVioTokenType.TOTP_GLOBAL) {
 					// This is fine, we're going to ignore that we've already bound it to another user because global sharable key is special
-					if (!tmpData.Domain.Equals (request.Domain, StringComparison.InvariantCultureIgnoreCase) ||
-						!tmpData.Username.Equals (request.Username, StringComparison.InvariantCultureIgnoreCase)) {
+					if (!userDataExisting.Domain.Equals (request.Domain, StringComparison.InvariantCultureIgnoreCase) ||
+						!userDataExisting.Username.Equals (request.Username, StringComparison.InvariantCultureIgnoreCase)) {
 						// We're going to bind it to a new user now and forget the old associatin - this will overwrite the association.
 						log.InfoFormat ("Global offline token used to be assigned to another user. Forget that record and set it up again");
 						Context.DataStore.RemoveDrasaVioKey (publicIdHash);
-						tmpData = null;
+						userDataExisting = null;
 					}
 				} else {
 					AuditLog.Failure (Context, AUDIT_SUBSYSTEM, request.Username, request.Domain,  "Key already associated.");
@@ -284,7 +284,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 				resp.Status = DrasaVioProvisionStatus.AlreadyAssociated;
 			}
 			
-			if (tmpData == null) {
+			if (userDataExisting == null) {
 				// Fill in our values
 				userData.PublicId = publicIdHash;
 
