@@ -113,13 +113,13 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                         using (yubiToken) {
                             yubiToken.OtpData.GetWorkingData (out var otpData);
 
-                            byte[] publicIdUint16Array;
+                            byte[] uniqueIdBytes;
                             using (otpData) {
-                                publicIdUint16Array = ByteUtil.GetBytes (otpData.uniqueId);
+                                uniqueIdBytes = ByteUtil.GetBytes (otpData.uniqueId);
                             }
 
                             response.PrivateId = new byte[6];
-                            Array.ConstrainedCopy (publicIdUint16Array, 2, response.PrivateId, 0, response.PrivateId.Length);
+                            Array.ConstrainedCopy (uniqueIdBytes, 2, response.PrivateId, 0, response.PrivateId.Length);
                         }
                     }
                     else {
