@@ -301,7 +301,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                     DrasaVioKey.Fields.Domain |
                     DrasaVioKey.Fields.CurrentCount |
                     DrasaVioKey.Fields.Timestamp |
-                    DrasaVioKey.Fields.YubiKey |
+                    DrasaVioKey.Fields.AesKey |
                     DrasaVioKey.Fields.OathSecret |
                     DrasaVioKey.Fields.OathDigits |
                     DrasaVioKey.Fields.OathDrift |
