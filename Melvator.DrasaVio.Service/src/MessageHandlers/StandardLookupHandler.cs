@@ -354,12 +354,12 @@ namespace Melvator.DrasaVio.Service.MessageHandlers {
                         log.DebugFormat("{0} caught from GetFqdnDomain; assuming it's harmless.", ex.GetType().ToString());
                     }                    
                     
-                    string netbiosDomain2, netbiosUsername, netbiosUpn2, netbiosFqdn2;
-                    Context.Settings.NormalizeUsername(response.Domain, response.Username, out netbiosDomain2, out netbiosUsername, out netbiosUpn2, out netbiosFqdn2);
-                    response.Domain = netbiosDomain2;
-                    response.FQDNDomain = netbiosFqdn2;
+                    string netbiosDomain, netbiosUsername, netbiosUpn, netbiosFqdn;
+                    Context.Settings.NormalizeUsername(response.Domain, response.Username, out netbiosDomain, out netbiosUsername, out netbiosUpn, out netbiosFqdn);
+                    response.Domain = netbiosDomain;
+                    response.FQDNDomain = netbiosFqdn;
                     response.Username = netbiosUsername;
-                    response.UPN = netbiosUpn2;
+                    response.UPN = netbiosUpn;
                     response.Status = DrasaVioLookupStatus.Success;
                     
                 }
