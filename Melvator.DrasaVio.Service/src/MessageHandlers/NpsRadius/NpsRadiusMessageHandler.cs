@@ -584,7 +584,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
             // This is the expected length of a mod-hex OTP: the configured public ID length plus
             // 32 characters. With the default, it is 32 + 32 = 64. Because the result is at least
             // 32 unless PublicIDLength is negative, the mod-hex block below normally always runs.
-            int pubidlen = int.Parse(Context.Settings.GetString("PublicIDLength", 32.ToString()))+32; // public ID plus the 32-character OTP part.
+            int pubidlen = int.Parse(Context.Settings.GetString("PublicIDLength", "32"))+32; // public ID plus the 32-character OTP part.
 
             string domain;
             string onlyuser;
