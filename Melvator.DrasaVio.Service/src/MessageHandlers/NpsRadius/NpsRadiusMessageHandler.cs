@@ -796,10 +796,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
         {
             LookupData data = new LookupData();
 
-            string tempusername;
-            AuthUtil.ParseUsername(username, out data.domain, out tempusername);
+            string onlyuser;
+            AuthUtil.ParseUsername(username, out data.domain, out onlyuser);
 
-            if (AuthUtil.TryParseOTPAndCredentials(Context, tempusername, password, out data.parsed))
+            if (AuthUtil.TryParseOTPAndCredentials(Context, onlyuser, password, out data.parsed))
             {
                 if (log.IsDebugEnabled)
                 {
