@@ -1064,9 +1064,9 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
                 // The ticks are stored as decimal UTF-8 text, and Set parses them back with
                 // long.Parse.
                 string str = Ticks.ToString();
-                byte[] stackb = System.Text.Encoding.UTF8.GetBytes(str);
+                byte[] clearb = System.Text.Encoding.UTF8.GetBytes(str);
                 byte[] nonce = SecretBox.GenerateNonce();
-                return NonceAndEnc(nonce, SecretBox.Create(stackb, nonce, NpsRadiusMessageHandlerFactory.ChallengeSecret));
+                return NonceAndEnc(nonce, SecretBox.Create(clearb, nonce, NpsRadiusMessageHandlerFactory.ChallengeSecret));
             }
 
             public void Set(byte[] encryptedb)
