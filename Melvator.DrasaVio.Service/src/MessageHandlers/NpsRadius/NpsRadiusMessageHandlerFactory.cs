@@ -22,7 +22,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
         /// </summary>
         public static byte[] ChallengeSecret = Sodium.SecretBox.GenerateKey();
 
-        bool emptyDomainPermitted = false;
+        bool emptyDomainPermitted = DEFAULT_EMPTY_DOMAIN_PERMITTED;
         bool enabled = DEFAULT_CONFIG_ENABLED;
         PapMode papMode = DEFAULT_PAP_MODE;
         string challengeMessage = DEFAULT_CHALLENGE_MESSAGE;
