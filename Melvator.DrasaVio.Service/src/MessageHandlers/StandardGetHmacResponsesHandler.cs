@@ -92,7 +92,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                             using (HMAC hmac = new HMACSHA1(Hex.Decode(drasaVioKey.ChallengeSecret)))
                             {
                                 byte[] hash = hmac.ComputeHash(challenge);
-                                response.HmacResponsePairs.Add(new DrasaVioHmacResponsePair((long)drasaVioKey.SerialNumber.Value, drasaVioKey.PublicId, hash));
+                                response.HmacResponsePairs.Add(new DrasaVioHmacResponsePair(drasaVioKey.SerialNumber.Value, drasaVioKey.PublicId, hash));
                             }
                         }
                         else
