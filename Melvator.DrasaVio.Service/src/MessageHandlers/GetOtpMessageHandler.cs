@@ -73,7 +73,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 				int otpLength = int.Parse(Context.Settings.GetString("OathOTPLength", "6"));
 				long nextOtpValue;
 
-				response.Otp = new Oath.TOTP(0, (key.OathInterval.HasValue ? key.OathInterval.Value : int.Parse("30")), log).GenerateTOTP(YubiAuth.Hex.Decode(key.OathSecret), DateTime.UtcNow, out nextOtpValue, otpLength);
+				response.Otp = new Oath.TOTP(0, (key.OathInterval.HasValue ? key.OathInterval.Value : 30), log).GenerateTOTP(YubiAuth.Hex.Decode(key.OathSecret), DateTime.UtcNow, out nextOtpValue, otpLength);
 
 				// Audit
 				AuditLog.Success(Context, AUDIT_SUBSYSTEM, otpLookupId, "", "Successfully returned current OTP.");
@@ -109,7 +109,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 			if (key == null) throw new UnknownPublicIdException("Unknown public ID hash: " + otpLookupId);
 			// A disabled token keeps its record under the domain "{domain}-Disabled" (DisableToken).
 			if (key.Domain != null && key.Domain.EndsWith("-Disabled")) throw new UnknownPublicIdException("Disabled public ID hash: " + otpLookupId);
-			if (key.TokenType != DrasaVioKey.TokenTypes.OathTotp) throw new WrongTokenTypeException();
+			if (key.TokenType != DrasaVioKey.TokenTypes.TOTP_RECOVERY) throw new WrongTokenTypeException();
 
 			log.Debug("Retrieved key data");
 		}

@@ -39,25 +39,63 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
         private const string AUDIT_SUBSYSTEM = "OtpValidation";
 
         // Description of attributes that will be retrieved when checking a Yubikey OTP.
-        private static DrasaVioKey.Fields RETRIEVE_FIELDS_YUBIKEY = (DrasaVioKey.Fields)1622047;
+        private static DrasaVioKey.Fields RETRIEVE_FIELDS_YUBIKEY = DrasaVioKey.Fields.AesKey |
+            DrasaVioKey.Fields.OtpCounter |
+            DrasaVioKey.Fields.Username |
+            DrasaVioKey.Fields.Domain |
+            DrasaVioKey.Fields.Timestamp |
+            DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         // Description of attributes that will be retrieved when checking a OATH OTP.
-        private static DrasaVioKey.Fields RETRIEVE_FIELDS_OATH = (DrasaVioKey.Fields)1965102;
+        private static DrasaVioKey.Fields RETRIEVE_FIELDS_OATH = DrasaVioKey.Fields.OtpCounter |
+            DrasaVioKey.Fields.Username |
+            DrasaVioKey.Fields.Domain |
+            DrasaVioKey.Fields.PublicId |
+            DrasaVioKey.Fields.OathSecret |
+            DrasaVioKey.Fields.OathInterval |
+            DrasaVioKey.Fields.OathDrift |
+            DrasaVioKey.Fields.DescriptiveID |
+            DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastValidOtp |
+            DrasaVioKey.Fields.TokenAlgorithm |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         // Description of attributes to update after a Yubikey OTP is validated.
-        private static DrasaVioKey.Fields STORE_FIELDS_YUBIKEY = (DrasaVioKey.Fields)1622018;
+        private static DrasaVioKey.Fields STORE_FIELDS_YUBIKEY = DrasaVioKey.Fields.OtpCounter |
+            DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         // Description of attributes to update after a local OATH OTP is validated.
         // For local tokens, we track the token counter.
-        private static DrasaVioKey.Fields STORE_FIELDS_LOCALOATH = (DrasaVioKey.Fields)1691650;
+        private static DrasaVioKey.Fields STORE_FIELDS_LOCALOATH = DrasaVioKey.Fields.OtpCounter |
+            DrasaVioKey.Fields.OathDrift |
+            DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastValidOtp |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         // Description of attributes to store after a OATH token is discovered
         // during Okta validation; it is added to the DrasaVio data store
-        private static DrasaVioKey.Fields PROVISION_FIELDS_OKTA = (DrasaVioKey.Fields)40972;
+        private static DrasaVioKey.Fields PROVISION_FIELDS_OKTA = DrasaVioKey.Fields.Username |
+            DrasaVioKey.Fields.Domain |
+            DrasaVioKey.Fields.DescriptiveID |
+            DrasaVioKey.Fields.TokenType;
 
         // Description of attributes to update after a OKTA OTP is validated.
         // for okta tokens we track the last valid OTP
-        private static DrasaVioKey.Fields STORE_FIELDS_OKTA = (DrasaVioKey.Fields)1687552;
+        private static DrasaVioKey.Fields STORE_FIELDS_OKTA = DrasaVioKey.Fields.CounterUpdateTimestamp |
+            DrasaVioKey.Fields.TokenType |
+            DrasaVioKey.Fields.LastValidOtp |
+            DrasaVioKey.Fields.LastReplayOpenSourceSymbolic |
+            DrasaVioKey.Fields.LastReplayOpenSourceIP;
 
         /// <summary>
         /// This dictionary maps DrasaVio key ID (handle) to a list of one or more
@@ -284,7 +322,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 restrictToTokenTypes = new List<DrasaVioTokenType>();
                 restrictToTokenTypes.Add(DrasaVioTokenType.Local);
                 restrictToTokenTypes.Add(DrasaVioTokenType.Yubi);
-                restrictToTokenTypes.Add(DrasaVioTokenType.Sms);
+                restrictToTokenTypes.Add(DrasaVioTokenType.Oath);
                 restrictToTokenTypes.Add(DrasaVioTokenType.Okta);
             }
 
@@ -310,8 +348,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                         request.Otp = ModHex.Decode(parsed.otp_string_short)[0];
                         if (!string.IsNullOrEmpty(parsed.username))
                         {
-                            string normalizedDomain, normalizedUsername, normalizedUPN, normalizedSamAccountName;
-                            Context.Settings.NormalizeUsername(Context.PrimaryDomainName, parsed.username, out normalizedDomain, out normalizedUsername, out normalizedUPN, out normalizedSamAccountName);
+                            string normalizedDomain, normalizedUsername, normalizedUPN, normalizedFqdnDomain;
+                            Context.Settings.NormalizeUsername(Context.PrimaryDomainName, parsed.username, out normalizedDomain, out normalizedUsername, out normalizedUPN, out normalizedFqdnDomain);
                             // The username is rewritten so that later lookups and the logged
                             // otp_string use the normalized form.
                             if (normalizedUsername != parsed.username)
@@ -324,8 +362,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                     }
                     else if (parsed.otp_type == AuthUtil.OTPType.OTPTYPE_OATH)
                     {
-                        string normalizedDomain, normalizedUsername, normalizedUPN, normalizedSamAccountName;
-                        Context.Settings.NormalizeUsername(Context.PrimaryDomainName, parsed.username, out normalizedDomain, out normalizedUsername, out normalizedUPN, out normalizedSamAccountName);
+                        string normalizedDomain, normalizedUsername, normalizedUPN, normalizedFqdnDomain;
+                        Context.Settings.NormalizeUsername(Context.PrimaryDomainName, parsed.username, out normalizedDomain, out normalizedUsername, out normalizedUPN, out normalizedFqdnDomain);
                         if (normalizedUsername != parsed.username)
                         {
                             log.DebugFormat("Rewriting otp_string to {0}", parsed.otp_string);
@@ -401,8 +439,8 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 }
 
                 // normalize safely if possible
-                string newDomain, newUsername, UPN, SamAccountName;
-                Context.Settings.NormalizeUsername(response.Domain, response.Username, out newDomain, out newUsername, out UPN, out SamAccountName);
+                string newDomain, newUsername, UPN, fqdnDomain;
+                Context.Settings.NormalizeUsername(response.Domain, response.Username, out newDomain, out newUsername, out UPN, out fqdnDomain);
                 response.Domain = newDomain;
                 response.Username = newUsername;
                 response.UPN = UPN;
@@ -986,10 +1024,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                             {
                                 if (key.TokenType.HasValue)
                                 {
-                                    // Non-local classes are compared by numeric enum value, so
-                                    // DrasaVioTokenType and DrasaVioKey.TokenTypes must keep
-                                    // matching numbers.
-                                    if ((int)key.TokenType.Value == (int)type)
+                                    if (key.TokenType.Value == type)
                                     {
                                         fresults.Add(key);
                                         included = true;
@@ -1263,10 +1298,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 {
                     // LastValidOtp is compared with the lowercased OTP, so it must be stored in
                     // the same case to match.
-                    string compareOth = this.parsed.otp_string_short.ToLower();
+                    string compareOtp = this.parsed.otp_string_short.ToLower();
                     foreach (DrasaVioKey key in this.userDatas)
                     {
-                        if (compareOth == key.LastValidOtp)
+                        if (compareOtp == key.LastValidOtp)
                         {
                             if (this.OpenReplayWindows(key.LastReplayOpenSourceSymbolic, key.LastReplayOpenSourceIP, key.CounterUpdateTimestamp.ToLocalTime(), false) > 0)
                             {
@@ -1290,13 +1325,13 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
             }
             
             bool tryAgain = false;
-            bool lceUnavailable = false;
+            bool oktaUnavailable = false;
             do
             {
                 foreach (DrasaVioKey candidate in userDatas)
                 {
                     // Okta tokens are checked by asking Okta.
-                    if (!lceUnavailable && candidate.TokenType.HasValue && candidate.TokenType.Value == DrasaVioKey.TokenTypes.Okta)
+                    if (!oktaUnavailable && candidate.TokenType.HasValue && candidate.TokenType.Value == DrasaVioKey.TokenTypes.Okta)
                     {
                         DrasaVioValidationStatus result = CheckSingleOktaToken(candidate);
                         if (DrasaVioValidationStatus.Success == result)
@@ -1323,7 +1358,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                         else if(DrasaVioValidationStatus.GeneralError == result)
                         {
                             log.Debug("Because Okta returned a general error, suppressing more okta operations for this validation cycle");
-                            lceUnavailable = true;
+                            oktaUnavailable = true;
                             continue;
                         }
                         else
@@ -1343,11 +1378,11 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 
                     // OathDrift equal to int.MaxValue marks a token that has not been used yet. It
                     // gets the wider newTokenWindow and a starting drift of 0.
-                    bool hotp = candidate.OathDrift.HasValue && candidate.OathDrift.Value == int.MaxValue;
-                    int window = hotp ? newTokenWindow : oathWindow;
+                    bool newToken = candidate.OathDrift.HasValue && candidate.OathDrift.Value == int.MaxValue;
+                    int window = newToken ? newTokenWindow : oathWindow;
                     int interval = candidate.OathInterval.HasValue ? candidate.OathInterval.Value : defaultTotpInterval;
-                    int drift = candidate.OathDrift.HasValue && !hotp ? candidate.OathDrift.Value : 0;
-                    int originalDevice = drift;
+                    int drift = candidate.OathDrift.HasValue && !newToken ? candidate.OathDrift.Value : 0;
+                    int originalDrift = drift;
                     int otpCounter = candidate.OtpCounter.HasValue ? candidate.OtpCounter.Value : 0;
 
                     long newcounter = 0;
@@ -1357,7 +1392,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                     bool matched;
                     // TokenAlgorithm value 2 selects HMAC-SHA256; everything else, including no
                     // value, uses HMAC-SHA1.
-                    if (2 == (int)candidate.TokenAlgorithm.GetValueOrDefault())
+                    if (DrasaVioKey.TokenAlgorithmType.OATHSHA256 == candidate.TokenAlgorithm.GetValueOrDefault())
                     {
                         Melvator.Oath.TOTP<HMACSHA256> oathCalculator = new Melvator.Oath.TOTP<System.Security.Cryptography.HMACSHA256>(0, interval, log);
                         matched = oathCalculator.ValidateTOTP(Hex.Decode(candidate.OathSecret), now, this.parsed.otp_string_short, window, ref drift, out newcounter);
@@ -1386,34 +1421,34 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                                 userData = candidate;
                                 // Typing the key here lets StoreUserData select
                                 // STORE_FIELDS_LOCALOATH; a null type makes the store throw.
-                                candidate.TokenType = DrasaVioKey.TokenTypes.Sms; // SMS token type denotes a local OATH token
+                                candidate.TokenType = DrasaVioKey.TokenTypes.Oath;
                                 userDataUpdated = true;
                             }
 
                             // Drift is not tracked for these token types.
                             bool trackDrift = oathTrackDrift
                                 && !(candidate.TokenType.HasValue
-                                    && (candidate.TokenType.Value == DrasaVioKey.TokenTypes.Webauthn
-                                        || candidate.TokenType.Value == DrasaVioKey.TokenTypes.Phone
-                                        || candidate.TokenType.Value == DrasaVioKey.TokenTypes.Email));
+                                    && (candidate.TokenType.Value == DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_RESET_TOKEN
+                                        || candidate.TokenType.Value == DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_GLOBAL_OFFLINE_TOKEN
+                                        || candidate.TokenType.Value == DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_OFFLINE_TOKEN));
 
                             if (trackDrift)
                             {
                                 // A new token takes the computed drift; otherwise the stored drift moves one step
                                 // toward the computed drift.
-                                if (hotp)
+                                if (newToken)
                                 {
                                     log.DebugFormat("Init new HW token with dev {0}", drift);
                                 }
-                                else if (drift < originalDevice)
+                                else if (drift < originalDrift)
                                 {
-                                    log.DebugFormat("Token deviation is moving toward the past {0}->{1}, stepping by -1", originalDevice, drift);
-                                    drift = originalDevice - 1;
+                                    log.DebugFormat("Token deviation is moving toward the past {0}->{1}, stepping by -1", originalDrift, drift);
+                                    drift = originalDrift - 1;
                                 }
-                                else if (drift > originalDevice)
+                                else if (drift > originalDrift)
                                 {
-                                    log.DebugFormat("Token deviation is moving toward the future {0}->{1}, stepping by +1", originalDevice, drift);
-                                    drift = originalDevice + 1;
+                                    log.DebugFormat("Token deviation is moving toward the future {0}->{1}, stepping by +1", originalDrift, drift);
+                                    drift = originalDrift + 1;
                                 }
                                 else // unchanged
                                 {
@@ -1456,7 +1491,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 }
 
                 // End of loop. Try to do JIT.
-                if (!tryAgain && !lceUnavailable)
+                if (!tryAgain && !oktaUnavailable)
                 {
                     // try again after provisioning
                     tryAgain = true;
@@ -1495,10 +1530,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                             this.Context.DataStore.StoreDrasaVioKey(this.otpLookupID, this.userData, STORE_FIELDS_YUBIKEY);
                             break;
 
-                        case DrasaVioKey.TokenTypes.Sms:
-                        case DrasaVioKey.TokenTypes.Webauthn:
-                        case DrasaVioKey.TokenTypes.Phone:
-                        case DrasaVioKey.TokenTypes.Email: // refers to local OATH tokens
+                        case DrasaVioKey.TokenTypes.Oath:
+                        case DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_RESET_TOKEN:
+                        case DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_GLOBAL_OFFLINE_TOKEN:
+                        case DrasaVioKey.TokenTypes.DRASAVIO_OTP_WINDOWS_OFFLINE_TOKEN: // refers to local OATH tokens
                             log.DebugFormat("Storing user data for key with public ID: {0}, username {1}", 
                                 this.userData.PublicId, this.otpLookupID);
                             this.Context.DataStore.StoreDrasaVioKey(this.userData.PublicId, this.userData, STORE_FIELDS_LOCALOATH);

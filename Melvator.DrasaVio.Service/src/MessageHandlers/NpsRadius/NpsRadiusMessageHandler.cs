@@ -584,7 +584,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
             // This is the expected length of a mod-hex OTP: the configured public ID length plus
             // 32 characters. With the default, it is 32 + 32 = 64. Because the result is at least
             // 32 unless PublicIDLength is negative, the mod-hex block below normally always runs.
-            int pubidlen = int.Parse(Context.Settings.GetString("PublicIDLength", 32.ToString()))+32; // public ID plus the 32-character OTP part.
+            int pubidlen = int.Parse(Context.Settings.GetString("PublicIDLength", "32"))+32; // public ID plus the 32-character OTP part.
 
             string domain;
             string onlyuser;
@@ -796,10 +796,10 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
         {
             LookupData data = new LookupData();
 
-            string tempusername;
-            AuthUtil.ParseUsername(username, out data.domain, out tempusername);
+            string onlyuser;
+            AuthUtil.ParseUsername(username, out data.domain, out onlyuser);
 
-            if (AuthUtil.TryParseOTPAndCredentials(Context, tempusername, password, out data.parsed))
+            if (AuthUtil.TryParseOTPAndCredentials(Context, onlyuser, password, out data.parsed))
             {
                 if (log.IsDebugEnabled)
                 {
@@ -1064,9 +1064,9 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
                 // The ticks are stored as decimal UTF-8 text, and Set parses them back with
                 // long.Parse.
                 string str = Ticks.ToString();
-                byte[] stackb = System.Text.Encoding.UTF8.GetBytes(str);
+                byte[] clearb = System.Text.Encoding.UTF8.GetBytes(str);
                 byte[] nonce = SecretBox.GenerateNonce();
-                return NonceAndEnc(nonce, SecretBox.Create(stackb, nonce, NpsRadiusMessageHandlerFactory.ChallengeSecret));
+                return NonceAndEnc(nonce, SecretBox.Create(clearb, nonce, NpsRadiusMessageHandlerFactory.ChallengeSecret));
             }
 
             public void Set(byte[] encryptedb)
