@@ -32,7 +32,7 @@ namespace Melvator.DrasaVio.Service.Connectors
 			{
 				// Close with a timeout of 5 seconds lets unsent data drain before the socket
 				// closes.
-				this.socket.Close(Convert.ToInt32("5"));
+				this.socket.Close(5);
 				// Clearing the field makes a second Dispose a no-op.
 				this.socket = null;
 			}
