@@ -175,7 +175,7 @@ namespace Melvator.DrasaVio.Service
           // The named global mutex lets other processes see that the core is running. Everyone
           // gets only read and synchronize rights on it. It is created unowned, and StopService
           // closes the handle.
-          alive = new Mutex(false, @"Global\CSALService", out _, securitySettings);
+          alive = new Mutex(false, LanriTra.SERVICE_MUTEX, out _, securitySettings);
 
           log.InfoFormat("DrasaVio Service Core Startup Complete.");
         }
