@@ -156,13 +156,12 @@ namespace Melvator.DrasaVio.Service
           StartCache();
 
           StartConnectors();
-          int maxWorker, maxIoc;
-          // The out values are the current minimums, despite their names. Only the worker minimum
-          // is raised, to four per processor (8 processors give 32); the I/O completion minimum
-          // stays unchanged.
-          System.Threading.ThreadPool.GetMinThreads(out maxWorker, out maxIoc);
-          log.DebugFormat("Setting minimum threadpool threads from {0} to {1}", maxWorker, 4 * Environment.ProcessorCount);
-          System.Threading.ThreadPool.SetMinThreads(4 * Environment.ProcessorCount, maxIoc);
+          int minWorker, minIoc;
+          // Only the worker minimum is raised, to four per processor (8 processors give 32); the
+          // I/O completion minimum stays unchanged.
+          System.Threading.ThreadPool.GetMinThreads(out minWorker, out minIoc);
+          log.DebugFormat("Setting minimum threadpool threads from {0} to {1}", minWorker, 4 * Environment.ProcessorCount);
+          System.Threading.ThreadPool.SetMinThreads(4 * Environment.ProcessorCount, minIoc);
 
           var rule = new MutexAccessRule(
             new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.ReadPermissions | MutexRights.Synchronize,
