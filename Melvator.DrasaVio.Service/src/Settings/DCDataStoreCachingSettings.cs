@@ -754,7 +754,7 @@ namespace Melvator.DrasaVio.Service.Settings
     {
       SDSids ret = new SDSids ();
 
-      CommonSecurityDescriptor csd = new CommonSecurityDescriptor(false, false, (string) sddl);
+      CommonSecurityDescriptor csd = new CommonSecurityDescriptor(false, false, sddl);
       AceEnumerator en = csd.DiscretionaryAcl.GetEnumerator();
       while (en.MoveNext()) {
         // The cast assumes every ACE is a CommonAce. Object ACEs would throw here and abort the
@@ -762,7 +762,7 @@ namespace Melvator.DrasaVio.Service.Settings
         CommonAce ace = (CommonAce) en.Current;
 
         try {
-          SecurityIdentifier sid = (SecurityIdentifier)ace.SecurityIdentifier;
+          SecurityIdentifier sid = ace.SecurityIdentifier;
 
           if (ace.AceType == AceType.AccessAllowed) {
             ret.allow.Add(sid);
