@@ -619,8 +619,8 @@ namespace Melvator.DrasaVio.Service.Settings
       HashSet<SecurityIdentifier> gidSidsForComputers = new HashSet<SecurityIdentifier>();
 
       SecurityIdentifier myDomainSid;
-      using (var forestQuery = Domain.GetComputerDomain ()) {
-        myDomainSid = this.GetDomainSid(forestQuery);
+      using (var myDomain = Domain.GetComputerDomain ()) {
+        myDomainSid = this.GetDomainSid(myDomain);
       }
 
       using (var myDomainGCQuery = DomainController.GetDomainController(new DirectoryContext(DirectoryContextType.DirectoryServer, NetUtil.GetFQDN()))) {
