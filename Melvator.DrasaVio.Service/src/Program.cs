@@ -122,8 +122,7 @@ namespace Melvator.DrasaVio.Service
             // Hooked first on the worker thread so failures during logging setup and core start
             // are still recorded.
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
-            var msg = string.Format("Starting DrasaVio Service. (v {0})", DrasaVioVersion);
-            SafeWriteEntry(EVENT_SOURCE, msg, EventLogEntryType.Information);
+            SafeWriteEntry(EVENT_SOURCE, string.Format("Starting DrasaVio Service. (v {0})", DrasaVioVersion), EventLogEntryType.Information);
 
             ConfigureLogging();
 
@@ -384,8 +383,7 @@ namespace Melvator.DrasaVio.Service
                     this.Preshutdown = true;
 
                     // Now hand over as a normal stop request, which invokes OnStop
-                    var callbackParams = new object[] { 1 };
-                    callbackMethodInfo.Invoke(this, callbackParams);
+                    callbackMethodInfo.Invoke(this, new object[] { 1 });
                 }
                 finally
                 {
