@@ -186,9 +186,7 @@ namespace Melvator.DrasaVio.Service.Connectors
                             // account never expires, and ValidUntil stays null.
                             long fileTime = Convert.ToInt64(userValue);
                             if (fileTime == 0 || fileTime == long.MaxValue) continue;
-                            var utc = DateTime.FromFileTimeUtc(fileTime);
-                            var local = utc.ToLocalTime();
-                            retUser.ValidUntil = local;
+                            retUser.ValidUntil = DateTime.FromFileTimeUtc(fileTime).ToLocalTime();
                         }
                     }
                 }
