@@ -323,7 +323,7 @@ namespace Melvator.DrasaVio.Service
           ret.OperationIds = new DrasaVioOperationIds
           {
             ConnectionId = LogContext.ConnectionId,
-            OperationId = (long)LogContext.OperationId
+            OperationId = LogContext.OperationId
           };
         }
       }
