@@ -15,7 +15,6 @@ namespace Melvator.DrasaVio.DataStore
         /// registry store names its values with ToString(), so its name is declared last. That
         /// holds only while the members are declared in ascending order of value (otherwise the
         /// runtime sorts them and the order of aliases is lost), so keep them in that order.
-        /// The service's validation handler casts raw masks of this layout (bits 0-20).
         /// </summary>
         [Flags]
         public enum Fields
@@ -73,9 +72,7 @@ namespace Melvator.DrasaVio.DataStore
 
         /// <summary>
         /// Shared with the protocol's token type: one numbering for the store and the wire.
-        /// Yubikey records are typed Local after their first validation; Sms marks a plain local
-        /// OATH token; the three OATH kinds without drift tracking (recovery, global offline,
-        /// offline) carry the Webauthn/Phone/Email names the validation handler switches on.
+        /// Yubikey records are typed Local after their first validation.
         /// </summary>
         public enum TokenTypes
         {
@@ -89,23 +86,18 @@ namespace Melvator.DrasaVio.DataStore
             TOTP = 2,
             DRASAVIO_OTP = 2,
             OATHTOTP = 2,
-            Sms = 2,
             OATH = 2,
             Oath = 2,
             TOTP_RECOVERY = 3,
             DRASAVIO_OTP_WINDOWS_RESET_TOKEN = 3,
-            OathTotp = 3,
-            Webauthn = 3,
             RecoveryOath = 3,
             TOTP_GLOBAL = 4,
             DRASAVIO_OTP_WINDOWS_GLOBAL_OFFLINE_TOKEN = 4,
             OATHOTP = 4,
-            Phone = 4,
             GLOBAL_OATH_TOTP = 4,
             TOTP_OANDA = 5,
             DRASAVIO_OTP_WINDOWS_OFFLINE_TOKEN = 5,
             OATHHOTP = 5,
-            Email = 5,
             GLOBAL_OATH_HOTP = 5,
             Okta = 6,
             U2F = 7,
