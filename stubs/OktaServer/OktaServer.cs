@@ -1,5 +1,5 @@
 // Stand-in for the Okta API server (not available here): serves the three calls that
-// 010's OktaApi makes (get user, list factors, verify a TOTP factor) on a loopback port.
+// Melvator.DrasaVio.OktaApi makes (get user, list factors, verify a TOTP factor) on a loopback port.
 // Users and TOTP factors come from a data file given at start; every request must carry
 // "Authorization: SSWS <apikey>". Each verify computes the expected RFC 6238 code itself.
 //

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native YubiKey helper CSALcClient.dll that 005's Client
+ * Stand-in for the native YubiKey helper CSALcClient.dll that the client library's Client
  * (Melvator.DrasaVio.CSALnetClient) imports: the same calls, over ONE emulated YubiKey.
  *
  * The key is the file named by $CSALC_YUBIKEY_FILE: it is plugged in while that file exists

@@ -1,5 +1,5 @@
 /*
- * Stand-in for DrasaVioNative.dll, the product's native library that 003's
+ * Stand-in for DrasaVioNative.dll, the product's native library that the Active Directory store's
  * Melvator.DrasaVio.Interop.DrasaVioNative imports: SetHooks hooks ADSI so that its LDAP calls
  * go straight into wldap32 (the CustomLdapSource setting), UnsetHooks removes the hooks.
  * Under Mono, System.DirectoryServices already speaks LDAP itself (Novell.Directory.Ldap), so

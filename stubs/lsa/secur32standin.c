@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows LSA (secur32.dll) with the DrasaVioAP authentication package,
- * which 005's Client (Melvator.DrasaVio.CSALnetClient) talks to. It has the five secur32
+ * which the Client (Melvator.DrasaVio.CSALnetClient) talks to. It has the five secur32
  * calls that Client.cs imports. LsaCallAuthenticationPackage does what the DrasaVioAP
  * package does for the client: it relays the request bytes unchanged to the DrasaVio
  * service's request socket on this machine and hands back the service's reply.

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the two Windows netapi32.dll calls that 012's DomainConfigUtil imports:
+ * Stand-in for the two Windows netapi32.dll calls that the common library's DomainConfigUtil imports:
  * DsRoleGetPrimaryDomainInformation (level DsRolePrimaryDomainInfoBasic) and DsRoleFreeMemory.
  * The machine's role and domain names come from the environment:
  *

@@ -1,5 +1,5 @@
 /*
- * Stand-in for ykpersDLLPINVOKE, the P/Invoke class SWIG generates for 011's binding (ykpersDLL), and
+ * Stand-in for ykpersDLLPINVOKE, the P/Invoke class SWIG generates for the binding ykpersDLL, and
  * for all that lies behind it: the SWIG C wrapper, Yubico's libykpers-1 and libyubikey, and the
  * YubiKey on USB. It emulates ONE YubiKey, kept in the text file named by YKPERS_KEY_FILE: the key
  * is plugged in while that file exists (no variable or no file: no key); moving the file away

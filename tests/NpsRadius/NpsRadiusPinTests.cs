@@ -20,7 +20,7 @@ namespace Security.Tests.NpsRadius
 {
     /// <summary>
     /// OtpAndPin: the user's PIN lives in the directory store, so the service runs on the stand-in
-    /// directory (002's registry-ad policy) and gets the requests on its socket.
+    /// directory (the service's registry-ad policy) and gets the requests on its socket.
     /// </summary>
     public sealed class NpsRadiusPinTests : IClassFixture<SlapdFixture>, IDisposable
     {

@@ -25,7 +25,7 @@ namespace Security.Tests.SelfProvisionUI
     /// </summary>
     public sealed class EmulatedKey : IDisposable
     {
-        public readonly string File = Path.Combine(TestEnvironment.Root, "yubikey-006");
+        public readonly string File = Path.Combine(TestEnvironment.Root, "yubikey-selfprovision");
 
         public EmulatedKey()
         {
