@@ -334,7 +334,7 @@ namespace Melvator.DrasaVio.Service
         String errorId = LogContext.ConnectionId;
         ret = new DrasaVioMessage();
         ret.ErrorMessage = new DrasaVioErrorMessage();
-        ret.ErrorMessage.Code = 1L;
+        ret.ErrorMessage.Code = (long)DrasaVioProtocolCodes.UnkownFailure;
         ret.ErrorMessage.Message = String.Format(
           "An unexpected error occurred.  See the server logs for more information. (Error instance ID: {0})",
           errorId
