@@ -623,8 +623,8 @@ namespace Melvator.DrasaVio.Service.Settings
         myDomainSid = this.GetDomainSid(myDomain);
       }
 
-      using (var myDomainGCQuery = DomainController.GetDomainController(new DirectoryContext(DirectoryContextType.DirectoryServer, NetUtil.GetFQDN()))) {
-        using (var searcher = myDomainGCQuery.GetDirectorySearcher ()) {
+      using (var myDomainController = DomainController.GetDomainController(new DirectoryContext(DirectoryContextType.DirectoryServer, NetUtil.GetFQDN()))) {
+        using (var searcher = myDomainController.GetDirectorySearcher ()) {
           searcher.PageSize        = 1000;
           searcher.PropertiesToLoad.Add(DNSHOSTNAME);
           searcher.PropertiesToLoad.Add(SAM);
