@@ -278,12 +278,12 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
                     if (partition == null || partition.Length == 0) {
                         log.DebugFormat("No application partition set.  Setting default...");
 
-                        String domain = this.GetDomainDN();
-                        if (domain != null) {
+                        String domainDN = this.GetDomainDN();
+                        if (domainDN != null) {
                             // The application partition sits directly under the domain root. For
                             // example, domain "DC=corp,DC=example" gives
                             // "DC=DrasaVio,DC=corp,DC=example".
-                            this.partition = "DC=DrasaVio," + domain;
+                            this.partition = "DC=DrasaVio," + domainDN;
                         } else {
                             log.WarnFormat("No default domain found.  No default has been set.");
                             this.partition = null;
