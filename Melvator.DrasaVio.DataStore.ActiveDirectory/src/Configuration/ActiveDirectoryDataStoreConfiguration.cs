@@ -10,8 +10,7 @@ using Melvator.Util;
 namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Configuration
 {
     /// <summary>
-    /// Configuration class used by a <see cref="ActiveDirectoryTokenDataStore"/> and
-    /// <see cref="ActiveDirectoryPasswordDataStore"/> to store
+    /// Configuration class used by an <see cref="ActiveDirectoryDataStore"/> to store
     /// configuration information about an Active Directory server
     /// and securely connect to it.</summary>
     public class ActiveDirectoryDataStoreConfiguration : IDisposable
