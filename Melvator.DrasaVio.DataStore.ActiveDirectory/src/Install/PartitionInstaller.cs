@@ -764,7 +764,7 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
             {
                 Context.LogMessage(e.GetType().ToString());
                 Context.LogMessage(e.Message);
-                Context.LogMessage(e.StackTrace.ToString());
+                Context.LogMessage(e.StackTrace);
                 // Needs a "logfile" installer parameter. The path is made absolute so the message
                 // points at the real file.
                 string logfilepath = new FileInfo(Context.Parameters["logfile"]).FullName;
@@ -777,7 +777,7 @@ namespace Melvator.DrasaVio.DataStore.ActiveDirectory.Install
             {
                 Context.LogMessage(e.GetType().ToString());
                 Context.LogMessage(e.Message);
-                Context.LogMessage(e.StackTrace.ToString());
+                Context.LogMessage(e.StackTrace);
                string logfilepath = new FileInfo(Context.Parameters["logfile"]).FullName;
                 // Every other failure is logged with its type and stack, then wrapped with the log
                 // path. The original stays as the inner exception.
