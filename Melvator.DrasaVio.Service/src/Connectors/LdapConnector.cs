@@ -104,8 +104,6 @@ namespace Melvator.DrasaVio.Service.Connectors
             DirectoryEntry ldapConnection = null;
             try
             {
-                List<KeyValuePair<String, String>> retVal = new List<KeyValuePair<string, string>>();
-
                 ldapConnection = new DirectoryEntry(server, bindUser, bindPw);
                 // The filter must contain $USERNAME; otherwise every username runs the same query.
                 String ldapQuery = filter.Replace("$USERNAME", EscapeLdapFilterValue(username));
@@ -164,7 +162,7 @@ namespace Melvator.DrasaVio.Service.Connectors
                             foreach (String eaColon in eaColonSplit)
                             {
                                 String[] eaSemiSplit = eaColon.Split(new char[] { ';' });
-                                retUser.addComputer(eaSemiSplit[0], (eaSemiSplit[1]));
+                                retUser.addComputer(eaSemiSplit[0], eaSemiSplit[1]);
                             }
                         }
 
