@@ -111,20 +111,20 @@ namespace Melvator.DrasaVio.Service.Connectors
                 DirectorySearcher ldapSearch = new DirectorySearcher(ldapConnection,
                       ldapQuery, props, SearchScope.Subtree);
                 // Only the first match is used if the filter matches several entries.
-                SearchResult user = ldapSearch.FindOne();
+                SearchResult userResult = ldapSearch.FindOne();
 
                 // No match returns null, the same result as a caught directory error.
-                if (user == null) return null;
+                if (userResult == null) return null;
 
                 // Kept on the instance; it holds the entry path of the most recent successful
                 // lookup.
-                userDN = user.Path;
+                userDN = userResult.Path;
                 User retUser = new User();
 
                 retUser.Username = username;
 
                 ResultPropertyCollection userProperties
-                      = user.Properties;
+                      = userResult.Properties;
                 // Attributes may hold several values; for the single string fields the last value
                 // wins.
                 foreach (String userKey in userProperties.PropertyNames)
