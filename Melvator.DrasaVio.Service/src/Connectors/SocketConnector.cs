@@ -283,11 +283,10 @@ namespace Melvator.DrasaVio.Service.Connectors
 								}
 								else
 								{
-									MemoryStream messageStream = new MemoryStream(Convert.ToInt32(messageSize));
 									log.DebugFormat("Reading {0} bytes.", messageSize);
 									// ReadBytes returns fewer bytes if the stream ends early,
 									// while the stated length is still messageSize.
-									messageStream = new MemoryStream(reader.ReadBytes(Convert.ToInt32(messageSize)), 0, Convert.ToInt32(messageSize), false, true);
+									MemoryStream messageStream = new MemoryStream(reader.ReadBytes(Convert.ToInt32(messageSize)), 0, Convert.ToInt32(messageSize), false, true);
 
 									log.DebugFormat("Converting bytes into message.");
 									DrasaVioMessage request = protocol.ReadMessage(messageStream);
