@@ -347,12 +347,12 @@ namespace Melvator.DrasaVio.Service.Settings
                 // on every call.
                 if (ipRangeListSetting != null && ipRangeListSetting.Length > 0)
                 {
-                    var newListNeeded = IPAddressRange.ParseList(ipRangeListSetting);
+                    var parsedList = IPAddressRange.ParseList(ipRangeListSetting);
                     using (var wl = Locker.WriteLock(settingsLock))
                     {
-                        ipRangeLists[settingName] = newListNeeded;
+                        ipRangeLists[settingName] = parsedList;
                     }
-                    return IPMatchLoop(newListNeeded, candidate);
+                    return IPMatchLoop(parsedList, candidate);
                 }
             }
             return false;
