@@ -72,7 +72,9 @@ namespace Melvator.DrasaVio.DataStore
 
         /// <summary>
         /// Shared with the protocol's token type: one numbering for the store and the wire.
-        /// Yubikey records are typed Local after their first validation.
+        /// Yubikey records are typed Local after their first validation. The key list and the
+        /// audit log show a type by ToString(), and Mono picks among the aliases of a value by
+        /// their places in the whole list, so no alias may be dropped or moved, used or not.
         /// </summary>
         public enum TokenTypes
         {
@@ -86,18 +88,23 @@ namespace Melvator.DrasaVio.DataStore
             TOTP = 2,
             DRASAVIO_OTP = 2,
             OATHTOTP = 2,
+            Sms = 2,
             OATH = 2,
             Oath = 2,
             TOTP_RECOVERY = 3,
             DRASAVIO_OTP_WINDOWS_RESET_TOKEN = 3,
+            OathTotp = 3,
+            Webauthn = 3,
             RecoveryOath = 3,
             TOTP_GLOBAL = 4,
             DRASAVIO_OTP_WINDOWS_GLOBAL_OFFLINE_TOKEN = 4,
             OATHOTP = 4,
+            Phone = 4,
             GLOBAL_OATH_TOTP = 4,
             TOTP_OANDA = 5,
             DRASAVIO_OTP_WINDOWS_OFFLINE_TOKEN = 5,
             OATHHOTP = 5,
+            Email = 5,
             GLOBAL_OATH_HOTP = 5,
             Okta = 6,
             U2F = 7,
