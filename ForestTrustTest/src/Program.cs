@@ -9,11 +9,11 @@ namespace ForestTrustTest
         {
             try
             {
-                var f = Forest.GetCurrentForest();
-                Console.WriteLine(f.Name);
+                var forest = Forest.GetCurrentForest();
+                Console.WriteLine(forest.Name);
                 // Stops at the first trust whose TargetName is empty, so trusts after it are never
                 // printed.
-                foreach (ForestTrustRelationshipInformation ftr in f.GetAllTrustRelationships())
+                foreach (ForestTrustRelationshipInformation ftr in forest.GetAllTrustRelationships())
                 {
                     if (String.IsNullOrEmpty(ftr.TargetName))
                     {
