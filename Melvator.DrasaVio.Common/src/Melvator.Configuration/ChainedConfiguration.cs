@@ -48,11 +48,11 @@ namespace Melvator.Configuration
 
         public IConfiguration GetChild(string name)
         {
-            IConfiguration a = first.GetChild(name);
-            IConfiguration b = second.GetChild(name);
-            if (a == null) return b;
-            if (b == null) return a;
-            return new ChainedConfiguration(a, b);
+            IConfiguration firstChild = first.GetChild(name);
+            IConfiguration secondChild = second.GetChild(name);
+            if (firstChild == null) return secondChild;
+            if (secondChild == null) return firstChild;
+            return new ChainedConfiguration(firstChild, secondChild);
         }
 
         public void Dispose()
