@@ -117,7 +117,8 @@ namespace Melvator.DrasaVio.DataStore
         }
 
         /// <summary>
-        /// The OATH HMAC; the validation handler takes 2 for SHA-256 and anything else for SHA-1.
+        /// The OATH HMAC; the validation handler takes OATHSHA256 for SHA-256 and anything else
+        /// for SHA-1.
         /// </summary>
         public enum TokenAlgorithmType
         {
