@@ -10,7 +10,7 @@ namespace Security.Tests.CSALnetClient
     /// <summary>
     /// The service made unreachable for the LSA stand-in.
     /// </summary>
-    public static class ServedSettings
+    public static class LsaRelay
     {
         /// <summary>
         /// Runs the action while the LSA stand-in relays to a loopback port nobody listens on.
@@ -68,7 +68,7 @@ namespace Security.Tests.CSALnetClient
         {
             using (var client = new Client())
             {
-                ServedSettings.WithServiceDown(() =>
+                LsaRelay.WithServiceDown(() =>
                 {
                     var e = Assert.Throws<LsaOperationException>(() => client.ProcessRequest(AllSettings()));
                     Assert.Equal("Operation LsaCallAuthenticationPackage failed, status 0xC000005E", e.Message);

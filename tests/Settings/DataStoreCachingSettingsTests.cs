@@ -69,7 +69,7 @@ namespace Security.Tests.Settings
         public void WithTheServiceDownTheCacheKeepsItsValues()
         {
             PutInCache("StaleProbe", "stale");
-            ServedSettings.WithServiceDown(Load);
+            LsaRelay.WithServiceDown(Load);
             Assert.Equal("stale", settings.GetString("StaleProbe"));
         }
 
