@@ -590,11 +590,11 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                 // overlapped windows are kept beside the new ones.
                 if (this.replayWindows.ContainsKey(otpLookupID))
                 {
-                    foreach (ReplayWindow job in this.replayWindows[otpLookupID])
+                    foreach (ReplayWindow window in this.replayWindows[otpLookupID])
                     {
-                        if (!toOpen.Contains(job))
+                        if (!toOpen.Contains(window))
                         {
-                            toOpen.Add(job);
+                            toOpen.Add(window);
                         }
                     }
                 }
