@@ -1247,7 +1247,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
                         }
 
                         // Update the record with the CURRENT counter and timestamp.
-                        this.userData.OtpCounter = (icc);
+                        this.userData.OtpCounter = icc;
                         this.userData.CounterUpdateTimestamp = DateTime.UtcNow;
 
                         // Local Yubi
