@@ -584,7 +584,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
             // This is the expected length of a mod-hex OTP: the configured public ID length plus
             // 32 characters. With the default, it is 32 + 32 = 64. Because the result is at least
             // 32 unless PublicIDLength is negative, the mod-hex block below normally always runs.
-            int pubidlen = int.Parse(Context.Settings.GetString("PublicIDLength", "32"))+32; // public ID plus the 32-character OTP part.
+            int modhexOtpLen = int.Parse(Context.Settings.GetString("PublicIDLength", "32"))+32; // public ID plus the 32-character OTP part.
 
             string domain;
             string onlyuser;
@@ -665,14 +665,14 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
                 // Try the mod-hex formats: PIN and mod-hex OTP in either order, optionally separated
                 // by '-', allowing a tab that a Yubikey may append after the OTP.
 
-                if (pubidlen > 0)
+                if (modhexOtpLen > 0)
                 {
                     Match m;
 
                     // The ".{n}" groups match any characters, so IsModHex on the OTP group is what
                     // keeps a PIN from being taken as the OTP. The optional tab is dropped from
                     // the captured groups.
-                    m = Regex.Match(password, string.Format("^(.{{{0}}})(.{{{1}}})\\t?$", pin.Length.Value, pubidlen));
+                    m = Regex.Match(password, string.Format("^(.{{{0}}})(.{{{1}}})\\t?$", pin.Length.Value, modhexOtpLen));
                     if (m.Success && AuthUtil.IsModHex(m.Groups[2].Value))
                     {
                         foundpin = true;
@@ -685,7 +685,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
 
                     // Try pin after mod-hex value (minus potential trailing '\t')
 
-                    m = Regex.Match(password, string.Format("^(.{{{0}}})\\t?(.{{{1}}})$", pubidlen, pin.Length.Value));
+                    m = Regex.Match(password, string.Format("^(.{{{0}}})\\t?(.{{{1}}})$", modhexOtpLen, pin.Length.Value));
                     if (m.Success && AuthUtil.IsModHex(m.Groups[1].Value))
                     {
                         foundpin = true;
@@ -698,7 +698,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
 
                     // Try match the mod-hex format with '-' before end-pin
 
-                    m = Regex.Match(password, string.Format("^(.{{{0}}})\\t?-(.{{{1}}})$", pubidlen, pin.Length.Value));
+                    m = Regex.Match(password, string.Format("^(.{{{0}}})\\t?-(.{{{1}}})$", modhexOtpLen, pin.Length.Value));
                     if (m.Success && AuthUtil.IsModHex(m.Groups[1].Value))
                     {
                         foundpin = true;
@@ -711,7 +711,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers.NpsRadius
 
                     // Try pin before '-' mod-hex value (plus potential trailing '\t')
 
-                    m = Regex.Match(password, string.Format("^(.{{{0}}})-(.{{{1}}})\\t?$", pin.Length.Value, pubidlen));
+                    m = Regex.Match(password, string.Format("^(.{{{0}}})-(.{{{1}}})\\t?$", pin.Length.Value, modhexOtpLen));
                     if (m.Success && AuthUtil.IsModHex(m.Groups[2].Value))
                     {
                         foundpin = true;
