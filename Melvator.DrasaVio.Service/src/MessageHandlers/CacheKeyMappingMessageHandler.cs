@@ -49,7 +49,7 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
 
             try
             {
-                var publicIdHashLength = int.Parse(Context.Settings.GetString("PublicIDLength", "32"));
+                var publicIdLength = int.Parse(Context.Settings.GetString("PublicIDLength", "32"));
                 if (request.PublicIdHashString == null || request.PublicIdHashString.Length != 32)
                 {
                     SplitOtp(request.OtpString);
@@ -79,9 +79,9 @@ namespace Melvator.DrasaVio.Service.MessageHandlers
         {
             log.DebugFormat("Splitting OTP string.");
 
-            var publicIdHashLength = int.Parse(Context.Settings.GetString("PublicIDLength", "32"));
-            if (otp == null || otp.Length < publicIdHashLength) throw new YubiDecodeException("OTP too short to hold a public ID.");
-            publicIdBytes = ModHex.Decode(otp.Substring(0, publicIdHashLength))[0];
+            var publicIdLength = int.Parse(Context.Settings.GetString("PublicIDLength", "32"));
+            if (otp == null || otp.Length < publicIdLength) throw new YubiDecodeException("OTP too short to hold a public ID.");
+            publicIdBytes = ModHex.Decode(otp.Substring(0, publicIdLength))[0];
         }
 
         /// <summary>
