@@ -120,10 +120,10 @@ namespace KeyProgrammer
         public delegate void SaveKey(
             Melvator.DrasaVio.DataStore.DrasaVioKey newKey);
         /// <summary>
-        /// s is the port's shared StateAndStatus object, not a copy; ProgramLoop replaces or edits
+        /// state is the port's shared StateAndStatus object, not a copy; ProgramLoop replaces or edits
         /// it later.
         /// </summary>
-        public delegate void StateChanged(object Context, StateAndStatus s, string message);
+        public delegate void StateChanged(object context, StateAndStatus state, string message);
 
         private string portName;
         /// <summary>
@@ -238,10 +238,10 @@ namespace KeyProgrammer
         private object context;
         private Arguments args;
 
-        public KeyPort(string portName, KeyPort.StateChanged sc, object context, Arguments a) {
-            this.args = a;
+        public KeyPort(string portName, KeyPort.StateChanged stateChanged, object context, Arguments args) {
+            this.args = args;
             this.portName = portName;
-            this.stateChanged = sc;
+            this.stateChanged = stateChanged;
             this.context = context;
             this.state = new KeyPort.StateAndStatus();
             // READY is the only state from which Program starts a worker.
