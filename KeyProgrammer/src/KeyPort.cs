@@ -581,7 +581,7 @@ namespace KeyProgrammer
                                             }
 
                                             config = new config_st();
-                                            if (args.accessCodeNew.Length == 6)
+                                            if (args.accessCodeNew.Length == ykpersDLL.ACC_CODE_SIZE)
                                             {
                                                 config.accCode = args.accessCodeNew;
                                             }
@@ -599,7 +599,7 @@ namespace KeyProgrammer
                                             }
                                             config.fixedSize = (byte)args.publicIdBytes;
                                             config.fixed_ = publicId;
-                                            byte[] secretName = Melvator.Security.CryptoUtil.GetRandomBytes(6);
+                                            byte[] secretName = Melvator.Security.CryptoUtil.GetRandomBytes(ykpersDLL.UID_SIZE);
                                             config.uid = secretName;
                                             config.tktFlags = (byte)args.postOTPAction;
                                             config.cfgFlags = (byte)args.otpConfigFlags;
@@ -622,7 +622,7 @@ namespace KeyProgrammer
                                         case KeyOperation.DrasaVioCR:
 
                                             config = new config_st();
-                                            if (args.accessCodeNew.Length == 6)
+                                            if (args.accessCodeNew.Length == ykpersDLL.ACC_CODE_SIZE)
                                             {
                                                 config.accCode = args.accessCodeNew;
                                             }
@@ -634,7 +634,7 @@ namespace KeyProgrammer
                                             byte[] hmacKey = new byte[ykpersDLL.KEY_SIZE];
                                             Array.Copy(challengeSecret, hmacKey, ykpersDLL.KEY_SIZE);
                                             config.key = hmacKey;
-                                            byte[] hmacChallengeName = new byte[6];
+                                            byte[] hmacChallengeName = new byte[ykpersDLL.UID_SIZE];
                                             Array.Copy(challengeSecret, ykpersDLL.KEY_SIZE, hmacChallengeName, 0, 4);
                                             Array.Copy(resvd, 0, hmacChallengeName, 4, 2);
                                             config.uid = hmacChallengeName;
@@ -651,7 +651,7 @@ namespace KeyProgrammer
 
                                         case KeyOperation.ScanCode:
                                             config = new config_st();
-                                            if (args.accessCodeNew.Length == 6)
+                                            if (args.accessCodeNew.Length == ykpersDLL.ACC_CODE_SIZE)
                                             {
                                                 config.accCode = args.accessCodeNew;
                                             }
@@ -677,7 +677,7 @@ namespace KeyProgrammer
                                             // any such write leads to entries being saved.
                                             isOtp = true;
                                             wasConfigured = true;
-                                            if (args.accessCodeOld.Length == 6)
+                                            if (args.accessCodeOld.Length == ykpersDLL.ACC_CODE_SIZE)
                                             {
                                                 continueUnlessError(ykpersDLL.yk_write_config(key, config, whichSlot, args.accessCodeOld));
                                             }
@@ -693,7 +693,7 @@ namespace KeyProgrammer
                                             {
                                                 wasConfigured = true;
                                             }
-                                            if (args.accessCodeOld.Length == 6)
+                                            if (args.accessCodeOld.Length == ykpersDLL.ACC_CODE_SIZE)
                                             {
                                                 continueUnlessError(ykpersDLL.yk_write_config(key, null, whichSlot, args.accessCodeOld));
                                             }
