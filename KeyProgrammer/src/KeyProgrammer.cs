@@ -199,9 +199,9 @@ namespace KeyProgrammer
                     if (!scNC.Checked) args.scEnabled = scOn.Checked;
                     if (!u2fNC.Checked) args.u2fEnabled = u2fOn.Checked;
 
-                    var p = new KeyPort(portList2.Items[i].SubItems[3].Text, OnChanged, portList2.Items[i], args);
-                    portList2.Items[i].Tag = p;
-                    p.Program();
+                    var port = new KeyPort(portList2.Items[i].SubItems[3].Text, OnChanged, portList2.Items[i], args);
+                    portList2.Items[i].Tag = port;
+                    port.Program();
                 }
             }
             else
