@@ -1589,10 +1589,10 @@ namespace SelfProvisionUI
                     popup.PicEncoded.Image = qrCode;
                     // This wraps the WPF window handle so the Windows Forms dialog opens owned by,
                     // and modal over, this window.
-                    var me = new Forms.NativeWindow();
-                    me.AssignHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+                    var owner = new Forms.NativeWindow();
+                    owner.AssignHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle);
                     await ShowMessage("Scan the QR code into an OTP app, then click 'Done'");
-                    if (popup.ShowDialog(me) == Forms.DialogResult.OK)
+                    if (popup.ShowDialog(owner) == Forms.DialogResult.OK)
                     {
                         await ClearMessage();
                         var failed = false;
