@@ -1796,8 +1796,7 @@ namespace SelfProvisionUI
         /// </summary>
         async Task<bool> UpdateStatus(Statuses status, StatusControl.Colors? color = null, bool? blink = null)
         {
-            var which = ToStatus(status);
-            return await UpdateStatus(which, color, blink);
+            return await UpdateStatus(ToStatus(status), color, blink);
         }
 
         async Task<bool> UpdateStatus(Status status, StatusControl.Colors? color = null, bool? blink = null)
